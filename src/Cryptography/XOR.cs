@@ -37,12 +37,22 @@ namespace caltatra.UwpDevTools.Cryptography
 
         public static string Decrypt(string _input, byte _XORValue)
         {
-            return Encrypt(_input, _XORValue);
+            if (string.IsNullOrEmpty(_input))
+                return string.Empty;
+
+            byte[] inputBytes = HEXString.ToByteArray(_input);
+
+            for (int x = 0; x < inputBytes.Length; x++)
+            {
+                inputBytes[x] ^= _XORValue;
+            }
+
+            return ASCII.FromByteArray(inputBytes);
         }
 
         public static string Decrypt(string _input)
         {
-            return Encrypt(_input, XORVALUE);
+            return Decrypt(_input, XORVALUE);
         }
     }
 }

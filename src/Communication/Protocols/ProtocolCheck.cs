@@ -326,12 +326,10 @@ namespace caltatra.UwpDevTools.Communication.Protocols
                                         }
                                         else
                                         {
-                                            // Without a CRC the length is read from byte 2, not
-                                            // byte 3 as in the CRC branch.
-                                            if (chkBuf[2] + 3 + 1 <= chkBuf.Count)
+                                            if (chkBuf[3] + 3 + 1 <= chkBuf.Count)
                                             {
                                                 recvBufCut.Clear();
-                                                recvBufCut.AddRange(chkBuf.GetRange(1, chkBuf[2] + 3).ToArray());
+                                                recvBufCut.AddRange(chkBuf.GetRange(1, chkBuf[3] + 3).ToArray());
                                                 return recvBufCut.ToArray();
                                             }
                                         }
