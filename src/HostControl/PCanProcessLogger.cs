@@ -6,7 +6,6 @@ using caltatra.UwpDevTools.Logging;
 using caltatra.UwpDevTools.DataStructures;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
-using caltatra.UwpDevTools.Logging.MSS_XML;
 
 namespace caltatra.UwpDevTools.HostControl
 {

@@ -632,7 +632,7 @@ namespace caltatra.UwpDevTools.Logging
                                         if (dateDirectories.Count > 0)
                                         {
                                             string oldestDir = dateDirectories[0];
-                                            tempList.AddRange(caltatra.UwpDevTools.Files.FilesFunctions.GetFileNames(path: m_currentLoggingPath + oldestDir, pattern: "*" + FileExtension, topDirectoryOnly: false));
+                                            tempList.AddRange(caltatra.UwpDevTools.Files.FilesFunctions.GetFileNames(m_currentLoggingPath + oldestDir, "*" + FileExtension, false));
                                             tempList.Sort();
                                             if (tempList.Count > 0)
                                             {
@@ -645,7 +645,7 @@ namespace caltatra.UwpDevTools.Logging
                                         }
                                         else
                                         {
-                                            tempList.AddRange(caltatra.UwpDevTools.Files.FilesFunctions.GetFileNames(path: m_currentLoggingPath, pattern: "*.*", topDirectoryOnly: false));
+                                            tempList.AddRange(caltatra.UwpDevTools.Files.FilesFunctions.GetFileNames(m_currentLoggingPath, "*.*", false));
                                             tempList.Sort();
                                             if (tempList.Count > 0)
                                             {
@@ -655,7 +655,7 @@ namespace caltatra.UwpDevTools.Logging
                                     }
                                     else
                                     {
-                                        tempList.AddRange(caltatra.UwpDevTools.Files.FilesFunctions.GetFileNames(path: m_currentLoggingPath, pattern: "*" + FileExtension, topDirectoryOnly: false));
+                                        tempList.AddRange(caltatra.UwpDevTools.Files.FilesFunctions.GetFileNames(m_currentLoggingPath, "*" + FileExtension, false));
                                         // File names begin with the timestamp from
                                         // FileDateTimeStrFormat, so sorting by name picks the
                                         // oldest file only when the format sorts chronologically,

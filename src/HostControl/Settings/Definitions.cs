@@ -1,6 +1,6 @@
-using caltatra.UwpDevTools.Folders;
+using caltatra.UwpDevTools.HostControl.Settings;
 
-namespace caltatra.UwpDevTools.HostControl.Settings
+namespace caltatra.UwpDevTools.Folders
 {
     public static class Definitions
     {

@@ -1,8 +1,4 @@
 using caltatra.UwpDevTools;
-using caltatra.UwpDevTools.Logging.TextFileLogger;
-using caltatra.UwpDevTools.Logging.UdpLogger;
-using caltatra.UwpDevTools.Logging.ScreenLogger;
-using caltatra.UwpDevTools.Logging.XmlFileLogger;
 
 namespace caltatra.UwpDevTools.HostControl.Settings
 {
@@ -62,7 +58,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
 
             // On any load failure the caller still gets built-in defaults; the reason stays in
             // _errorMessage for callers that ask for it.
-            if (Serializer.XML.LoadFromXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsPCanLoggingFileName, out settings, out _errorMessage))
+            if (Serializer.XML.LoadFromXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsPCanLoggingFileName, ref settings, ref _errorMessage))
             {
                 return settings;
             }
@@ -82,7 +78,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
         {
             Folders.Definitions.CreateSettingsFolder();
             _errorMessage = string.Empty;
-            return Serializer.XML.SaveToXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsPCanLoggingFileName, this, out _errorMessage);
+            return Serializer.XML.SaveToXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsPCanLoggingFileName, this, ref _errorMessage);
         }
 
         public bool Save()

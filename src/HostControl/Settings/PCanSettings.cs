@@ -85,7 +85,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
             PCanSettings settings = null;
             _errorMessage = string.Empty;
 
-            if (Serializer.XML.LoadFromXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsPCanFileName, out settings, out _errorMessage))
+            if (Serializer.XML.LoadFromXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsPCanFileName, ref settings, ref _errorMessage))
             {
                 return settings;
             }
@@ -105,7 +105,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
         {
             Folders.Definitions.CreateSettingsFolder();
             _errorMessage = string.Empty;
-            return Serializer.XML.SaveToXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsPCanFileName, this, out _errorMessage);
+            return Serializer.XML.SaveToXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsPCanFileName, this, ref _errorMessage);
         }
 
         public bool Save()

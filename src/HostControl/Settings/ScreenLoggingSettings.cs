@@ -34,7 +34,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
            
                 // A failed or missing file yields a fresh default instance, so callers never
                 // receive null from this branch.
-                if (Serializer.XML.LoadFromXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsScreenLoggingFileName, out settings, out _errorMessage))
+                if (Serializer.XML.LoadFromXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsScreenLoggingFileName, ref settings, ref _errorMessage))
                 {
                     return settings;
                 }
@@ -56,7 +56,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
             Folders.Definitions.CreateSettingsFolder();
             _errorMessage = string.Empty;
             
-            return Serializer.XML.SaveToXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsScreenLoggingFileName, this, out _errorMessage);
+            return Serializer.XML.SaveToXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsScreenLoggingFileName, this, ref _errorMessage);
         }
 
         public bool Save()

@@ -4,8 +4,6 @@ using System.Xml.Serialization;
 
 using caltatra.UwpDevTools;
 using caltatra.UwpDevTools.Folders;
-using caltatra.UwpDevTools.Logging.TextFileLogger;
-using caltatra.UwpDevTools.InformationDialog;
 
 namespace caltatra.UwpDevTools.HostControl.Settings
 {
@@ -135,7 +133,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
             TextFileLoggingSettings settings = null;
             _errorMessage = string.Empty;
 
-            if (Serializer.XML.LoadFromXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsTextFileLoggingFileName, out settings, out _errorMessage))
+            if (Serializer.XML.LoadFromXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsTextFileLoggingFileName, ref settings, ref _errorMessage))
             {
                 // Normalizes a hand-edited extension: "txt" becomes ".txt". An empty or null
                 // extension is left as it is.
@@ -164,7 +162,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
         {
             Folders.Definitions.CreateSettingsFolder();
             _errorMessage = string.Empty;
-            return Serializer.XML.SaveToXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsTextFileLoggingFileName, this, out _errorMessage);
+            return Serializer.XML.SaveToXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsTextFileLoggingFileName, this, ref _errorMessage);
         }
 
         public bool Save()

@@ -31,7 +31,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
             _errorMessage = string.Empty;
 
             // Load failure silently falls back to defaults; only the out overload exposes why.
-            if (Serializer.XML.LoadFromXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsUDPListenerFileName, out settings, out _errorMessage))
+            if (Serializer.XML.LoadFromXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsUDPListenerFileName, ref settings, ref _errorMessage))
             {
                 return settings;
             }
@@ -51,7 +51,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
         {
             Folders.Definitions.CreateSettingsFolder();
             _errorMessage = string.Empty;
-            return Serializer.XML.SaveToXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsUDPListenerFileName, this, out _errorMessage);
+            return Serializer.XML.SaveToXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsUDPListenerFileName, this, ref _errorMessage);
         }
 
         public bool Save()

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 using caltatra.UwpDevTools;
-using caltatra.UwpDevTools.Logging.UdpLogger;
+using static caltatra.UwpDevTools.Logging.UdpLogger;
 
 
 namespace caltatra.UwpDevTools.HostControl.Settings
@@ -48,7 +48,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
             UdpLoggingSettings settings = null;
             _errorMessage = string.Empty;
 
-            if (Serializer.XML.LoadFromXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsUDPLoggingFileName, out settings, out _errorMessage))
+            if (Serializer.XML.LoadFromXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsUDPLoggingFileName, ref settings, ref _errorMessage))
             {
                 return settings;
             }
@@ -68,7 +68,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
         {
             Folders.Definitions.CreateSettingsFolder();
             _errorMessage = string.Empty;
-            return Serializer.XML.SaveToXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsUDPLoggingFileName, this, out _errorMessage);
+            return Serializer.XML.SaveToXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsUDPLoggingFileName, this, ref _errorMessage);
         }
 
         public bool Save()

@@ -128,7 +128,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
             XmlLoggingSettings settings = null;
             _errorMessage = string.Empty;
 
-            if (Serializer.XML.LoadFromXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsXmlLoggingFileName, out settings, out _errorMessage))
+            if (Serializer.XML.LoadFromXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsXmlLoggingFileName, ref settings, ref _errorMessage))
             {
                 // Prefixes a dot when it is missing: "xml" becomes ".xml". The check only looks
                 // for any dot, so "x.ml" is left as it is.
@@ -157,7 +157,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
         {
             Folders.Definitions.CreateSettingsFolder();
             _errorMessage = string.Empty;
-            return Serializer.XML.SaveToXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsXmlLoggingFileName, this, out _errorMessage);
+            return Serializer.XML.SaveToXML(Folders.Definitions.SETTINGS_PATH + Folders.Definitions.SettingsXmlLoggingFileName, this, ref _errorMessage);
         }
 
         public bool Save()

@@ -1,0 +1,175 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using caltatra.UwpDevTools.Communication;
+using caltatra.UwpDevTools.DataStructures;
+using caltatra.UwpDevTools.Files;
+using caltatra.UwpDevTools.Folders;
+using caltatra.UwpDevTools.HostControl.Settings;
+using Xunit;
+
+namespace caltatra.UwpDevTools.Tests
+{
+    public class StorageTests
+    {
+        private static string LocalFolder
+        {
+            get { return SpecialFolders.ApplicationData.Path; }
+        }
+
+        [Fact]
+        public void ProfilesAreSavedListedLoadedAndDeleted()
+        {
+            var settings = new ReaderConnectionSettings { ProfileName = "bench", Baudrate = 115200, RemoteIpAddr = "127.0.0.1" };
+            Assert.True(settings.Save(out string message), message);
+            Assert.True(ReaderConnectionSettings.ExistReaderConnectionSettings());
+            Assert.True(ReaderConnectionSettings.Equal(settings, ReaderConnectionSettings.Load()));
+            Assert.Contains("bench", ReaderConnectionSettings.GetProfileNames());
+            Assert.True(ReaderConnectionSettings.Equal(settings, ReaderConnectionSettings.LoadProfile("bench")));
+            Assert.True(ReaderConnectionSettings.DeleteProfile("bench"));
+            Assert.DoesNotContain("bench", ReaderConnectionSettings.GetProfileNames());
+            Assert.False(ReaderConnectionSettings.DeleteProfile("bench"));
+
+            ReaderConnectionSettings missing = ReaderConnectionSettings.LoadProfile("missing", out message);
+            Assert.True(ReaderConnectionSettings.Equal(new ReaderConnectionSettings(), missing));
+            File.WriteAllText(LocalFolder + "CALTATRA\\ReaderConnectionTool_Profiles\\broken.xml", "<ReaderConnectionSettings><Baudrate>x");
+            ReaderConnectionSettings broken = ReaderConnectionSettings.LoadProfile("broken", out message);
+            Assert.True(ReaderConnectionSettings.Equal(new ReaderConnectionSettings(), broken));
+            Assert.NotEmpty(message);
+            Assert.False(ReaderConnectionSettings.Equal(settings, null));
+        }
+
+        [Fact]
+        public void EachSettingsClassSavesAndLoadsBack()
+        {
+            Definitions.SaveDefaultSettings();
+            Assert.Equal(7, Directory.GetFiles(Definitions.SETTINGS_PATH.Replace('\\', '/'), "*.xml").Length);
+            Assert.Equal("50", PCanSettings.Load().DetectSkip.AddressSkipList[0].FirstToSkip_HEX);
+
+            var pcan = new PCanSettings { HostAddress_HEX = "01100200" };
+            pcan.DetectSkip.AddressSkipList.Add(new PCanSettings.AddressSkip(0x10, 0x20));
+            Assert.True(pcan.Save());
+            Assert.Equal("01100200", PCanSettings.Load().HostAddress_HEX);
+            Assert.Equal(0x20, PCanSettings.Load().DetectSkip.AddressSkipList.Last().GetLastToSkip());
+
+            var text = new TextFileLoggingSettings { FileExtension = "log" };
+            Assert.True(text.Save());
+            Assert.Equal(".log", TextFileLoggingSettings.Load().FileExtension);
+
+            var udp = new UdpLoggingSettings { LocalPort = 40001 };
+            Assert.True(udp.Save());
+            Assert.Equal(40001, UdpLoggingSettings.Load().LocalPort);
+            Assert.True(new UdpListenerSettings { LocalPort = 40002 }.Save());
+            Assert.Equal(40002, UdpListenerSettings.Load().LocalPort);
+            Assert.True(new ScreenLoggingSettings { MaxTextLength = 123 }.Save());
+            Assert.Equal(123, ScreenLoggingSettings.Load().MaxTextLength);
+            Assert.True(new XmlLoggingSettings { DocumentName = "Doc" }.Save());
+            Assert.Equal("Doc", XmlLoggingSettings.Load().DocumentName);
+            var logging = new PCanLoggingSettings();
+            logging.LoggingLED = HostControl.Visualization.LEDControl.LEDs.LEDGreen;
+            Assert.True(logging.Save());
+            Assert.Equal(HostControl.Visualization.LEDControl.LEDs.LEDGreen, PCanLoggingSettings.Load().LoggingLED);
+
+            File.WriteAllText(Definitions.SETTINGS_PATH + Definitions.SettingsUDPListenerFileName, "<UdpListenerSettings><LocalPort>x");
+            UdpListenerSettings fallback = UdpListenerSettings.Load(out string message);
+            Assert.Equal(new UdpListenerSettings().LocalPort, fallback.LocalPort);
+            Assert.NotEmpty(message);
+        }
+
+        [Fact]
+        public void FoldersAndFilesAreCreatedFoundAndListed()
+        {
+            string nested = LocalFolder + "A\\B\\C";
+            Assert.False(FoldersFunctions.Exists(nested));
+            Assert.True(FoldersFunctions.Create(nested));
+            Assert.True(FoldersFunctions.Exists(nested));
+            Assert.False(FoldersFunctions.Create(nested));
+            Assert.True(FoldersFunctions.Exists("A\\B", SpecialFolders.ApplicationData));
+            Assert.False(FoldersFunctions.Exists("A\\X", SpecialFolders.ApplicationData));
+            Assert.True(FoldersFunctions.Create("D\\E", SpecialFolders.ApplicationData));
+            Assert.True(FoldersFunctions.Exists(LocalFolder + "D\\E"));
+            Assert.Equal(new[] { "C" }, FoldersFunctions.GetDirectoryNamesSync(LocalFolder + "A\\B"));
+
+            File.WriteAllText(nested + "\\one.xml", "12345");
+            File.WriteAllText(nested + "\\two.txt", "678");
+            Assert.Equal(new[] { "one", "two.txt" }.Take(1), FilesFunctions.GetFileNames(nested, "*.xml", true));
+            Assert.Equal(new[] { "one.xml", "two.txt" }, FilesFunctions.GetFileNames(nested, "*.*", false));
+            Assert.Equal(new[] { "one.xml", "two.txt" }, FilesFunctions.GetFileNames(nested, null, true));
+            Assert.Equal(2, FilesFunctions.CountFilesSync(nested));
+            Assert.Equal(8UL, FoldersFunctions.GetDirectorySizeSync(LocalFolder + "A"));
+            Assert.True(FilesFunctions.Exists(nested + "\\one.xml"));
+            Assert.True(FilesFunctions.DeleteFileSync(FilesFunctions.GetFileSync(nested + "\\one.xml")));
+            Assert.False(FilesFunctions.Exists(nested + "\\one.xml"));
+            Assert.NotNull(SpecialFolders.DownloadsFolder_CreateFileSync("file.txt", Windows.Storage.CreationCollisionOption.OpenIfExists));
+            Assert.True(File.Exists(Path.Combine(TestSetup.Root, "Downloads", "file.txt")));
+        }
+
+        [Fact]
+        public void TracerWritesItsHeaderAndLines()
+        {
+            Assert.True(Tracer.Initialize("trace\\unit"));
+            Tracer.WriteCMD_Result(0x05, "GetID", new byte[] { 0xAB, 0xCD });
+            Tracer.Dispose();
+            string[] lines = File.ReadAllLines(Path.Combine(TestSetup.Root, "LocalState", "Logging", "trace", "unit.log"));
+            Assert.Equal("Timestamp;ResultCode(HEX);Text", lines[5]);
+            Assert.EndsWith(";05;GetID;AB CD", lines[6]);
+            Assert.EndsWith(";;Closed", lines.Last());
+        }
+
+        [Fact]
+        public void TextLoggerWritesLinesAndRollsPastMaxLength()
+        {
+            string folder = TestSetup.Root + "\\text\\";
+            var logger = new Logging.TextFileLogger(folder, "unit_{0}", ".txt")
+            {
+                FileDateTimeStrFormat = "HH_mm_ss_fffffff",
+                File_MAXLENGTH = 250,
+                ThreadIdleTime_ms = 50,
+                HeaderOfEachFile = "HEADER",
+                GeneralInfo = new GeneralProgramInformation("caltatra", "tests", "1.0", DateTime.Now, "today")
+            };
+            bool disposed = false;
+            logger.LoggerDisposedEvent += _ => disposed = true;
+            for (int i = 0; i < 4; i++)
+                logger.AddLine("line number " + i + " of the test");
+            Assert.True(TestSetup.WaitFor(() => Directory.GetFiles(TestSetup.Root + "/text").Select(File.ReadAllText).Any(t => t.Contains("line number 3"))));
+            logger.Dispose();
+            Assert.True(TestSetup.WaitFor(() => disposed));
+
+            string[] files = Directory.GetFiles(TestSetup.Root + "/text").OrderBy(f => f).ToArray();
+            Assert.True(files.Length >= 2);
+            Assert.All(files, f => Assert.Matches("unit_[0-9_]+\\.txt$", f));
+            string all = string.Join("\n", files.Select(File.ReadAllText));
+            Assert.StartsWith("File Creation Time UTC;", File.ReadAllText(files[0]));
+            Assert.Contains("HEADER", File.ReadAllText(files[1]));
+            for (int i = 0; i < 4; i++)
+                Assert.Contains("line number " + i + " of the test", all);
+        }
+
+        [Fact]
+        public void XmlLoggerWritesObjectsAndRollsPastMaxLength()
+        {
+            var logger = new Logging.XmlFileLogger(TestSetup.Root + "\\xml\\", "unit_{0}", ".xml", "Results")
+            {
+                FileDateTimeStrFormat = "HH_mm_ss_fffffff",
+                File_MAXLENGTH = 300,
+                ThreadIdleTime_ms = 50
+            };
+            bool disposed = false;
+            logger.LoggerDisposedEvent += _ => disposed = true;
+            for (int i = 0; i < 6; i++)
+                logger.AddObject(new PCanSettings { HostAddress_HEX = "0110010" + i });
+            Assert.True(TestSetup.WaitFor(() => Directory.GetFiles(TestSetup.Root + "/xml").Select(File.ReadAllText).Any(t => t.Contains("01100105"))));
+            logger.Dispose();
+            Assert.True(TestSetup.WaitFor(() => disposed));
+
+            string[] files = Directory.GetFiles(TestSetup.Root + "/xml").OrderBy(f => f).ToArray();
+            Assert.True(files.Length >= 2);
+            string all = string.Join("\n", files.Select(File.ReadAllText));
+            for (int i = 0; i < 6; i++)
+                Assert.Contains("<HostAddress_HEX>0110010" + i + "</HostAddress_HEX>", all);
+            Assert.All(files, f => System.Xml.Linq.XDocument.Load(f));
+        }
+    }
+}
