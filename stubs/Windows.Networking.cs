@@ -1,6 +1,7 @@
 // Stand-in for the Windows Runtime's Windows.Networking (HostName) and Windows.Networking.Connectivity
 // (NetworkInformation, ConnectionProfile, NetworkAdapter), read from System.Net.NetworkInformation and Dns: one
 // profile an interface that is up, the machine's DNS name as the DomainName host name, and one host name an address.
+// The environment variable UWP_NETWORK_ADAPTER, when set, names the one interface the host sees (e.g. lo).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -118,8 +119,10 @@ namespace Windows.Networking.Connectivity
     {
         private static IEnumerable<NetworkAdapter> Adapters()
         {
+            string only = Environment.GetEnvironmentVariable("UWP_NETWORK_ADAPTER");
             return NI.NetworkInterface.GetAllNetworkInterfaces()
                 .Where(i => i.OperationalStatus == NI.OperationalStatus.Up || i.NetworkInterfaceType == NI.NetworkInterfaceType.Loopback)
+                .Where(i => string.IsNullOrEmpty(only) || i.Name == only)
                 .Select(i => new NetworkAdapter(i));
         }
 
@@ -128,11 +131,13 @@ namespace Windows.Networking.Connectivity
             return Adapters().Select(a => new ConnectionProfile(a)).ToList();
         }
 
-        /// <summary>The profile of the first adapter with internet access, else of the first adapter that is not loopback.</summary>
+        /// <summary>The profile of the first adapter with internet access, else of the first that is not loopback, else the first.</summary>
         public static ConnectionProfile GetInternetConnectionProfile()
         {
-            List<ConnectionProfile> profiles = GetConnectionProfiles().Where(p => p.NetworkAdapter.Interface.NetworkInterfaceType != NI.NetworkInterfaceType.Loopback).ToList();
-            return profiles.FirstOrDefault(p => p.GetNetworkConnectivityLevel() == NetworkConnectivityLevel.InternetAccess) ?? profiles.FirstOrDefault();
+            IReadOnlyList<ConnectionProfile> profiles = GetConnectionProfiles();
+            return profiles.FirstOrDefault(p => p.GetNetworkConnectivityLevel() == NetworkConnectivityLevel.InternetAccess)
+                ?? profiles.FirstOrDefault(p => p.NetworkAdapter.Interface.NetworkInterfaceType != NI.NetworkInterfaceType.Loopback)
+                ?? profiles.FirstOrDefault();
         }
 
         public static IReadOnlyList<HostName> GetHostNames()

@@ -12,7 +12,7 @@ namespace System.Runtime.CompilerServices
 
 namespace caltatra.UwpDevTools.Tests
 {
-    /// <summary>Points the host's app folders (the stand-ins' settings) at a fresh temporary folder before any test runs.</summary>
+    /// <summary>Points the host's app folders (the stand-ins' settings) at a fresh temporary folder and its network at loopback before any test runs.</summary>
     internal static class TestSetup
     {
         internal static string Root;
@@ -27,6 +27,7 @@ namespace caltatra.UwpDevTools.Tests
             Environment.SetEnvironmentVariable("UWP_REMOVABLE", Path.Combine(Root, "Removable"));
             Environment.SetEnvironmentVariable("UWP_DOCUMENTS", Path.Combine(Root, "Documents"));
             Environment.SetEnvironmentVariable("UWP_DOWNLOADS", Path.Combine(Root, "Downloads"));
+            Environment.SetEnvironmentVariable("UWP_NETWORK_ADAPTER", "lo");
         }
 
         /// <summary>Waits until the condition holds, at most 10 s.</summary>
@@ -40,6 +41,13 @@ namespace caltatra.UwpDevTools.Tests
                 Thread.Sleep(20);
             }
             return true;
+        }
+
+        /// <summary>A UDP port that is free on 127.0.0.1 now.</summary>
+        internal static int FreeUdpPort()
+        {
+            using (var client = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+                return ((System.Net.IPEndPoint)client.Client.LocalEndPoint).Port;
         }
 
         private static bool Holds(Func<bool> _condition)

@@ -78,7 +78,7 @@ namespace caltatra.UwpDevTools.HostControl
             }
         }
 
-        public void LogSuccess(String _eventName, Object _eventData)
+        public void LogSuccess(String _eventName, Object _eventData = null)
         {
             if (m_disposed) return;
 
@@ -165,7 +165,7 @@ namespace caltatra.UwpDevTools.HostControl
             }
         }
 
-        public void LogFail(String _eventName, Object _eventData)
+        public void LogFail(String _eventName, Object _eventData = null)
         {
             if (m_disposed) return;
 
