@@ -207,7 +207,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
             {
                 mRawAnswer = value;
 
-                if (value != null && value.Length > 0 && value[1] == (int)Protocols.iIDv4.v4Values.DataElementType.SOD)
+                if (value != null && value.Length > 1 && value[1] == (int)Protocols.iIDv4.v4Values.DataElementType.SOD)
                 {
                     if (Data.Count <= 2)
                     {
@@ -235,7 +235,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
         {
             get
             {
-                if (mRawAnswer == null || mRawAnswer[1] != (int)Protocols.iIDv4.v4Values.DataElementType.SOD)
+                if (mRawAnswer == null || mRawAnswer.Length < 2 || mRawAnswer[1] != (int)Protocols.iIDv4.v4Values.DataElementType.SOD)
                     return false;
                 else
                     return true;

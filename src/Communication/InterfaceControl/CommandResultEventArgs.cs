@@ -8,7 +8,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
     /// Result of a single command, holding its index, the decoded data, the raw reply and the time
     /// it was received.
     /// </summary>
-    public class CommandResultEventArgs : EventArgs
+    public partial class CommandResultEventArgs : EventArgs
     {
         public CommandResultEventArgs(int _index, string _operation, int _result, string _resulttext, byte[] _data, byte[] _rawAnswer, bool _resultCompare, TimeSpan _receiveTime)
         {
@@ -22,11 +22,11 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
             // check for null.
             if (_data != null)
             {
-                Data = new List<byte>();
+                Data = new PortListener.LinkedByteList();
                 Data.AddRange(_data);
             }
 
-            this.RawAnswer = _rawAnswer;
+            this.mRawAnswer = _rawAnswer;
             this.CompareOK = _resultCompare;
 
             this.ReceiveTime = _receiveTime;
@@ -41,13 +41,45 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
         public CommandResultEventArgs(int _index, string _operation, int _result, TimeSpan _receiveTime) : this(_index, _operation, _result, "", null, null, false, _receiveTime) { }
 
         public int index;
-        public string OperationName;
-        public int Result;
         public string ResultText;
-        public List<byte> Data;
-        public byte[] RawAnswer;
-        public bool CompareOK;
         public TimeSpan ReceiveTime;
+
+        /// <summary>
+        /// Result codes of a PCan bus answer that AnswerValid accepts; 0 is success, the others are distinct values
+        /// chosen here.
+        /// </summary>
+        public const int RESULT_MSS_CAN_SUCCESS = 0;
+        public const int RESULT_MSS_CAN_PROTOCOL_DESTINATION_DIFFER = 0xC1;
+        public const int RESULT_MSS_CAN_PROTOCOL_SOURCE_DIFFER = 0xC2;
+        public const int RESULT_MSS_CAN_PROTOCOL_VERSION_DIFFER = 0xC3;
+        public const int RESULT_MSS_CAN_PROTOCOL_TYPE_INVALID = 0xC4;
+        public const int RESULT_MSS_CAN_PROTOCOL_CONTROL_FALSE = 0xC5;
+
+        /// <summary>
+        /// Answer lengths (bytes) of the frames the five-argument constructor tells apart. The iID3000 one holds a
+        /// serial number answer (8 bytes) and the iID2000 one a SendTest answer (6 bytes); the others are distinct
+        /// values chosen here.
+        /// </summary>
+        public enum CommandArraySizes
+        {
+            iID2000_NEW_SOD_SOD_EOD = 6,
+            iID2000_NEW_SOD_SOD_EOD_LRC = 7,
+            iID3000_SOD_EOD = 8,
+            iID3000_SOD_EOD_LRC = 9,
+            v4_AP_ToRD_ToREC = 10,
+            v4_TP_ToRD_ToTEC = 11
+        }
+
+        /// <summary>
+        /// The array cut or padded with _fill to _length bytes.
+        /// </summary>
+        private static byte[] AssertLength(byte[] _array, uint _length, byte _fill)
+        {
+            byte[] result = new byte[_length];
+            for (int i = 0; i < _length; i++)
+                result[i] = i < _array.Length ? _array[i] : _fill;
+            return result;
+        }
 
         public override string ToString()
         {
