@@ -206,8 +206,8 @@ namespace caltatra.UwpDevTools.DataStructures.NFC
                     return _byteStream.ToArray();
 
                 default:
-                    // Lengths from 254 upward are written in the three-byte form.
-                    if(L < 254)
+                    // Lengths from 255 upward are written in the three-byte form.
+                    if(L < 255)
                     {
                         _byteStream.Add((byte)L);
                     }
@@ -257,7 +257,7 @@ namespace caltatra.UwpDevTools.DataStructures.NFC
                     {
                         if (_byteArray[1] < 255)
                         {
-                            return _byteArray[1];
+                            return _byteArray[1] + 2;
                         }
                         else
                         {
@@ -266,7 +266,7 @@ namespace caltatra.UwpDevTools.DataStructures.NFC
                                 return 4;
                             }
 
-                            return _byteArray[2] * 0x100 + _byteArray[3];
+                            return _byteArray[2] * 0x100 + _byteArray[3] + 4;
                         }
                     }
 
@@ -325,7 +325,7 @@ namespace caltatra.UwpDevTools.DataStructures.NFC
             {
                 if(_tlvs[i].IsNdefMessage)
                 {
-                    _retVal.Add(new NDEF_Message(_tlvs[i].V));
+                    _retVal.Add(new NDEF_Message(_tlvs[i].ToByteArray()));
                 }
             }
 
