@@ -9,6 +9,18 @@ namespace caltatra.UwpDevTools.Communication.Protocols
     /// </summary>
     public class ProtocolCheck
     {
+        /// <summary>
+        /// Protocol versions of a reader request: 2.1 iID2000 (MOD256), 2.2 iID3000 (CRC16), 2.3 CAEN, 2.4 and HF 1
+        /// LEGIC (length first, reversed CRC), 3.1 v4; AUTO tries 3.1 and 2.2 in turn.
+        /// </summary>
+        public const int AUTO = 0;
+        public const int PROTOCOL_2_1 = ProtocolValues.iID2000;
+        public const int PROTOCOL_2_2 = ProtocolValues.iID3000;
+        public const int PROTOCOL_2_3 = ProtocolValues.CAEN;
+        public const int PROTOCOL_2_4 = ProtocolValues.LEGIC;
+        public const int PROTOCOL_3_1 = ProtocolValues.v4;
+        public const int PROTOCOL_HF_1 = ProtocolValues.LEGIC;
+
         
         /// <summary>
         /// Shared static state: m_lastSeqNum is the number last written into a command and is what
