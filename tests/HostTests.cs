@@ -141,6 +141,31 @@ namespace caltatra.UwpDevTools.Tests
         }
 
         [Fact]
+        public void Hostv2PortsDriveTheDtrAndSupplyLines()
+        {
+            using (var reader = SimulatedReader.Serial(r => null))
+            {
+                Pin(13).Write(GpioPinValue.High);
+                var settings = new Communication.ReaderConnectionSettings { IsPCanReader = true, PortPrefix = reader.DevicePath, PortNumber = -1 };
+                var pcan = new Communication.SerialPort.PortControl(settings, true);
+                Assert.True(pcan.OpenPort());
+                Assert.Equal(GpioPinValue.Low, Pin(13).Read());
+                Assert.Equal(GpioPinValue.Low, Pin(4).Read());
+                pcan.ClosePort();
+                Assert.Equal(GpioPinValue.High, Pin(4).Read());
+
+                Pin(13).Write(GpioPinValue.High);
+                settings.IsPCanReader = false;
+                var serial = new Communication.SerialPort.PortControl(settings, true);
+                Assert.True(serial.OpenPort());
+                Assert.Equal(GpioPinValue.Low, Pin(4).Read());
+                Assert.Equal(GpioPinValue.High, Pin(13).Read());
+                serial.ClosePort();
+                Assert.Equal(GpioPinValue.High, Pin(4).Read());
+            }
+        }
+
+        [Fact]
         public void HostInformationComesFromThisMachine()
         {
             Assert.Equal(IPAddress.Loopback, IPTools.GetLocalAddress());
