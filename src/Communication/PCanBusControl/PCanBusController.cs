@@ -1,4 +1,5 @@
 using caltatra.UwpDevTools.Communication.InterfaceControl;
+using CommandInfo = caltatra.UwpDevTools.Communication.InterfaceControl.CommandInfo;
 using caltatra.UwpDevTools.Communication.Protocols;
 using caltatra.UwpDevTools.Converter;
 using caltatra.UwpDevTools.HostControl;
@@ -498,6 +499,7 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
             else
             {
                 commands.Add(new Command(PCanBusTypicalCommandNames.NOREADER_SENDHEARTBEAT, null, new CommandInfo.FixedWaitTime(5000), new CommandInfo.ErrorHandling(false, false, false)));
+                m_RFIDReader.StartSendingCommands(commands);
             }
         }
 
@@ -514,7 +516,10 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
                 {
                     m_RFIDReader.ConnectionSettings.RemotePCanAddr = m_RFIDReader.ConnectionSettings.LocalPCanAddr;
                 }
-                m_RFIDReader.ConnectionSettings.RemotePCanAddr = GetNextDetectDeviceAddress(m_RFIDReader.ConnectionSettings.RemotePCanAddr);
+                else
+                {
+                    m_RFIDReader.ConnectionSettings.RemotePCanAddr = GetNextDetectDeviceAddress(m_RFIDReader.ConnectionSettings.RemotePCanAddr);
+                }
 
                 if (m_RFIDReader.ConnectionSettings.RemotePCanAddr == m_RFIDReader.ConnectionSettings.LocalPCanAddr) //END
                 {
