@@ -148,6 +148,38 @@ namespace caltatra.UwpDevTools.Tests
         }
 
         [Fact]
+        public void HostTextLoggerKeepsItsFolderUnderTheLimitAndRollsByDuration()
+        {
+            Directory.CreateDirectory(Path.Combine(TestSetup.Root, "Removable", "USB"));
+            var settings = new TextFileLoggingSettings
+            {
+                Enabled = true, LogToExternalDrive = true, SelectedPath = "limited\\", ThreadIdleTime_ms = 50, File_MAXLENGTH = 100,
+                Folder_MAXSIZE = 400, Folder_OverwriteWhenFull = true, FileNameDateTimeStringFormat = "HH_mm_ss_fffffff", FileMaxDuration = TimeSpan.Zero
+            };
+            string folder = Path.Combine(TestSetup.Root, "Removable", "USB", "limited");
+            var logger = new HostControl.TextFileLogger(settings, true);
+            for (int i = 0; i < 30; i++)
+                logger.AddLine(string.Format("line {0:D2} of the folder limit test", i));
+            Assert.True(TestSetup.WaitFor(() => Directory.GetFiles(folder).Select(File.ReadAllText).Any(t => t.Contains("line 29"))));
+            logger.Dispose();
+            Assert.True(TestSetup.WaitFor(() => !Directory.GetFiles(folder).Any(f => f.EndsWith("_inUse"))));
+            string[] files = Directory.GetFiles(folder);
+            Assert.InRange(files.Length, 2, 6);
+            Assert.DoesNotContain(files, f => File.ReadAllText(f).Contains("line 00"));
+
+            settings = new TextFileLoggingSettings { Enabled = true, SelectedPath = "timed\\", ThreadIdleTime_ms = 50, FileMaxDuration = TimeSpan.FromSeconds(1), FileNameDateTimeStringFormat = "HH_mm_ss_fffffff" };
+            logger = new HostControl.TextFileLogger(settings, true);
+            logger.AddLine("first");
+            string timed = LocalFolder.Replace('\\', '/') + "/timed";
+            Assert.True(TestSetup.WaitFor(() => Directory.GetFiles(timed).Length == 1));
+            System.Threading.Thread.Sleep(1500);
+            logger.AddLine("second");
+            Assert.True(TestSetup.WaitFor(() => Directory.GetFiles(timed).Select(File.ReadAllText).Any(t => t.Contains("second"))));
+            logger.Dispose();
+            Assert.True(TestSetup.WaitFor(() => Directory.GetFiles(timed).Length == 2 && !Directory.GetFiles(timed).Any(f => f.EndsWith("_inUse"))));
+        }
+
+        [Fact]
         public void XmlLoggerWritesObjectsAndRollsPastMaxLength()
         {
             var logger = new Logging.XmlFileLogger(TestSetup.Root + "\\xml\\", "unit_{0}", ".xml", "Results")

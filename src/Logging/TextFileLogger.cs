@@ -663,7 +663,9 @@ namespace caltatra.UwpDevTools.Logging
                     else
                     {
                         // A failed open is retried every 500 ms for as long as updateFile stays
-                        // set.
+                        // set; once disposed (SetNewWriter then refuses) the loop ends and the
+                        // final drain goes to the current file.
+                        if (m_dispose) dispose = true;
                         ThreadFunctions.Sleep(500);
                     }
 
