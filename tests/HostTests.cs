@@ -25,7 +25,7 @@ namespace caltatra.UwpDevTools.Tests
             return GpioController.GetDefault().OpenPin(_number);
         }
 
-        private static MssUdpMessage Receive(UdpClient _client)
+        internal static MssUdpMessage Receive(UdpClient _client)
         {
             var received = _client.ReceiveAsync();
             Assert.True(received.Wait(TimeSpan.FromSeconds(10)), "nothing received");

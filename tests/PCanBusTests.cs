@@ -66,14 +66,7 @@ namespace caltatra.UwpDevTools.Tests
 
         private static List<MssUdpMessage> ReceiveAll(UdpClient _client, int _count)
         {
-            var messages = new List<MssUdpMessage>();
-            while (messages.Count < _count)
-            {
-                var received = _client.ReceiveAsync();
-                Assert.True(received.Wait(TimeSpan.FromSeconds(10)), "nothing received");
-                messages.Add(MssUdpMessage.FromPacketString(ASCII.FromByteArray(received.Result.Buffer)));
-            }
-            return messages;
+            return Enumerable.Range(0, _count).Select(i => HostTests.Receive(_client)).ToList();
         }
 
         [Fact]
