@@ -41,6 +41,11 @@ namespace caltatra.UwpDevTools.Tests
             Assert.True(other.CompareOK);
             Assert.Equal(0xFF, other.AnswerCode);
             Assert.Equal("N/A", other.AnswerCodeString);
+
+            // no compare given: the answer code is still read
+            var noCompare = new CommandResultEventArgs("GetRdID", 0, new byte[] { 1, 2, 3, 4, 5, 0x17, 0x61, 8 }, null, null);
+            Assert.Equal(0x61, noCompare.AnswerCode);
+            Assert.Equal("OK", noCompare.AnswerCodeString);
             Assert.False(new CommandResultEventArgs("other", 0, new byte[] { 0x12, 0x34, 0x56 }, new byte[] { 0x12, 0x35 }, new byte[] { 0xF0, 0xFF, 0x00 }).CompareOK);
         }
 
@@ -78,10 +83,11 @@ namespace caltatra.UwpDevTools.Tests
             Assert.Equal("cmd", copy.OperationName);
             Assert.Same(result.Links, copy.Links);
 
-            var control = new CommandResultEventArgs("cmd", 0, new byte[] { 0x40, 0x33 }, null, null, null, new PCanLinkLayer());
-            byte[] wrapped = control.toArray(0x01101A00, 0x01100100);
-            Assert.Equal(new byte[] { 0x01, 0x10, 0x1A, 0x00, 0xA0 }, wrapped.Take(5));
-            Assert.Equal(new byte[] { 0x40, 0x33 }, wrapped.Skip(wrapped.Length - 2));
+            var control = new CommandResultEventArgs("cmd", 0, new byte[] { 0x40, 0x01, 0x02 }, null, null, null, new PCanLinkLayer());
+            byte[] wrapped = { 0x01, 0x10, 0x02, 0x00, 0xA0, 0x40, 0x01, 0x02 };
+            Assert.Equal(wrapped, control.toArray(0x01100200, 0x01100100));
+            Assert.Equal(wrapped, control.toArray(0x01100200, 0x01100100));
+            Assert.Equal(new byte[] { 0x40, 0x01, 0x02 }, control.Data);
         }
 
         [Fact]

@@ -42,6 +42,18 @@ namespace caltatra.UwpDevTools.Tests
             Assert.Equal(record.Payload, message.GetRecords()[0].Payload);
             Assert.Equal(new byte[] { 0xFE }, new NFC_TLV(new TerminatorTlv()).ToByteArray());
             Assert.Equal(new byte[] { 0x00 }, new NFC_TLV(new NullTlv()).ToByteArray());
+
+            // a TLV that starts in the last block of the data area is read too
+            byte[] fullTag = HEXString.ToByteArray("E1 10 02 00 03 0A D1 01 06 54 02 65 6E 48 69 21 03 02 D0 00");
+            var lastBlock = new NFC_TLV_Manager(true);
+            var blocksRead = new System.Collections.Generic.List<int>();
+            for (int toRead = 4; toRead > 0; toRead = lastBlock.StillToRead)
+            {
+                blocksRead.Add(lastBlock.NextBlockToRead);
+                lastBlock.AddReadBytes(fullTag.Skip((lastBlock.NextBlockToRead - 3) * 4).Take(toRead).ToArray());
+            }
+            Assert.Equal(new[] { 3, 4, 5, 7 }, blocksRead);
+            Assert.Equal(2, lastBlock.GetNdefMessages().Length);
         }
 
         [Fact]

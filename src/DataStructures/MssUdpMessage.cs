@@ -41,10 +41,6 @@ namespace caltatra.UwpDevTools.DataStructures
         public MssUdpMessage()
         { }
 
-        /// <summary>
-        /// The _time argument is not stored; TimestampStr always takes the current time at
-        /// construction.
-        /// </summary>
         public MssUdpMessage(string _remoteAddress, string _localAddress, int _portLocal, int _portRemote, string _cmd, string _data, DateTime _time)
         {
             ReceiverAddress = _remoteAddress;
@@ -56,7 +52,7 @@ namespace caltatra.UwpDevTools.DataStructures
             // FromPacketString checks this same character count.
             PacketLengthStr = _data.Length.ToString();
             UDP_DataStr = _data;
-            TimestampStr = Record.ToRecordTimeStr(DateTime.Now);
+            TimestampStr = Record.ToRecordTimeStr(_time);
         }
 
         public MssUdpMessage(IPAddress _remoteAddress, IPAddress _localAddress, int _portLocal, int _portRemote, string _cmd, string _data, DateTime _time) :

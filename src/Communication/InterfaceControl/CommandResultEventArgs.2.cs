@@ -50,7 +50,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
 
                     CompareOK = true;
 
-                    switch (_compare[5])
+                    switch (_compare?[5])
                     {
                         case (byte)Protocols.iID3000.Reader_CMDs.GetRdID:
 
@@ -77,7 +77,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
 
                     CompareOK = true;
 
-                    switch (_compare[5])
+                    switch (_compare?[5])
                     {
                         case (int)Protocols.iID3000.Reader_CMDs.GetRdID:
 
@@ -112,7 +112,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
 
                     CompareOK = true;
 
-                    switch (_compare[3])
+                    switch (_compare?[3])
                     {
                         case (int)Protocols.iID2000.Reader_CMDs.SendTest:
 
@@ -142,7 +142,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
 
                     CompareOK = true;
 
-                    switch (_compare[3])
+                    switch (_compare?[3])
                     {
                         case (int)Protocols.iID2000.Reader_CMDs.SendTest:
 
@@ -321,7 +321,6 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
             }
             else
             {
-                Data.Insert(0, 0xA0);
                 data = new byte[this.Data.Count + 4 + 1];
                 Array.Copy(Links.PCanLink.getLinkLayer(_destAddr), 0, data, 0, 4);
                 data[4] = 0xA0;

@@ -72,9 +72,9 @@ namespace caltatra.UwpDevTools.DataStructures.NFC
                 #region Check if NFC Tag Memory is full
                 if (CC_Block != null)
                 {
-                    // Stops the read once the parsed, pending and requested bytes reach the tag
+                    // Stops the read once the parsed, pending and requested bytes exceed the tag
                     // memory size from the capability container.
-                    if (this.TotalTlvBytes + this.m_ReceivedBytesNotConverted.Count + stillToRead >= CC_Block.MemoryInBytes)
+                    if (this.TotalTlvBytes + this.m_ReceivedBytesNotConverted.Count + stillToRead > CC_Block.MemoryInBytes)
                     {
                         stillToRead = 0;
                     }
