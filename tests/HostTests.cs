@@ -111,11 +111,16 @@ namespace caltatra.UwpDevTools.Tests
             Assert.True(TestSetup.WaitFor(() => { lock (edges) return edges.Count == 2; }));
             Assert.Equal(new[] { GpioPinEdge.RisingEdge, GpioPinEdge.FallingEdge }, edges.ToArray());
 
-            // six queued operations, the last four of them toggles: RemoveNotNeeded keeps only
-            // the "on" before them, where running all six would leave the light off
+            // six queued operations, the last four of them toggles: the light ends as running
+            // all six leaves it
             LEDControl.TurnLEDoff(LEDControl.LEDs.LEDGreen);
             Assert.True(TestSetup.WaitFor(() => green.Read() == GpioPinValue.Low));
             LEDControl.TurnLEDon(LEDControl.LEDs.LEDGreen);
+            for (int i = 0; i < 5; i++)
+                LEDControl.ToggleLED(LEDControl.LEDs.LEDGreen);
+            System.Threading.Thread.Sleep(500);
+            Assert.Equal(GpioPinValue.Low, green.Read());
+            LEDControl.BlinkLED(LEDControl.LEDs.LEDGreen, TimeSpan.FromMilliseconds(50));
             for (int i = 0; i < 5; i++)
                 LEDControl.ToggleLED(LEDControl.LEDs.LEDGreen);
             System.Threading.Thread.Sleep(500);
@@ -140,6 +145,14 @@ namespace caltatra.UwpDevTools.Tests
             Assert.Equal(GpioPinValue.High, IOControl.GetIn2());
             IOControl.Dispose();
             Assert.Equal(GpioPinValue.High, Pin(6).Read());
+
+            // re-initialised: each edge raises its event once
+            Assert.True(IOControl.Initialize());
+            int raised = 0;
+            IOControl.Input2Changed += (_sender, _edge) => raised++;
+            Pin(18).Write(GpioPinValue.Low);
+            Assert.Equal(1, raised);
+            IOControl.Dispose();
         }
 
         [Fact]
@@ -283,6 +296,17 @@ namespace caltatra.UwpDevTools.Tests
                 logger.LogEvent("HOST_HEARTBEAT", "alive");
                 Assert.Contains("SCANNING", box.Text);
                 Assert.Equal("alive", Receive(receiver).UDP_DataStr);
+
+                // the program information goes out by UDP only when SystemInfoLogEnable is set
+                var info = new GeneralProgramInformation("caltatra", "tests", "1.0", DateTime.Now, "today");
+                logger.SetGeneralInformation(0x01100100, info);
+                settings.LogUdpSettings.SystemInfoLogEnable = true;
+                logger.SetGeneralInformation(0x01100100, info);
+                List<MssUdpMessage> system = Enumerable.Range(0, 7).Select(_i => Receive(receiver)).ToList();
+                Assert.Equal("SYS: SW Name", system[0].CmdStr);
+                Assert.Equal("SYS: OS Version", system[6].CmdStr);
+                Assert.Equal("01100100," + info.OS_Version, system[6].UDP_DataStr);
+                Assert.False(receiver.ReceiveAsync().Wait(500));
                 logger.Dispose();
             }
         }

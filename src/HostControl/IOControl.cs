@@ -68,7 +68,11 @@ namespace caltatra.UwpDevTools.HostControl
 
             Input1Changed = null;
             Input2Changed = null;
-            
+
+            if (In1 != null)
+                In1.ValueChanged -= In1_ValueChanged;
+            if (In2 != null)
+                In2.ValueChanged -= In2_ValueChanged;
             In1 = null;
             In2 = null;
 

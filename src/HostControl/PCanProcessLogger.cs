@@ -67,6 +67,10 @@ namespace caltatra.UwpDevTools.HostControl
             {
                 LogXml.GeneralInfo = _generalInfo;
             }
+            if (LogUdp != null && m_LoggingSettings.LogUdpSettings.SystemInfoLogEnable)
+            {
+                LogUdp.SetGeneralInfo(_hostPCanAddr, _generalInfo);
+            }
         }
 
         public void SetScreenTextBox(TextBox _tb)

@@ -732,9 +732,10 @@ namespace caltatra.UwpDevTools.HostControl.Visualization
                     //Check for last blink operation
 
                     LedOperationBase lastBlinkOp = null;
+                    int togglesAfter = _opList.Count;
 
-                    // The newest blink or on/off among the dropped operations wins. Any toggles
-                    // dropped after it are discarded along with the kept ones.
+                    // The newest blink or on/off among the dropped operations wins. Of the toggles
+                    // after it, one is kept when their number is odd.
                     for (int i = opListRemove.Count - 1; i >= 0; i--)
                     {
                         if (opListRemove[i] is LedOp_Blink)
@@ -748,12 +749,13 @@ namespace caltatra.UwpDevTools.HostControl.Visualization
                             lastBlinkOp = opListRemove[i];
                             break;
                         }
+                        togglesAfter++;
                     }
 
                     if (lastBlinkOp != null)
                     {
-                        _opList.Clear();
-                        _opList.Add(lastBlinkOp);
+                        _opList.RemoveRange(0, _opList.Count - togglesAfter % 2);
+                        _opList.Insert(0, lastBlinkOp);
                         return;
                     }
                     else
