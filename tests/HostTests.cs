@@ -72,8 +72,7 @@ namespace caltatra.UwpDevTools.Tests
                 var listenerEndPoint = new IPEndPoint(IPAddress.Loopback, settings.LocalPort);
                 var local = (IPEndPoint)client.Client.LocalEndPoint;
                 Func<string, string, byte[]> packet = (_cmd, _data) => ASCII.ToByteArray(new MssUdpMessage(listenerEndPoint.Address, local.Address, local.Port, listenerEndPoint.Port, _cmd, _data, DateTime.Now).ToPacketString());
-                Assert.True(TestSetup.WaitFor(() => { client.Send(new byte[0], 0, listenerEndPoint); return true; }));
-                System.Threading.Thread.Sleep(300);
+                Assert.True(TestSetup.WaitFor(() => System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(_e => _e.Port == settings.LocalPort)));
 
                 client.Send(packet("SYS OS", ""), packet("SYS OS", "").Length, listenerEndPoint);
                 MssUdpMessage os = Receive(client);
