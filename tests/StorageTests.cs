@@ -21,6 +21,7 @@ namespace caltatra.UwpDevTools.Tests
         [Fact]
         public void ProfilesAreSavedListedLoadedAndDeleted()
         {
+            Assert.Empty(ReaderConnectionSettings.GetProfileNames());
             var settings = new ReaderConnectionSettings { ProfileName = "bench", Baudrate = 115200, RemoteIpAddr = "127.0.0.1" };
             Assert.True(settings.Save(out string message), message);
             Assert.True(ReaderConnectionSettings.ExistReaderConnectionSettings());
@@ -97,6 +98,8 @@ namespace caltatra.UwpDevTools.Tests
             Assert.Equal(new[] { "one.xml", "two.txt" }, FilesFunctions.GetFileNames(nested, "*.*", false));
             Assert.Equal(new[] { "one.xml", "two.txt" }, FilesFunctions.GetFileNames(nested, null, true));
             Assert.Equal(2, FilesFunctions.CountFilesSync(nested));
+            Assert.Empty(FilesFunctions.GetFileNames(LocalFolder + "missing", "*.*", false));
+            Assert.Equal(-1, FilesFunctions.CountFilesSync(LocalFolder + "missing"));
             Assert.Equal(8UL, FoldersFunctions.GetDirectorySizeSync(LocalFolder + "A"));
             Assert.True(FilesFunctions.Exists(nested + "\\one.xml"));
             Assert.True(FilesFunctions.DeleteFileSync(FilesFunctions.GetFileSync(nested + "\\one.xml")));
@@ -134,6 +137,7 @@ namespace caltatra.UwpDevTools.Tests
             for (int i = 0; i < 4; i++)
                 logger.AddLine("line number " + i + " of the test");
             Assert.True(TestSetup.WaitFor(() => Directory.GetFiles(TestSetup.Root + "/text").Select(File.ReadAllText).Any(t => t.Contains("line number 3"))));
+            logger.AddLine("line added just before Dispose");
             logger.Dispose();
             Assert.True(TestSetup.WaitFor(() => disposed));
 
@@ -145,6 +149,30 @@ namespace caltatra.UwpDevTools.Tests
             Assert.Contains("HEADER", File.ReadAllText(files[1]));
             for (int i = 0; i < 4; i++)
                 Assert.Contains("line number " + i + " of the test", all);
+            Assert.Contains("line added just before Dispose", all);
+
+            // disposed before its first file was due: the lines still reach a kept file
+            var early = new Logging.TextFileLogger(TestSetup.Root + "\\early\\", "unit_{0}", ".txt") { HeaderOfEachFile = "HEADER", GeneralInfo = logger.GeneralInfo };
+            bool earlyDisposed = false;
+            early.LoggerDisposedEvent += _ => earlyDisposed = true;
+            early.AddLine("one");
+            early.AddLine("two");
+            Thread.Sleep(200);
+            early.Dispose();
+            Assert.True(TestSetup.WaitFor(() => earlyDisposed));
+            string[] earlyLines = File.ReadAllLines(Directory.GetFiles(TestSetup.Root + "/early").Single());
+            Assert.StartsWith("File Creation Time UTC;", earlyLines[0]);
+            Assert.Equal(new[] { "HEADER", "one", "two" }, earlyLines.Skip(earlyLines.Length - 3));
+
+            // a day-folder file that only the final drain wrote to is kept
+            var daily = new Logging.TextFileLogger(TestSetup.Root + "\\daily\\", "unit_{0}", ".txt") { FolderNewEachDay = true };
+            bool dailyDisposed = false;
+            daily.LoggerDisposedEvent += _ => dailyDisposed = true;
+            daily.AddLine("only line");
+            Thread.Sleep(300);
+            daily.Dispose();
+            Assert.True(TestSetup.WaitFor(() => dailyDisposed));
+            Assert.Equal("only line", File.ReadAllText(Directory.GetFiles(TestSetup.Root + "/daily", "*.txt", SearchOption.AllDirectories).Single()).Trim('\uFEFF', '\r', '\n'));
         }
 
         [Fact]
@@ -202,6 +230,34 @@ namespace caltatra.UwpDevTools.Tests
             for (int i = 0; i < 6; i++)
                 Assert.Contains("<HostAddress_HEX>0110010" + i + "</HostAddress_HEX>", all);
             Assert.All(files, f => System.Xml.Linq.XDocument.Load(f));
+
+            // one well-formed file, whether disposed once written or at once; a document closed by
+            // EndDocument gets no second closing tag
+            Assert.Equal("Scans Session /Session Session /Session /Scans", XmlSessionTags("sessions", false));
+            Assert.Equal("Scans Session /Session Session /Session /Scans", XmlSessionTags("ended", true));
+        }
+
+        /// <summary>Two sessions, the document then closed and the logger disposed at once, or left open and disposed once its file is written.</summary>
+        private static string XmlSessionTags(string _folder, bool _endDocument)
+        {
+            var logger = new Logging.XmlFileLogger(TestSetup.Root + "\\" + _folder + "\\", "unit_{0}", ".xml", "Scans") { ThreadIdleTime_ms = 50 };
+            bool disposed = false;
+            logger.LoggerDisposedEvent += _ => disposed = true;
+            logger.StartElement("Session");
+            logger.AddObject(new PCanSettings());
+            logger.AddObject(new PCanSettings());
+            logger.CloseElement();
+            logger.StartElement("Session");
+            logger.AddObject(new PCanSettings());
+            if (_endDocument)
+                logger.EndDocument();
+            else
+                Assert.True(TestSetup.WaitFor(() => Directory.GetFiles(TestSetup.Root + "/" + _folder).Any(f => new FileInfo(f).Length > 1000)));
+            logger.Dispose();
+            Assert.True(TestSetup.WaitFor(() => disposed));
+            string text = File.ReadAllText(Directory.GetFiles(TestSetup.Root + "/" + _folder).Single());
+            System.Xml.Linq.XDocument.Parse(text.TrimStart('\uFEFF'));
+            return string.Join(" ", System.Text.RegularExpressions.Regex.Matches(text, "<(/?(Scans|Session))\\b").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value));
         }
     }
 }

@@ -125,11 +125,11 @@ namespace caltatra.UwpDevTools.Folders
             }
             catch (AggregateException ex)
             {
-                // Access-denied errors are swallowed and end in null. Any other inner exception is
-                // rethrown by Handle and then caught by the general catch below.
+                // Access-denied and not-found errors are swallowed and end in null. Any other inner
+                // exception is rethrown by Handle to the caller.
                 ex.Handle(x =>
                 {
-                    if (x is UnauthorizedAccessException) // This we know how to handle.
+                    if (x is UnauthorizedAccessException || x is System.IO.FileNotFoundException) // This we know how to handle.
                     {
                         return true;
                     }

@@ -16,6 +16,7 @@ namespace caltatra.UwpDevTools.Logging
     public class TextFileLogger
     {        
         Task m_WritingTask = null;
+        Task m_CopyingTask = null;
         bool m_started = false;
 
         internal volatile bool m_dispose = false;
@@ -195,11 +196,11 @@ namespace caltatra.UwpDevTools.Logging
         /// Closes the previous writer, drops or renames its file, resolves the target folder,
         /// prunes old logs if the folder is over its size limit, and opens a new "_inUse" file with
         /// the optional info block and header. Returns false, leaving the caller to retry, when any
-        /// step fails or the logger is being disposed.
+        /// step fails or disposal cuts the folder clean-up short. The final drain also uses it
+        /// after Dispose.
         /// </summary>
         bool SetNewWriter(bool _previousFileWritten) 
         {
-            if (!m_dispose) 
             {
                 try
                 {
@@ -433,10 +434,6 @@ namespace caltatra.UwpDevTools.Logging
                     return false;
                 }
             }
-            else
-            {
-                return false;
-            }
         }
 
         /// <summary>
@@ -518,7 +515,7 @@ namespace caltatra.UwpDevTools.Logging
                             Thread_SaveTextFileLogging();
                         }, TaskCreationOptions.LongRunning);
 
-                    Task.Factory.StartNew(
+                    m_CopyingTask = Task.Factory.StartNew(
                         () =>
                         {
                             Thread_CopyLists();
@@ -540,7 +537,8 @@ namespace caltatra.UwpDevTools.Logging
         /// <summary>
         /// Moves lines from the producer list to the writer's list. TryEnter is used so this thread
         /// never spins against AddLine; when it misses the lock it just retries after 10 ms. The
-        /// lock order is always temp list, then result list.
+        /// lock order is always temp list, then result list. After Dispose it copies once more, so
+        /// the lines added before it reach the writer, and ends.
         /// </summary>
         void Thread_CopyLists()
         {
@@ -553,7 +551,6 @@ namespace caltatra.UwpDevTools.Logging
                 {
                     dispose = true;
                 }
-                else 
                 {
                     copied = false;
 
@@ -663,8 +660,8 @@ namespace caltatra.UwpDevTools.Logging
                     else
                     {
                         // A failed open is retried every 500 ms for as long as updateFile stays
-                        // set; once disposed (SetNewWriter then refuses) the loop ends and the
-                        // final drain goes to the current file.
+                        // set; once disposed the loop ends and the final drain goes to the
+                        // current file.
                         if (m_dispose) dispose = true;
                         ThreadFunctions.Sleep(500);
                     }
@@ -696,6 +693,11 @@ namespace caltatra.UwpDevTools.Logging
                 {
                     bool lockTkr = false;
 
+                    // Once disposed, the copy thread's last copy is waited for, so this pull is
+                    // the last one.
+                    bool disposing = m_dispose;
+                    if (disposing) m_CopyingTask?.Wait();
+
                     try 
                     {
                         m_SpinLock_ResultList.Enter(ref lockTkr);
@@ -717,7 +719,7 @@ namespace caltatra.UwpDevTools.Logging
                         }
                     }
 
-                    if (m_dispose)
+                    if (disposing)
                     {
                         dispose = true;
                         continue;
@@ -835,10 +837,10 @@ namespace caltatra.UwpDevTools.Logging
                 }
             }
 
-            // Final drain after disposal. Lines that fail to write are retried, and after ten
-            // failures draining stops. If the size limit is hit, one new file is opened and
-            // draining ends, so any remaining lines are dropped.
-            if (!(m_fileStream is null)) 
+            // Final drain after disposal, into a new file when none is open yet. Lines that fail
+            // to write are retried, and after ten failures draining stops. If the size limit is
+            // hit, the rest goes to a new file.
+            if (!(m_fileStream is null) || (localList.Count > 0 && SetNewWriter(false))) 
             {
                 int badCounter = 0;
                 int badMax = 10;
@@ -848,6 +850,7 @@ namespace caltatra.UwpDevTools.Logging
                     {
                         m_fileWriter.WriteLine(localList[0]);
                         localList.RemoveAt(0);
+                        writeFlag = true;
 
                         if (localList.Count % 100 == 0)
                         {
@@ -878,7 +881,7 @@ namespace caltatra.UwpDevTools.Logging
                         m_writeActive = SetNewWriter(writeFlag);
                         ThreadFunctions.Sleep(100);
                         m_fileStartTime_UTC = DateTime.UtcNow;
-                        break;
+                        writeFlag = false;
                     }
                 }
 

@@ -106,6 +106,7 @@ namespace caltatra.UwpDevTools.Logging
         #region Private defined variables
 
         private Task m_WritingTask = null;
+        private Task m_CopyingTask = null;
         private bool m_started = false;
         internal volatile bool m_dispose = false;
         private FileStream m_fileStream = null;
@@ -486,7 +487,9 @@ namespace caltatra.UwpDevTools.Logging
             {
                 listToClose.Add(item);
             }
-            listToClose.Add(m_documentClose);
+            // A document closed by EndDocument already holds its closing tag.
+            if (m_documentStarted)
+                listToClose.Add(m_documentClose);
             string closingResult = string.Empty;
             foreach (var item in listToClose)
             {
@@ -529,11 +532,11 @@ namespace caltatra.UwpDevTools.Logging
         /// Sets new logging writer.
         /// This functions starts new logging file.
         /// Depending on settins the new logging file can be created for each day
+        /// The final drain also uses it after Dispose.
         /// </summary>
         /// <returns></returns>
         private bool SetNewWriter(bool _previousFileWritten)
         {            
-            if (!m_dispose)
             {
                 try
                 {
@@ -720,10 +723,6 @@ namespace caltatra.UwpDevTools.Logging
                     return false;
                 }
             }
-            else
-            {
-                return false;
-            }
         }
 
         /// <summary>
@@ -816,7 +815,7 @@ namespace caltatra.UwpDevTools.Logging
                         {
                             Thread_SaveFileLogging();
                         }, TaskCreationOptions.LongRunning);
-                        Task.Factory.StartNew(() =>
+                        m_CopyingTask = Task.Factory.StartNew(() =>
                         {
                             Thread_CopyLists();
                         }, TaskCreationOptions.LongRunning);
@@ -839,7 +838,8 @@ namespace caltatra.UwpDevTools.Logging
         /// <summary>
         /// This thread moves items from m_tempList, where the public methods add them, to
         /// m_resultList, which the writer reads. Producers therefore only ever wait on the temp
-        /// lock.
+        /// lock. After Dispose it copies once more, so what was added before it reaches the
+        /// writer, and ends.
         /// </summary>
         private void Thread_CopyLists()
         {
@@ -851,7 +851,6 @@ namespace caltatra.UwpDevTools.Logging
                 {
                     exitThread = true;
                 }
-                else
                 {
                     newData = false;
                     bool lockTakenTemp = false;
@@ -985,11 +984,6 @@ namespace caltatra.UwpDevTools.Logging
                         }
                     }
 
-                    if (m_dispose)
-                    {
-                        exitThread = true;
-                    }
-                    else
                     {
                         // previousFileWritten decides whether the old file is renamed to its final
                         // name or deleted. It is reset here so that a new file is only kept once
@@ -1000,7 +994,8 @@ namespace caltatra.UwpDevTools.Logging
                         {
                             // If no file can be opened, for example because storage is missing or
                             // the folder is full without overwrite, the loop retries every second
-                            // and keeps the data in temp_bytesList.
+                            // and keeps the data in temp_bytesList; once disposed it ends.
+                            exitThread = m_dispose;
                             ThreadFunctions.Sleep(1000);
                             continue;
                         }
@@ -1018,7 +1013,9 @@ namespace caltatra.UwpDevTools.Logging
                                 }
                                 try
                                 {
-                                    m_fileWriter.Write(fileOpening_bytes);
+                                    // The first file's batch holds the start tags itself, so it
+                                    // opens with the document start only.
+                                    m_fileWriter.Write(firstFileSet ? Encoding.Unicode.GetBytes(m_documentStart + "\n") : fileOpening_bytes);
                                     m_fileWriter.Flush();
                                     previousFileWrite_Finished = true;
                                     previousFileWritten = true;
@@ -1072,6 +1069,10 @@ namespace caltatra.UwpDevTools.Logging
                 // closing and opening bytes are captured at the same moment, so they match the
                 // open elements of what was just taken.
                 bool lockTaken = false;
+                // Once disposed, the copy thread's last copy is waited for, so this pull is the
+                // last one.
+                bool disposing = m_dispose;
+                if (disposing) m_CopyingTask?.Wait();
                 try
                 {
                     m_SpinLock_ResultList.Enter(ref lockTaken);
@@ -1105,7 +1106,7 @@ namespace caltatra.UwpDevTools.Logging
                     }
                 }
 
-                if (m_dispose)
+                if (disposing)
                 {
                     break;
                 }
@@ -1211,7 +1212,13 @@ namespace caltatra.UwpDevTools.Logging
                     continue;
                 }
             }
-            // Cleaning variables when forcing to close logging thread
+            // Cleaning variables when forcing to close logging thread; what is pending when no
+            // file is open yet goes to a new one.
+            if (m_fileWriter == null && temp_bytesList.Count > 0)
+            {
+                m_writeActive = SetNewWriter(false);
+                temp_bytesList.InsertRange(0, Encoding.Unicode.GetBytes(m_documentStart + "\n"));
+            }
             if (m_fileWriter != null)
             {
                 if (m_writeActive)
