@@ -62,6 +62,20 @@ namespace caltatra.UwpDevTools.Tests
                 // the sequence number takes the place of the Bluetooth byte, so each request differs
                 Assert.NotEqual(0x33, reader.Received[0].Last());
             }
+
+            // a pointer the result handler moves is not advanced again
+            var moved = new InterfaceControl(new ReaderConnectionSettings(), false);
+            var order = new List<string>();
+            moved.CommandResultChanged += (s, e) =>
+            {
+                lock (order) order.Add(e.OperationName);
+                if (order.Count == 1) moved.SetModifyCommandPointer(1);
+            };
+            moved.StartCommunicationThread(false, false);
+            moved.StartSendingCommands(new List<Command> { new Command("P0", new FixedWaitTime(1)), new Command("P1", new FixedWaitTime(1)), new Command("P2", new FixedWaitTime(1)), new Command(TypicalCommandNames.REPEAT_ALL) });
+            Assert.True(TestSetup.WaitFor(() => { lock (order) return order.Count >= 6; }));
+            moved.Dispose();
+            lock (order) Assert.Equal(new[] { "P0", "P1", "P2", "P0", "P1", "P2" }, order.Take(6));
         }
 
         [Fact]

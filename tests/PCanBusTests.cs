@@ -134,6 +134,29 @@ namespace caltatra.UwpDevTools.Tests
                 byte[] raw = ASCII_Bytes.ToByteArray(HEXString.ToByteArray(answer.UDP_DataStr.Substring(16)));
                 Assert.Equal("A~ID1|B~ID2", ASCII.FromByteArray(ProtocolCheck.GetDataInAnswer(raw, false).Skip(4).ToArray()));
 
+                // an answer that fails its check gets the reply of a silent reader
+                bridge.Answer = f => { byte[] a = Bridge(f); if (ProtocolCheckPCan.GetDestinationAddr(f) == READER && Trigger(f) == "RESTART") a[a.Length - 1] ^= 0xFF; return a; };
+                byte[] restartFrame = ProtocolCommands.getPCanCommand(READER, HOST, ProtocolCommands.getv4Command(16, Communication.Protocols.iIDv4.Reader_CMDs.SpcTrigger, PcanBusDataTriggerBytes.RESTART));
+                busCmd = packet("BUS_CMD", HEXString.FromByteArray(restartFrame));
+                client.Send(busCmd, busCmd.Length, listenerEndPoint);
+                answer = ReceiveAll(client, 1)[0];
+                Assert.Equal("BUS_CMD", answer.CmdStr);
+                Assert.Equal("", answer.UDP_DataStr.Trim());
+
+                // a scan still on the bus when the list is replaced is not reported under the new list's reader
+                var onBus = new System.Threading.ManualResetEventSlim();
+                bridge.Answer = f =>
+                {
+                    if (Trigger(f) == "SCAN" && ProtocolCheckPCan.GetDestinationAddr(f) == MODULE && !onBus.IsSet) { onBus.Set(); System.Threading.Thread.Sleep(500); }
+                    return Bridge(f);
+                };
+                Assert.True(onBus.Wait(10000));
+                int before;
+                lock (scans) before = scans.Count;
+                controller.SkipDetect();
+                Assert.True(TestSetup.WaitFor(() => { lock (scans) return scans.Count > before; }));
+                lock (scans) Assert.Equal(new[] { "ID1", "ID2" }, scans[before].ScanInfos.Select(i => i.Id));
+
                 controller.RestartAndInitialize();
                 Assert.True(TestSetup.WaitFor(() => detectStarted == 2));
                 uint[] restarted = bridge.Received.Where(f => Trigger(f) == "RESTART").Select(ProtocolCheckPCan.GetDestinationAddr).ToArray();
@@ -160,6 +183,21 @@ namespace caltatra.UwpDevTools.Tests
                 List<MssUdpMessage> heartbeats = ReceiveAll(logReceiver, 4).Where(m => m.CmdStr == "HOST_HEARTBEAT").ToList();
                 Assert.Equal(2, heartbeats.Count);
                 Assert.Equal("01100100/NO-LISTENER", heartbeats[1].UDP_DataStr);
+                controller.Dispose();
+            }
+
+            // a skip range up to FF ends the detect after 02
+            using (var bridge = SimulatedReader.Serial(f => f))
+            using (var logReceiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                var pcan = new PCanSettings();
+                pcan.DetectSkip.AddressSkipList.Add(new PCanSettings.AddressSkip(0x03, 0xFF));
+                var controller = Controller(bridge, pcan, logReceiver, new UdpListenerSettings());
+                bool finished = false;
+                controller.DetectFinished += s => finished = true;
+                controller.Initialize();
+                Assert.True(TestSetup.WaitFor(() => finished));
+                Assert.Equal(new uint[] { 0x01100200 }, bridge.Received.Select(ProtocolCheckPCan.GetDestinationAddr).Distinct());
                 controller.Dispose();
             }
         }

@@ -45,6 +45,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
         private int m_CommandPointer;
         private int m_ListVersion;
         private int m_RepeatedErrors;
+        private bool m_PointerMoved;
         private volatile bool m_Dispose;
         private Task m_Thread;
         private bool m_SkipSeqCheck;
@@ -102,6 +103,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
             {
                 m_CommandPointer += _offset;
                 m_RepeatedErrors = 0;
+                m_PointerMoved = true;
             }
         }
 
@@ -192,6 +194,13 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
                     if (m_Dispose) break;
                     result = Execute(command, index, ConnectionSettings.RemotePCanAddr);
                 }
+                lock (m_ListLock)
+                {
+                    // the result of a list that was replaced meanwhile is not raised
+                    if (version != m_ListVersion)
+                        continue;
+                    m_PointerMoved = false;
+                }
                 try
                 {
                     CommandResultChanged?.Invoke(this, result);
@@ -201,7 +210,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
                 lock (m_ListLock)
                 {
                     // a list replaced or a pointer moved by the handler is not advanced here
-                    if (version != m_ListVersion)
+                    if (version != m_ListVersion || m_PointerMoved)
                         continue;
                     ErrorHandling errorHandling = command.Error ?? new ErrorHandling();
                     bool success = result.Result == 0 && result.CompareOK;
@@ -281,7 +290,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
             if (answer == null)
             {
                 int result = received.Count == 0 || (echoPending && UwpDevTools.Compare.ByteArrays(received.ToArray(), 0, sent, 0, received.Count)) ? RESULT_NO_ANSWER : RESULT_INVALID_ANSWER;
-                return new CommandResultEventArgs(_index, _command.Name, result, null, received.Count > 0 ? received.ToArray() : null, false, watch.Elapsed);
+                return new CommandResultEventArgs(_index, _command.Name, result, null, null, false, watch.Elapsed);
             }
             byte[] data = ProtocolCheck.GetDataInAnswer(answer, m_CrcNotPresent);
             return new CommandResultEventArgs(_index, _command.Name, ProtocolCheck.GetResultInAnswer(answer), data, answer, CompareOK(_command.Compare, data), watch.Elapsed);

@@ -562,7 +562,8 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
                 {
                     if ((byte)((newPCanAddr & 0x0000FF00) >> 8) >= pCanSkipAddress.GetFirstToSkip())
                     {
-                        while ((byte)((newPCanAddr & 0x0000FF00) >> 8) <= pCanSkipAddress.GetLastToSkip())
+                        while ((byte)((newPCanAddr & 0x0000FF00) >> 8) <= pCanSkipAddress.GetLastToSkip()
+                            && (newPCanAddr & 0xFFFF0000) == (m_RFIDReader.ConnectionSettings.LocalPCanAddr & 0xFFFF0000))
                         {
                             newPCanAddr = newPCanAddr + 0x0100;
                         }
