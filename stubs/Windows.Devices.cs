@@ -1,5 +1,6 @@
 // Stand-in for the Windows Runtime's device APIs: Windows.Devices.SerialCommunication.SerialDevice opens the device
-// node its id names (a tty or a pseudo-terminal) through libc; its line settings are only stored.
+// node its id names (a tty or a pseudo-terminal) through libc as a raw byte stream (termios) with the baud rate, data
+// bits, parity and stop bits set on it.
 // Windows.Devices.Enumeration lists the serial device nodes (UWP_SERIAL_DEVICES, ';'-separated paths, else
 // /dev/ttyS*, ttyUSB*, ttyACM*, ttyAMA*) and the paired Bluetooth devices. Windows.Devices.Bluetooth(.Rfcomm): the
 // paired devices' serial-port services come from UWP_BLUETOOTH_DEVICES ("Name=127.0.0.1:port;..."), each a TCP
@@ -108,6 +109,7 @@ namespace Windows.Devices.SerialCommunication
             PortName = _id;
             m_Channel = _channel;
             m_Channel.Device = this;
+            m_Channel.SetLine();
         }
 
         public static string GetDeviceSelector()
@@ -132,13 +134,34 @@ namespace Windows.Devices.SerialCommunication
 
         public string PortName { get; }
 
-        public uint BaudRate { get; set; } = 9600;
+        private uint m_BaudRate = 9600;
+        private SerialParity m_Parity;
+        private ushort m_DataBits = 8;
+        private SerialStopBitCount m_StopBits;
 
-        public SerialParity Parity { get; set; }
+        public uint BaudRate
+        {
+            get { return m_BaudRate; }
+            set { m_BaudRate = value; m_Channel.SetLine(); }
+        }
 
-        public ushort DataBits { get; set; } = 8;
+        public SerialParity Parity
+        {
+            get { return m_Parity; }
+            set { m_Parity = value; m_Channel.SetLine(); }
+        }
 
-        public SerialStopBitCount StopBits { get; set; }
+        public ushort DataBits
+        {
+            get { return m_DataBits; }
+            set { m_DataBits = value; m_Channel.SetLine(); }
+        }
+
+        public SerialStopBitCount StopBits
+        {
+            get { return m_StopBits; }
+            set { m_StopBits = value; m_Channel.SetLine(); }
+        }
 
         public SerialHandshake Handshake { get; set; }
 
@@ -197,12 +220,50 @@ namespace Windows.Devices.SerialCommunication
         [DllImport("libc", SetLastError = true)]
         private static extern int poll([In, Out] PollFd[] _fds, UIntPtr _count, int _timeout);
 
+        // struct termios goes to libc as an opaque buffer; c_cflag is its third 32-bit field on x86 and Arm
+        [DllImport("libc", SetLastError = true)]
+        private static extern int tcgetattr(int _fd, byte[] _termios);
+
+        [DllImport("libc")]
+        private static extern void cfmakeraw(byte[] _termios);
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int cfsetspeed(byte[] _termios, uint _speed);
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int tcsetattr(int _fd, int _optionalActions, byte[] _termios);
+
+        private const int C_CFLAG = 8, CSIZE = 0x30, CSTOPB = 0x40, PARENB = 0x100, PARODD = 0x200, CMSPAR = 0x40000000;
+
         internal FdChannel(int _fd)
         {
             m_Fd = _fd;
         }
 
         internal SerialDevice Device;
+
+        /// <summary>Puts the line in raw mode with the device's baud rate, data bits, parity and stop bits.</summary>
+        internal void SetLine()
+        {
+            int fd = m_Fd;
+            byte[] termios = new byte[256];
+            if (fd < 0 || tcgetattr(fd, termios) != 0)
+                return;
+            cfmakeraw(termios);
+            cfsetspeed(termios, Device.BaudRate);
+            int cflag = BitConverter.ToInt32(termios, C_CFLAG) & ~(CSIZE | CSTOPB | PARENB | PARODD | CMSPAR);
+            cflag |= ((Device.DataBits - 5) << 4) & CSIZE;
+            if (Device.StopBits != SerialStopBitCount.One)
+                cflag |= CSTOPB;
+            if (Device.Parity != SerialParity.None)
+                cflag |= PARENB;
+            if (Device.Parity == SerialParity.Odd || Device.Parity == SerialParity.Mark)
+                cflag |= PARODD;
+            if (Device.Parity == SerialParity.Mark || Device.Parity == SerialParity.Space)
+                cflag |= CMSPAR;
+            BitConverter.GetBytes(cflag).CopyTo(termios, C_CFLAG);
+            tcsetattr(fd, 0, termios);
+        }
 
         internal override int Read(byte[] _buffer)
         {

@@ -1,6 +1,7 @@
 // Stand-in for the Windows Runtime's Windows.Storage (StorageFolder, StorageFile, ApplicationData, KnownFolders,
 // DownloadsFolder, FileProperties.BasicProperties) and System.IO.WindowsRuntimeStorageExtensions, over System.IO.
-// Paths use '\' as the separator like the host; child paths are the parent's path, '\' and the name. The roots
+// Paths use '\' as the separator like the host; child paths are the parent's path, '\' and the name, which a
+// folder matches ignoring case like the host's file system. The roots
 // are real folders: ApplicationData.Current.LocalFolder is UWP_LOCALFOLDER, KnownFolders.DocumentsLibrary is
 // UWP_DOCUMENTS, KnownFolders.RemovableDevices is UWP_REMOVABLE (each subfolder a drive) and DownloadsFolder is
 // UWP_DOWNLOADS, each an environment variable with a folder below ~/.local/share/UwpDevTools as its default.
@@ -70,7 +71,7 @@ namespace Windows.Storage
 
         public Task<StorageFolder> CreateFolderAsync(string _name, CreationCollisionOption _option)
         {
-            string path = Child(Path, _name);
+            string path = Child(Path, Match(_name));
             var folder = new StorageFolder(path);
             if (IO.Directory.Exists(folder.NativePath))
             {
@@ -87,7 +88,7 @@ namespace Windows.Storage
 
         public Task<StorageFile> CreateFileAsync(string _name, CreationCollisionOption _option)
         {
-            var file = new StorageFile(Child(Path, _name));
+            var file = new StorageFile(Child(Path, Match(_name)));
             bool exists = IO.File.Exists(file.NativePath);
             if (exists && _option == CreationCollisionOption.FailIfExists)
                 throw new IO.IOException("file exists: " + file.Path);
@@ -100,7 +101,14 @@ namespace Windows.Storage
 
         public Task<StorageFile> GetFileAsync(string _name)
         {
-            return StorageFile.GetFileFromPathAsync(Child(Path, _name));
+            return StorageFile.GetFileFromPathAsync(Child(Path, Match(_name)));
+        }
+
+        /// <summary>The name of this folder's entry that _name names ignoring case, as the host matches it; else _name.</summary>
+        private string Match(string _name)
+        {
+            string[] names = IO.Directory.Exists(NativePath) ? IO.Directory.GetFileSystemEntries(NativePath).Select(IO.Path.GetFileName).ToArray() : new string[0];
+            return names.Contains(_name) ? _name : names.FirstOrDefault(n => string.Equals(n, _name, global::System.StringComparison.OrdinalIgnoreCase)) ?? _name;
         }
 
         public Task<IReadOnlyList<StorageFolder>> GetFoldersAsync()

@@ -191,7 +191,7 @@ namespace caltatra.UwpDevTools.Tests
             System.Version os = Environment.OSVersion.Version;
             Assert.StartsWith(os.Major + "." + os.Minor + ".", new GeneralProgramInformation().OS_Version);
 
-            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AppxManifest.XML"),
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AppxManifest.xml"),
                 "<Package xmlns='http://schemas.microsoft.com/appx/manifest/foundation/windows10' xmlns:uap='http://schemas.microsoft.com/appx/manifest/uap/windows10'>" +
                 "<Applications><uap:FileTypeAssociation><uap:SupportedFileTypes><uap:FileType>.xml</uap:FileType></uap:SupportedFileTypes></uap:FileTypeAssociation></Applications>" +
                 "<Capabilities><Capability Name='internetClient'/><uap:Capability Name='removableStorage'/><DeviceCapability Name='serialcommunication'/></Capabilities></Package>");

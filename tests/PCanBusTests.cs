@@ -157,6 +157,9 @@ namespace caltatra.UwpDevTools.Tests
                 Assert.True(TestSetup.WaitFor(() => { lock (scans) return scans.Count > before; }));
                 lock (scans) Assert.Equal(new[] { "ID1", "ID2" }, scans[before].ScanInfos.Select(i => i.Id));
 
+                // restarted while a scan is on the bus
+                onBus.Reset();
+                Assert.True(onBus.Wait(10000));
                 controller.RestartAndInitialize();
                 Assert.True(TestSetup.WaitFor(() => detectStarted == 2));
                 uint[] restarted = bridge.Received.Where(f => Trigger(f) == "RESTART").Select(ProtocolCheckPCan.GetDestinationAddr).ToArray();

@@ -85,6 +85,19 @@ namespace caltatra.UwpDevTools.Tests
                 Assert.NotNull(result);
                 Assert.Equal(12345, result.ReaderID);
                 Assert.Equal(Constants.wPT_BLUETOOTH, result.PortType);
+
+                // after a cancelled search the next one sends its request at once
+                reader.Answer = r => null;
+                int sent = reader.Received.Length;
+                Assert.True(checker.StartCheckingSER(ProtocolCheck.AUTO, Constants.wFREQU_1356, reader.DevicePath, false));
+                Assert.True(TestSetup.WaitFor(() => reader.Received.Length > sent));
+                checker.Cancel();
+                System.Threading.Thread.Sleep(1000);
+                reader.Answer = Answer3000;
+                statuses.Clear();
+                Assert.NotNull(Check(checker, c => c.StartCheckingSER(ProtocolCheck.PROTOCOL_2_2, Constants.wFREQU_1356, reader.DevicePath, false), statuses));
+                Assert.DoesNotContain(statuses, s => s.Status == CheckStatus.NO_ANSWER);
+                Assert.Equal(0, checker.NoAnswerCounter);
             }
             checker.Dispose();
         }
@@ -159,6 +172,13 @@ namespace caltatra.UwpDevTools.Tests
                 Assert.Equal(SimulatedReader.Std3000Answer(SimulatedReader.ReaderData).Skip(1), port.ReceiveData());
                 port.ClosePort();
                 Assert.False(port.IsOpen);
+
+                // reopened, the port receives like a fresh one
+                Assert.True(port.OpenPort());
+                Assert.True(port.SendData(Communication.Protocols.iID3000Pro.CMDs.Reader_ReadReaderID(true)));
+                Assert.True(TestSetup.WaitFor(() => port.BytesToRead >= 13));
+                Assert.Equal(SimulatedReader.Std3000Answer(SimulatedReader.ReaderData), port.ReceiveData());
+                port.ClosePort();
                 Environment.SetEnvironmentVariable("UWP_BLUETOOTH_DEVICES", null);
             }
         }
@@ -173,13 +193,14 @@ namespace caltatra.UwpDevTools.Tests
                 Environment.SetEnvironmentVariable("UWP_SERIAL_DEVICES", null);
                 var port = new UwpSerialPort { PortName = reader.DevicePath };
                 port.Open();
-                reader.Send(new byte[] { 1, 2, 3, 4, 5, 6, 7 });
+                // a raw byte stream: line ends and control bytes pass unchanged
+                reader.Send(new byte[] { 1, 0x0A, 0x0D, 0x03, 0x7F, 6, 7 });
                 Assert.True(TestSetup.WaitFor(() => port.BytesToRead == 7));
                 byte[] buffer = new byte[10];
                 Assert.Equal(0, port.Read(buffer, 0, 10));
                 Assert.Equal(7, port.BytesToRead);
                 Assert.Equal(7, port.Read(buffer, 0, 7));
-                Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7 }, buffer.Take(7));
+                Assert.Equal(new byte[] { 1, 0x0A, 0x0D, 0x03, 0x7F, 6, 7 }, buffer.Take(7));
                 port.Write(new byte[] { 9, 8, 7, 6 }, 1, 2);
                 Assert.True(TestSetup.WaitFor(() => reader.Received.Length == 1));
                 Assert.Equal(new byte[] { 8, 7 }, reader.Received[0]);

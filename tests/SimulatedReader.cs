@@ -100,15 +100,12 @@ namespace caltatra.UwpDevTools.Tests
 
         [DllImport("libc")] private static extern int openpty(out int _master, out int _slave, IntPtr _name, IntPtr _termp, IntPtr _winp);
         [DllImport("libc")] private static extern int ptsname_r(int _fd, byte[] _buffer, UIntPtr _length);
-        [DllImport("libc")] private static extern int tcgetattr(int _fd, byte[] _termios);
-        [DllImport("libc")] private static extern void cfmakeraw(byte[] _termios);
-        [DllImport("libc")] private static extern int tcsetattr(int _fd, int _action, byte[] _termios);
         [DllImport("libc")] private static extern int poll([In, Out] PollFd[] _fds, UIntPtr _count, int _timeout);
         [DllImport("libc")] private static extern IntPtr read(int _fd, byte[] _buffer, UIntPtr _count);
         [DllImport("libc")] private static extern IntPtr write(int _fd, byte[] _buffer, UIntPtr _count);
         [DllImport("libc")] private static extern int close(int _fd);
 
-        /// <summary>A pseudo-terminal pair in raw mode; DevicePath is the serial device the library opens.</summary>
+        /// <summary>A pseudo-terminal pair; DevicePath is the serial device the library opens.</summary>
         internal static SimulatedReader Serial(Func<byte[], byte[]> _answer)
         {
             SimulatedReader reader = null;
@@ -127,10 +124,7 @@ namespace caltatra.UwpDevTools.Tests
             });
             if (openpty(out reader.m_Master, out reader.m_Slave, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero) != 0)
                 throw new InvalidOperationException("openpty failed");
-            byte[] termios = new byte[256], name = new byte[256];
-            tcgetattr(reader.m_Slave, termios);
-            cfmakeraw(termios);
-            tcsetattr(reader.m_Slave, 0, termios);
+            byte[] name = new byte[256];
             ptsname_r(reader.m_Master, name, (UIntPtr)name.Length);
             reader.DevicePath = Encoding.ASCII.GetString(name, 0, Array.IndexOf(name, (byte)0));
             reader.m_Thread.Start();

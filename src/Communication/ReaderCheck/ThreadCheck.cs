@@ -118,6 +118,7 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck
                             {
                                 if (m_reqInfo.SerialPort.IsOpen) m_reqInfo.SerialPort.Close();
                                 m_checking = false;
+                                resend = true;
                             }
 
                             if (resend)

@@ -315,6 +315,8 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
             this.m_DataReader.InputStreamOptions = InputStreamOptions.Partial;
             this.m_DataWriter = new DataWriter(this.m_Socket.OutputStream);
 
+            m_Dispose = false;
+
             // Start the background reading task
             try
             {
