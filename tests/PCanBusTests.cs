@@ -172,36 +172,25 @@ namespace caltatra.UwpDevTools.Tests
         [Fact]
         public void EmptyBusKeepsSendingHeartbeats()
         {
-            using (var bridge = SimulatedReader.Serial(f => f))
-            using (var logReceiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            // a skip range up to FF ends the detect after 02 too
+            foreach (byte lastToSkip in new byte[] { 0xFE, 0xFF })
             {
-                var pcan = new PCanSettings();
-                pcan.DetectSkip.AddressSkipList.Add(new PCanSettings.AddressSkip(0x03, 0xFE));
-                var controller = Controller(bridge, pcan, logReceiver, new UdpListenerSettings());
-                bool finished = false;
-                controller.DetectFinished += s => finished = true;
-                controller.Initialize();
-                Assert.True(TestSetup.WaitFor(() => finished));
-                Assert.Equal(new uint[] { 0x01100200, 0x0110FF00 }, bridge.Received.Select(ProtocolCheckPCan.GetDestinationAddr).Distinct());
-                List<MssUdpMessage> heartbeats = ReceiveAll(logReceiver, 4).Where(m => m.CmdStr == "HOST_HEARTBEAT").ToList();
-                Assert.Equal(2, heartbeats.Count);
-                Assert.Equal("01100100/NO-LISTENER", heartbeats[1].UDP_DataStr);
-                controller.Dispose();
-            }
-
-            // a skip range up to FF ends the detect after 02
-            using (var bridge = SimulatedReader.Serial(f => f))
-            using (var logReceiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-            {
-                var pcan = new PCanSettings();
-                pcan.DetectSkip.AddressSkipList.Add(new PCanSettings.AddressSkip(0x03, 0xFF));
-                var controller = Controller(bridge, pcan, logReceiver, new UdpListenerSettings());
-                bool finished = false;
-                controller.DetectFinished += s => finished = true;
-                controller.Initialize();
-                Assert.True(TestSetup.WaitFor(() => finished));
-                Assert.Equal(new uint[] { 0x01100200 }, bridge.Received.Select(ProtocolCheckPCan.GetDestinationAddr).Distinct());
-                controller.Dispose();
+                using (var bridge = SimulatedReader.Serial(f => f))
+                using (var logReceiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                {
+                    var pcan = new PCanSettings();
+                    pcan.DetectSkip.AddressSkipList.Add(new PCanSettings.AddressSkip(0x03, lastToSkip));
+                    var controller = Controller(bridge, pcan, logReceiver, new UdpListenerSettings());
+                    bool finished = false;
+                    controller.DetectFinished += s => finished = true;
+                    controller.Initialize();
+                    Assert.True(TestSetup.WaitFor(() => finished));
+                    Assert.Equal(new uint[] { 0x01100200, 0x0110FF00 }.Take(0xFF - lastToSkip + 1), bridge.Received.Select(ProtocolCheckPCan.GetDestinationAddr).Distinct());
+                    List<MssUdpMessage> heartbeats = ReceiveAll(logReceiver, 4).Where(m => m.CmdStr == "HOST_HEARTBEAT").ToList();
+                    Assert.Equal(2, heartbeats.Count);
+                    Assert.Equal("01100100/NO-LISTENER", heartbeats[1].UDP_DataStr);
+                    controller.Dispose();
+                }
             }
         }
     }
