@@ -47,6 +47,11 @@ namespace caltatra.UwpDevTools.Tests
             Assert.Equal(0x61, noCompare.AnswerCode);
             Assert.Equal("OK", noCompare.AnswerCodeString);
             Assert.False(new CommandResultEventArgs("other", 0, new byte[] { 0x12, 0x34, 0x56 }, new byte[] { 0x12, 0x35 }, new byte[] { 0xF0, 0xFF, 0x00 }).CompareOK);
+
+            // with link layers: checked on the complete data, the answer kept as Data
+            var linked = new CommandResultEventArgs("GetRdID", 0, new byte[] { 0x01, 0x10, 0x20 }, new byte[] { 1, 2, 3, 4, 5, 0x17, 0x61, 8 }, null, null, new PCanLinkLayer());
+            Assert.Equal(0x61, linked.AnswerCode);
+            Assert.Equal(new byte[] { 0x01, 0x10, 0x20 }, linked.Data);
         }
 
         [Fact]

@@ -94,6 +94,15 @@ namespace caltatra.UwpDevTools.Tests
                 controller.DetectFinished += s => detectFinished++;
                 Assert.Equal(HOST, controller.LocalPcanAddress);
 
+                var listenerEndPoint = new IPEndPoint(IPAddress.Loopback, listener.LocalPort);
+                var local = (IPEndPoint)client.Client.LocalEndPoint;
+                Func<string, string, byte[]> packet = (_cmd, _data) => ASCII.ToByteArray(new MssUdpMessage(listenerEndPoint.Address, local.Address, local.Port, listenerEndPoint.Port, _cmd, _data, DateTime.Now).ToPacketString());
+                // bus info before any detect: the host alone
+                Assert.True(TestSetup.WaitFor(() => System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(_e => _e.Port == listener.LocalPort)));
+                byte[] busInfo = packet("GET_BUS_INFO", "");
+                client.Send(busInfo, busInfo.Length, listenerEndPoint);
+                Assert.Equal("01100100", ReceiveAll(client, 1)[0].UDP_DataStr);
+
                 controller.Initialize();
                 Assert.True(TestSetup.WaitFor(() => { lock (scans) return scans.Count >= 2; }));
                 Assert.Equal(1, detectFinished);
@@ -114,10 +123,6 @@ namespace caltatra.UwpDevTools.Tests
                 }
                 Assert.True(TestSetup.WaitFor(() => ReceiveAll(logReceiver, 1)[0].CmdStr == "HOST_HEARTBEAT"));
 
-                var listenerEndPoint = new IPEndPoint(IPAddress.Loopback, listener.LocalPort);
-                var local = (IPEndPoint)client.Client.LocalEndPoint;
-                Func<string, string, byte[]> packet = (_cmd, _data) => ASCII.ToByteArray(new MssUdpMessage(listenerEndPoint.Address, local.Address, local.Port, listenerEndPoint.Port, _cmd, _data, DateTime.Now).ToPacketString());
-                byte[] busInfo = packet("GET_BUS_INFO", "");
                 client.Send(busInfo, busInfo.Length, listenerEndPoint);
                 List<MssUdpMessage> info = ReceiveAll(client, 4);
                 Assert.Equal(new[] { "GET_BUS_INFO", "PBC_DETECT", "READER_DETECT", "READER_DETECT" }, info.Select(m => m.CmdStr));

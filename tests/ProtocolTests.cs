@@ -115,6 +115,13 @@ namespace caltatra.UwpDevTools.Tests
             Assert.Null(ProtocolCheckPCan.GetAnswer(answer, false, false, READER, HOST));
             Assert.Null(ProtocolCheckPCan.GetPCanAnswer(answer, false, false, HOST, 0x00000200));
             Assert.Null(ProtocolCheckPCan.GetAnswer(answer.Take(7).ToArray(), false, false, HOST, READER));
+
+            // addresses with a top byte of 0x80 or more
+            ProtocolCheckPCan.UpdatePcanAddress(cmd, 0x80001A00, 0x90000200);
+            Assert.Equal(0x80001A00u, ProtocolCheckPCan.GetDestinationAddr(cmd.Bytes.ToArray()));
+            Assert.Equal(0x90000200u, ProtocolCheckPCan.GetSenderAddr(cmd.Bytes.ToArray()));
+            answer = ProtocolCommands.getPCanCommand(0x90000200, 0x80001A00, StdAnswer(0x00, 0x5A));
+            Assert.Equal(StdAnswer(0x00, 0x5A), ProtocolCheckPCan.GetAnswer(answer, false, false, 0x90000200, 0x80001A00));
         }
 
         [Fact]
@@ -138,8 +145,10 @@ namespace caltatra.UwpDevTools.Tests
             Assert.Equal(0x00001A00u, ProtocolCheckPCan.GetDestinationAddr(ProtocolCheckUdp.GetPCanCommandBytes(rewritten)));
 
             cmd = new List<byte>(udp);
+            cmd.AddRange(ASCII.ToByteArray(";NOTE;Hall 2"));
             ProtocolCheckUdp.UpdatePcanAddress(cmd, 0x00002B00, HOST);
             Assert.Equal(0x00002B00u, ProtocolCheckPCan.GetDestinationAddr(ProtocolCheckUdp.GetPCanCommandBytes(cmd.ToArray())));
+            Assert.EndsWith("\r;NOTE;Hall 2", ASCII.FromByteArray(cmd));
 
             // the reader answers from 127.0.0.9:7000 to this host at 127.0.0.1:4000
             byte[] answer = ProtocolCommands.getUdpCommand("127.0.0.1", "127.0.0.9", "7000", "4000", "READ",
@@ -151,6 +160,10 @@ namespace caltatra.UwpDevTools.Tests
             Assert.Null(ProtocolCheckUdp.GetAnswer(answer, false, false, "127.0.0.1", 4001, "127.0.0.9", 7000, HOST, READER));
             Assert.Null(ProtocolCheckUdp.GetAnswer(answer, false, false, "127.0.0.1", 4000, "127.0.0.8", 7000, HOST, READER));
             Assert.Null(ProtocolCheckUdp.GetPCanAnswer(answer.Take(answer.Length - 1).ToArray(), false, false, "127.0.0.1", 4000, "127.0.0.9", 7000, HOST, READER));
+
+            answer = ProtocolCommands.getUdpCommand(System.Net.IPAddress.Parse("127.0.0.1"), System.Net.IPAddress.Parse("127.0.0.9"), 7000, 4000, "READ",
+                ProtocolCommands.getPCanCommand(HOST, READER, StdAnswer(0x00, 0x5A)));
+            Assert.Equal(StdAnswer(0x00, 0x5A), ProtocolCheckUdp.GetAnswer(answer, false, false, "127.0.0.1", 4000, "127.0.0.9", 7000, HOST, READER));
         }
     }
 }

@@ -176,9 +176,14 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
         }
 
         public CommandResultEventArgs(string _opName, int _result, byte[] _answer, byte[] _completeData, byte[] _compare, byte[] _completeMask, PCanLinkLayer _links)
-            : this(_opName, _result, _answer, _compare, _completeMask)
+            : this(_opName, _result, _completeData ?? _answer, _compare, _completeMask)
         {
             Links = _links;
+            Data = new PortListener.LinkedByteList();
+            if (_answer != null)
+            {
+                Data.AddRange(_answer);
+            }
         }
 
         public string OperationName { get; set; }

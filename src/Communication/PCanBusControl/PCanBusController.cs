@@ -33,11 +33,11 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
         /// <summary>
         /// Detected readers. Reset at the beginning of each detect process.
         /// </summary>
-        public List<PCanBusReaderInformationEventArgs> ReaderDetectedList;
+        public List<PCanBusReaderInformationEventArgs> ReaderDetectedList = new List<PCanBusReaderInformationEventArgs>();
         /// <summary>
         /// Detected PBCs. Reset at the beginning of each detect process.
         /// </summary>
-        public List<PCanBusPbcInformationEventArgs> PbcDetectedList;
+        public List<PCanBusPbcInformationEventArgs> PbcDetectedList = new List<PCanBusPbcInformationEventArgs>();
         /// <summary>
         /// The current reader.
         /// </summary>

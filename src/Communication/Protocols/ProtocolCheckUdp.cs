@@ -37,13 +37,12 @@ namespace caltatra.UwpDevTools.Communication.Protocols
                 // getUdpCommand recomputes the hex length field and puts a fresh time string in
                 // field 7, so the old length and time are dropped here.
                 _UdpCmdBytes.AddRange(ProtocolCommands.getUdpCommand(splitString[0], splitString[1], splitString[2], splitString[3], splitString[4], PCanCommand.ToArray()));
-                // Fields from index 8 on are carried over after the rebuilt record. Each is
-                // prefixed with ';' and passed through the hex decoder, so the carried bytes
-                // depend on how HEXString treats that text.
+                // Fields from index 8 on are text, carried over as ASCII after the rebuilt record,
+                // each prefixed with ';'.
                 if (splitString.Length > 8)
                 {
                     for (int index = 8; index < splitString.Length; index++)
-                        _UdpCmdBytes.AddRange(HEXString.ToByteArray(";" + splitString[index]));
+                        _UdpCmdBytes.AddRange(ASCII.ToByteArray(";" + splitString[index]));
                 }
             }
         }
@@ -67,7 +66,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols
                 if (splitString.Length > 8)
                 {
                     for (int index = 8; index < splitString.Length; index++)
-                        _UdpCmdBytes.AddRange(HEXString.ToByteArray(";" + splitString[index]));
+                        _UdpCmdBytes.AddRange(ASCII.ToByteArray(";" + splitString[index]));
                 }
             }
         }
@@ -105,7 +104,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols
                 if (splitString.Length > 8)
                 {
                     for (int index = 8; index < splitString.Length; index++)
-                        _UdpCmdBytes.AddRange(HEXString.ToByteArray(";" + splitString[index]));
+                        _UdpCmdBytes.AddRange(ASCII.ToByteArray(";" + splitString[index]));
                 }
             }
         }

@@ -121,8 +121,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols
 
         #region UDP commands
         /// <summary>
-        /// This overload ends with no carriage return, so ReceivedEOF will not accept its output as
-        /// a complete frame, unlike the string overload.
+        /// Like the string overload, ends with the carriage return that ReceivedEOF looks for.
         /// </summary>
         public static byte[] getUdpCommand(System.Net.IPAddress _remoteIpAddr, System.Net.IPAddress _localIpAddr, int _localPort, int _remotePort, string _cmdName, byte[] _cmdBytes)
         {
@@ -142,6 +141,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols
             cmd += String.Format("{0};", (_cmdBytes.Length * 2)); // NumOfBytes in data
             cmd += HEXString.FromByteArray(_cmdBytes) + ";"; // the bytes to send in a HEX-String
             cmd += Record.ToRecordTimeStr(DateTime.Now); // add string of current time
+            cmd += "\r"; // EOL
             return ASCII.ToByteArray(cmd);
         }
         public static byte[] getUdpCommand(string _remoteIpAddr, string _localIpAddr, string _localPort, string _remotePort, string _cmdName, byte[] _cmdBytes)
