@@ -98,6 +98,12 @@ namespace caltatra.UwpDevTools.Tests
                 Assert.NotNull(Check(checker, c => c.StartCheckingSER(ProtocolCheck.PROTOCOL_2_2, Constants.wFREQU_1356, reader.DevicePath, false), statuses));
                 Assert.DoesNotContain(statuses, s => s.Status == CheckStatus.NO_ANSWER);
                 Assert.Equal(0, checker.NoAnswerCounter);
+
+                // a 2.1 answer with one more byte behind it
+                reader.Answer = r => r[1] == 0x99 ? Checksum.GetMOD256(new byte[] { 0x01, 0x00, 0x09 }.Concat(SimulatedReader.ReaderData).Concat(new byte[] { 0x00 }).ToArray(), true).Concat(new byte[] { 0x0D }).ToArray() : null;
+                result = Check(checker, c => c.StartCheckingSER(ProtocolCheck.PROTOCOL_2_1, Constants.wFREQU_1356, reader.DevicePath, false));
+                Assert.Equal(12345, result?.ReaderID);
+                Assert.Equal(Constants.PROT_2000, result.Protocol);
             }
             checker.Dispose();
         }
@@ -179,6 +185,8 @@ namespace caltatra.UwpDevTools.Tests
                 Assert.True(TestSetup.WaitFor(() => port.BytesToRead >= 13));
                 Assert.Equal(SimulatedReader.Std3000Answer(SimulatedReader.ReaderData), port.ReceiveData());
                 port.ClosePort();
+                // reopened under another name, the port opens that device
+                Assert.False(port.OpenPort("Other", 115200));
                 Environment.SetEnvironmentVariable("UWP_BLUETOOTH_DEVICES", null);
             }
         }

@@ -64,8 +64,8 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck
         }
 
         /// <summary>
-        /// Stops both workers by setting flags only; the check worker closes its own port when its
-        /// loop ends.
+        /// Stops both workers; the check worker closes its own port when its loop ends, and is
+        /// waited for before the port is reset here.
         /// </summary>
         public void Dispose()
         {

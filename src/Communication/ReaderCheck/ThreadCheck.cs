@@ -35,6 +35,8 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck
         /// </summary>
         private volatile int m_autoProtocol;
 
+        private Task m_checkTask;
+
 
         public ThreadCheck()
         {
@@ -42,7 +44,7 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck
             {
                 // The loop starts at construction and idles until StartChecking sets m_checking;
                 // it ends only after Dispose.
-                Task.Factory.StartNew(() =>
+                m_checkTask = Task.Factory.StartNew(() =>
                 {
                     Thread_CheckAnswer();
                 }, TaskCreationOptions.LongRunning);
@@ -59,9 +61,13 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck
             Tracer.WriteLine(_result.ToString());
         }
 
+        /// <summary>
+        /// Stops the loop and waits (at most 5 s) until it has left the port.
+        /// </summary>
         public void Dispose()
         {
             m_dispose = true;
+            m_checkTask.Wait(TimeSpan.FromSeconds(5));
         }
 
         public void Cancel()
@@ -468,7 +474,7 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck
                 try
                 {
                     byte[] data = new byte[m_reqInfo.SerialPort.BytesToRead];
-                    m_reqInfo.SerialPort.Read(data, 0, m_reqInfo.SerialPort.BytesToRead);
+                    m_reqInfo.SerialPort.Read(data, 0, data.Length);
                 }
                 catch { }
             }
@@ -610,11 +616,10 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck
                                         return tmpFrame.ToArray();
                                     }
                                 }
-                                // 2.1 frame: one checksum byte, so data[2] + 4. tmpFrame still
-                                // holds the failed 2.2 try, but only its first data[2] + 4 bytes
-                                // are checked.
+                                // 2.1 frame: one checksum byte, so data[2] + 4.
                                 if (data[2] + 4 <= data.Count)
                                 {
+                                    tmpFrame.Clear();
                                     tmpFrame.AddRange(data.GetRange(0, data[2] + 4).ToArray());
                                     if (CheckCRC(ProtocolCheck.PROTOCOL_2_1, tmpFrame.GetRange(0, tmpFrame.Count - 1).ToArray(), tmpFrame.GetRange(tmpFrame.Count - 1, 1).ToArray()))
                                     {
@@ -669,7 +674,7 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck
                             }
                             // Here the first byte is a length that counts itself, so the frame is
                             // data[0] + 1 bytes with a CRC16 in its last two.
-                            if (data[1] == 0x0A && (data[0] <= data.Count))
+                            if (data[1] == 0x0A && (data[0] + 1 <= data.Count))
                             {
                                 tmpFrame.AddRange(data.GetRange(0, data[0] + 1).ToArray());
                                 if (CheckCRC(ProtocolCheck.PROTOCOL_HF_1, tmpFrame.GetRange(0, tmpFrame.Count - 2).ToArray(), tmpFrame.GetRange(tmpFrame.Count - 2, 2).ToArray()))

@@ -191,10 +191,7 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck
 				return;
 
 			Tracer.WriteLine("OpenPortThread: Thread completed. Port Open: " + m_serialPort.IsOpen);
-			if (OpenPortCompleted != null)
-			{
-				OpenPortCompleted(m_serialPort.IsOpen, m_serialPort);
-			}
+			OpenPortCompleted?.Invoke(m_serialPort.IsOpen, m_serialPort);
 		}
 	}
 }

@@ -291,9 +291,8 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
         }
 
         /// <summary>
-        /// Reads everything waiting. It returns a single zero byte both when the port is closed and
-        /// when the read throws, and returns null when nothing is waiting or there is no port.
-        /// _bytesRead is set to the buffer length, not to the value Read returns.
+        /// Reads everything waiting, cut to the bytes Read returns. It returns null when the port is
+        /// closed, when the read throws, when nothing is waiting or when there is no port.
         /// </summary>
         public byte[] ReceiveData(ref int _bytesRead)
         {
@@ -302,7 +301,7 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
             {
                 if (!m_serialPort.IsOpen)
                 {
-                    return new byte[1];
+                    return null;
                 }
                 byte[] TmpBytes = new byte[m_serialPort.BytesToRead];
                 if (TmpBytes.Length == 0)
@@ -311,12 +310,12 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
                 }
                 try
                 {
-                    m_serialPort.Read(TmpBytes, 0, TmpBytes.Length);
+                    Array.Resize(ref TmpBytes, m_serialPort.Read(TmpBytes, 0, TmpBytes.Length));
                 }
                 // Test for Mono Bugs concerning COM Ports
                 catch
                 {
-                    return new byte[1]; // Need error thrown
+                    return null;
                 }
                 _bytesRead += TmpBytes.Length;
                 return TmpBytes;

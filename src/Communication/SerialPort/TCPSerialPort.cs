@@ -84,9 +84,8 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
 
         public override void Close()
         {
-            // Disposal happens only while connected, so a client that never connected is not
-            // disposed here.
-            if (m_tcpClient != null && m_tcpClient.Client != null && m_tcpClient.Client.Connected)
+            // A client that never connected or failed to connect is disposed too.
+            if (m_tcpClient != null)
             {
                 m_tcpClient.Dispose();
             }

@@ -24,6 +24,11 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
         private volatile DataWriter m_DataWriter = null;
         private volatile uint m_AvailableToRead = 0;
         private volatile bool m_Dispose = false;
+        /// <summary>
+        /// Held by Read while it consumes and by the background loop while it samples, so the loop
+        /// cannot write back a count taken before Read consumed.
+        /// </summary>
+        private readonly object m_ReadLock = new object();
 
         public static async Task<String[]> GetBtDeviceNamesAsync()
         {
@@ -219,20 +224,20 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
                 m_BtDevice = m_RfcommDeviceService.Device;
 
                 this.m_Socket = new StreamSocket();
-                // The connect is given at most 5 seconds; on timeout m_Socket is cleared so the
-                // check below throws, though the connect task itself keeps running.
+                // The connect is given at most 5 seconds; on timeout the port is closed, which
+                // disposes the socket and the service and clears m_Socket, so the check below throws.
                 if (Task.Run(async () =>
                 {
                     await m_Socket.ConnectAsync(m_RfcommDeviceService.ConnectionHostName, m_RfcommDeviceService.ConnectionServiceName, SocketProtectionLevel.BluetoothEncryptionAllowNullAuthentication);
                 }
                 ).Wait(TimeSpan.FromMilliseconds(5000)) == false)
                 {
-                    m_Socket = null;
+                    Close();
                 }
             }
             catch (Exception e)
             {
-                m_Socket = null;
+                Close();
                 throw e;
             }
 
@@ -264,7 +269,7 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
                 }
                 catch (Exception e)
                 {
-                    m_Socket = null;
+                    Close();
                     throw e;
                 }
 
@@ -320,12 +325,13 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
             // Start the background reading task
             try
             {
-                // The loop runs until Close sets m_Dispose; LoadAsync(1) with Partial options
-                // completes as soon as at least one byte arrives, so m_AvailableToRead tracks what
-                // the reader has buffered without consuming it.
+                // The loop runs until Close sets m_Dispose or a reopen replaces its reader;
+                // LoadAsync(1) with Partial options completes as soon as at least one byte arrives,
+                // so m_AvailableToRead tracks what the reader has buffered without consuming it.
+                DataReader loopReader = m_DataReader;
                 Task task = Task.Factory.StartNew(async () =>
                 {
-                    while (m_Dispose == false)
+                    while (m_Dispose == false && m_DataReader == loopReader)
                     {
                         try
                         {
@@ -341,13 +347,16 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
 
                         try
                         {
-                            if (this.m_DataReader != null)
+                            lock (m_ReadLock)
                             {
-                                this.m_AvailableToRead = m_DataReader.UnconsumedBufferLength;
-                            }
-                            else
-                            {
-                                this.m_AvailableToRead = 0;
+                                if (this.m_DataReader != null)
+                                {
+                                    this.m_AvailableToRead = m_DataReader.UnconsumedBufferLength;
+                                }
+                                else
+                                {
+                                    this.m_AvailableToRead = 0;
+                                }
                             }
                         }
                         catch
@@ -392,6 +401,7 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
                 m_Socket.Dispose();
 
             m_Socket = null;
+            m_BtDevice = null;
         }
 
         public override int Read(byte[] buffer, int offset, int count)
@@ -407,16 +417,19 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
 
                 try
                 {
-                    // At least one byte is available
-                    for (int i = 0; i < count; i++)
+                    lock (m_ReadLock)
                     {
-                        buffer[i + offset] = this.m_DataReader.ReadByte();
-                        countRead++;
-                    }
+                        // At least one byte is available
+                        for (int i = 0; i < count; i++)
+                        {
+                            buffer[i + offset] = this.m_DataReader.ReadByte();
+                            countRead++;
+                        }
 
-                    // Refreshes the waiting count right after consuming, so BytesToRead drops at
-                    // once instead of waiting for the next background LoadAsync to finish.
-                    this.m_AvailableToRead = m_DataReader.UnconsumedBufferLength;
+                        // Refreshes the waiting count right after consuming, so BytesToRead drops at
+                        // once instead of waiting for the next background LoadAsync to finish.
+                        this.m_AvailableToRead = m_DataReader.UnconsumedBufferLength;
+                    }
                 }
                 catch (Exception e)
                 {

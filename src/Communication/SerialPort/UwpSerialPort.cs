@@ -23,6 +23,11 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
         /// </summary>
         private volatile uint m_AvailableToRead = 0;
         private volatile bool m_Dispose = false;
+        /// <summary>
+        /// Held by Read while it consumes and by the receive loop while it samples, so the loop
+        /// cannot write back a count taken before Read consumed.
+        /// </summary>
+        private readonly object m_ReadLock = new object();
 
         /// <summary>
         /// Gets the first default device id
@@ -345,7 +350,16 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
                 throw new Exception("Serial Port cannot be open");
             }
 
-            InitializeSerialPort();
+            try
+            {
+                InitializeSerialPort();
+            }
+            catch
+            {
+                // A setting the device rejects leaves the port closed.
+                Close();
+                throw;
+            }
         }
 
         public override async Task OpenAsync() 
@@ -363,6 +377,7 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
             }
             catch (Exception ex)
             {
+                Close();
                 throw ex;
             }
             
@@ -407,11 +422,12 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
                 // Background receive loop: each pass waits for at least one more byte (Partial
                 // stream options let LoadAsync return early) and then publishes the total
                 // unconsumed count, which is what BytesToRead and Read rely on. It runs until
-                // Close sets m_Dispose; exceptions from a disposed reader are swallowed so the
-                // loop can exit on its next check.
+                // Close sets m_Dispose or a reopen replaces its reader; exceptions from a disposed
+                // reader are swallowed so the loop can exit on its next check.
+                DataReader loopReader = m_DataReader;
                 _ = Task.Factory.StartNew(async () =>
                 {
-                    while (m_Dispose == false)
+                    while (m_Dispose == false && m_DataReader == loopReader)
                     {
                         try
                         {
@@ -426,16 +442,19 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
 
                         try
                         {
-                            if (m_DataReader != null)
+                            lock (m_ReadLock)
                             {
-                                // UnconsumedBufferLength counts bytes loaded but not yet read, so
-                                // it can only drop when Read consumes them, which is why Read also
-                                // refreshes it after reading.
-                                m_AvailableToRead = m_DataReader.UnconsumedBufferLength;
-                            }
-                            else
-                            {
-                                m_AvailableToRead = 0;
+                                if (m_DataReader != null)
+                                {
+                                    // UnconsumedBufferLength counts bytes loaded but not yet read, so
+                                    // it can only drop when Read consumes them, which is why Read also
+                                    // refreshes it after reading.
+                                    m_AvailableToRead = m_DataReader.UnconsumedBufferLength;
+                                }
+                                else
+                                {
+                                    m_AvailableToRead = 0;
+                                }
                             }
                         }
                         catch (Exception ){}
@@ -492,17 +511,20 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
 
                 try
                 {
-                    for (int i = 0; i < count; i++)
+                    lock (m_ReadLock)
                     {
-                        // The destination index is shifted by offset, so the caller must supply at
-                        // least offset + count bytes of room; otherwise the exception is swallowed
-                        // and only the bytes copied so far are counted.
-                        buffer[i+offset] = m_DataReader.ReadByte();
-                        bytes_read++;
-                    }
+                        for (int i = 0; i < count; i++)
+                        {
+                            // The destination index is shifted by offset, so the caller must supply at
+                            // least offset + count bytes of room; otherwise the exception is swallowed
+                            // and only the bytes copied so far are counted.
+                            buffer[i+offset] = m_DataReader.ReadByte();
+                            bytes_read++;
+                        }
 
-                    // get all other data that arrived in the meantime before DataReader was unlocked 
-                    m_AvailableToRead = m_DataReader.UnconsumedBufferLength;
+                        // get all other data that arrived in the meantime before DataReader was unlocked 
+                        m_AvailableToRead = m_DataReader.UnconsumedBufferLength;
+                    }
                 }
                 catch (Exception )
                 {
