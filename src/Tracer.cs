@@ -22,8 +22,8 @@ namespace caltatra.UwpDevTools
 
             try
             {
-                // Constructor errors are swallowed inside the listener, so this still returns true
-                // even when no file was opened, and later writes are then dropped.
+                // A folder or file that cannot be made or opened throws from the constructor, and
+                // this returns false.
                 sTraceListener = new CaltatraTraceListener(_appName);
                 sTraceListener.WriteLine("******************************************");
                 sTraceListener.WriteLine("Initialized: " + System.DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss"));
@@ -209,7 +209,11 @@ namespace caltatra.UwpDevTools
                 // cost of speed.
                 m_streamWriter.AutoFlush = true;
             }
-            catch { }
+            catch
+            {
+                // Initialize reports the failure.
+                throw;
+            }
         }
 
         #endregion C'Tor

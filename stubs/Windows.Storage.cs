@@ -71,6 +71,8 @@ namespace Windows.Storage
 
         public Task<StorageFolder> CreateFolderAsync(string _name, CreationCollisionOption _option)
         {
+            if (string.IsNullOrEmpty(_name))
+                throw new global::System.ArgumentException("a folder needs a name", nameof(_name));
             string path = Child(Path, Match(_name));
             var folder = new StorageFolder(path);
             if (IO.Directory.Exists(folder.NativePath))

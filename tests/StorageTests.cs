@@ -63,6 +63,8 @@ namespace caltatra.UwpDevTools.Tests
             Assert.Equal(40001, UdpLoggingSettings.Load().LocalPort);
             Assert.True(new UdpListenerSettings { LocalPort = 40002 }.Save());
             Assert.Equal(40002, UdpListenerSettings.Load().LocalPort);
+            using (new FileStream(Definitions.SETTINGS_PATH + Definitions.SettingsUDPListenerFileName, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.Equal(40002, UdpListenerSettings.Load().LocalPort);
             Assert.True(new ScreenLoggingSettings { MaxTextLength = 123 }.Save());
             Assert.Equal(123, ScreenLoggingSettings.Load().MaxTextLength);
             Assert.True(new XmlLoggingSettings { DocumentName = "Doc" }.Save());
@@ -106,6 +108,19 @@ namespace caltatra.UwpDevTools.Tests
             Assert.False(FilesFunctions.Exists(nested + "\\one.xml"));
             Assert.NotNull(SpecialFolders.DownloadsFolder_CreateFileSync("file.txt", Windows.Storage.CreationCollisionOption.OpenIfExists));
             Assert.True(File.Exists(Path.Combine(TestSetup.Root, "Downloads", "file.txt")));
+            Assert.Equal(Windows.Storage.KnownFolders.DocumentsLibrary.Path, SpecialFolders.Personal?.Path);
+
+            // below a folder whose path has no trailing backslash
+            Windows.Storage.StorageFolder a = FoldersFunctions.GetFolderSync(LocalFolder + "A");
+            Assert.NotNull(FoldersFunctions.GetFolderSync(a, "B"));
+            Assert.True(FoldersFunctions.Exists(a.Path + "\\B\\C", a));
+            Assert.True(FoldersFunctions.Create(a.Path + "\\N\\M", a));
+            Assert.True(FoldersFunctions.Exists(LocalFolder + "A\\N\\M"));
+            // a file in the way; a folder that is not there
+            File.WriteAllText(LocalFolder + "F", "");
+            Assert.False(FoldersFunctions.Create(LocalFolder + "F\\G"));
+            Assert.Empty(FoldersFunctions.GetDirectoryNamesSync(LocalFolder + "missing"));
+            Assert.Equal(0UL, FoldersFunctions.GetDirectorySizeSync(LocalFolder + "missing"));
         }
 
         [Fact]

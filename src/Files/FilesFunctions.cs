@@ -292,17 +292,17 @@ namespace caltatra.UwpDevTools.Files
                     if (_extension.CompareTo(".*") == 0)
                         valid_extension = true;
                     else
-                        valid_extension = file.Name.EndsWith(_extension);
+                        valid_extension = file.Name.EndsWith(_extension, StringComparison.OrdinalIgnoreCase);
                 }
                 else
                     valid_extension = true;
 
                 if (valid_extension)
                 {
-                    // With ".txt", "report.txt" becomes "report". With ".*", the text ".*" is
-                    // removed, and real extensions are left in place.
+                    // With ".txt", "report.txt" becomes "report"; with ".*", each file loses its own
+                    // extension. Only the end of the name is cut.
                     if (_withOutExtension && _extension != null)
-                        file_names.Add(file.Name.Replace(_extension, ""));
+                        file_names.Add(_extension.CompareTo(".*") == 0 ? Path.GetFileNameWithoutExtension(file.Name) : file.Name.Substring(0, file.Name.Length - _extension.Length));
                     else
                         file_names.Add(file.Name);
                 }

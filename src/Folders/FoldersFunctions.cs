@@ -56,10 +56,12 @@ namespace caltatra.UwpDevTools.Folders
             // end of the list, parent first.
             while (folders.Count != 0)
             {
-                // A null result from a timeout is not checked here, and the next iteration would
-                // then run on a null folder.
                 folder = CreateFolderSync(folder, folders[folders.Count - 1], CreationCollisionOption.OpenIfExists);
                 folders.RemoveAt(folders.Count - 1);
+                if (folder == null)
+                {
+                    return false;
+                }
             }
             return true;
         }
@@ -77,12 +79,11 @@ namespace caltatra.UwpDevTools.Folders
             {
                 _pathAndFolderName = _pathAndFolderName.Remove(_pathAndFolderName.Length - 1);
             }
-            // A full path under the root is reduced to a relative one. If the root path has no
-            // trailing backslash, the remainder starts with one, and Split yields an empty first
-            // segment.
+            // A full path under the root is reduced to a relative one, without the backslash that
+            // follows a root path that has none at its end.
             if (_pathAndFolderName.StartsWith(_rootFolder.Path))
             {
-                _pathAndFolderName = _pathAndFolderName.Substring(_rootFolder.Path.Length);
+                _pathAndFolderName = _pathAndFolderName.Substring(_rootFolder.Path.Length).TrimStart('\\');
             }
             //aus dem Ordnernamen die SubFolderStruktur auslesen
             folders.AddRange(_pathAndFolderName.Split(new char[] {'\\'}));
@@ -110,7 +111,8 @@ namespace caltatra.UwpDevTools.Folders
 
         public static StorageFolder GetFolderSync(string _path)
         {
-            if (_path.EndsWith("\\")) {
+            // A drive root such as C:\ keeps its backslash.
+            if (_path.EndsWith("\\") && !_path.EndsWith(":\\")) {
                 _path = _path.Remove(_path.Length - 1);
             }
             // The call runs on the thread pool so that waiting on it doesn't deadlock a UI-thread
@@ -144,9 +146,8 @@ namespace caltatra.UwpDevTools.Folders
 
         public static StorageFolder GetFolderSync(StorageFolder _rootFolder, string _folderName)
         {
-            // The names are joined with no separator, so _rootFolder.Path must end with a
-            // backslash for the result to be valid.
-            return GetFolderSync(_rootFolder.Path + _folderName);
+            // The names are joined with one backslash, whether _rootFolder.Path ends with one or not.
+            return GetFolderSync(_rootFolder.Path.TrimEnd('\\') + "\\" + _folderName);
         }
 
         public static async Task<StorageFolder> CreateFolderAsync(StorageFolder _rootFolder, string _folderName, CreationCollisionOption _creationCollisionOption)
@@ -205,10 +206,10 @@ namespace caltatra.UwpDevTools.Folders
         //liefert die Namen aller Ordner die sich direkt in dem übergebenen Ordner befinden
         public static List<String> GetDirectoryNamesSync(StorageFolder _folder)
         {
-            // A null from GetFoldersSync makes the foreach throw.
+            // A null from GetFoldersSync (failure or timeout) gives an empty list.
             List<StorageFolder> folderList = GetFoldersSync(_folder);
             var dirs = new List<String>();
-            foreach (var folder in folderList)
+            foreach (var folder in folderList ?? new List<StorageFolder>())
             {
                 dirs.Add(folder.Name);
             }
@@ -226,13 +227,13 @@ namespace caltatra.UwpDevTools.Folders
         {
             var files = caltatra.UwpDevTools.Files.FilesFunctions.GetFilesSync(_folder);
             ulong size = 0;
-            foreach (StorageFile file in files) {
+            foreach (StorageFile file in files ?? new List<StorageFile>()) {
                 size += caltatra.UwpDevTools.Files.FilesFunctions.GetFileBasicPropertiesSync(file).Size;
             }
-            // The recursion makes one timed call per folder. A subfolder list that fails or times
-            // out is null here and makes the loop throw.
+            // The recursion makes one timed call per folder. A file or subfolder list that fails or
+            // times out is null here and counts as empty.
             var folders = (List<StorageFolder>)GetFoldersSync(_folder);
-            foreach (StorageFolder folder in folders.ToArray())
+            foreach (StorageFolder folder in folders?.ToArray() ?? new StorageFolder[0])
             {
                 size += GetDirectorySizeSync(folder);
             }
@@ -318,8 +319,9 @@ namespace caltatra.UwpDevTools.Folders
             if (_path.StartsWith(_rootFolder.Path))
             {
                 fullPathName = _path;
-                // Replace removes every occurrence of the root path, not only the leading one.
-                folders.AddRange(_path.Replace(_rootFolder.Path, "").Split(new char[] { '\\' }));
+                // Only the leading root path is removed, with the backslash that follows a root
+                // path that has none at its end.
+                folders.AddRange(_path.Substring(_rootFolder.Path.Length).TrimStart('\\').Split(new char[] { '\\' }));
             }
             else
             {

@@ -37,9 +37,8 @@ namespace caltatra.UwpDevTools.Folders
                     {
                         throw new TimeoutException("Removable folder cannot be retreived");
                     }
-                    // Returns the first subfolder of the documents library, not the library
-                    // itself; no subfolders gives null.
-                    if (t.Result.Count > 0) return t.Result[0]; else return null;
+                    // The library itself, once its folder query has answered.
+                    return removableDevices;
 
                 }
                 catch (Exception)

@@ -88,21 +88,22 @@ namespace caltatra.UwpDevTools.Serializer
             try
             {
                 xmlSerializer = new XmlSerializer(typeof(T));
-                using (Stream fs = new FileStream(_xmlFilePath, FileMode.Open)) {
+                using (Stream fs = new FileStream(_xmlFilePath, FileMode.Open, FileAccess.Read)) {
                     //prüfen ob es sich um ein leeres File handelt, wenn Ja -> nicht deserialisieren
                     if (fs.Length > 0)
                     {
                         reader = XmlReader.Create(fs);
                         _settings = (T)xmlSerializer.Deserialize(reader);
-                        // This null check has no effect, because result is set to true right after
-                        // it in either case.
+                        // An empty file skips this block, so the method returns false with no
+                        // error message.
                         if (_settings == null)
                         {
                             result = false;
                         }
-                        // An empty file skips this block, so the method returns false with no
-                        // error message.
-                        result = true;
+                        else
+                        {
+                            result = true;
+                        }
                     }
                 }
             }
