@@ -122,7 +122,7 @@ namespace caltatra.UwpDevTools
         /// </summary>
         public static bool IsIPv4Address(string ipAddress)
         {
-            string regex = @"\b(?:(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\b";
+            string regex = @"^(?:(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)$";
 
             Regex re = new Regex(regex);
 

@@ -74,6 +74,11 @@ namespace caltatra.UwpDevTools
                                 return theList;
                             }
                         }
+                        else
+                        {
+                            // A stream that opens after the wait is closed then.
+                            tt.ContinueWith(_t => _t.Result.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
+                        }
                     }
                     catch (Exception) { }
                 }
@@ -171,6 +176,11 @@ namespace caltatra.UwpDevTools
 
                                 return theList;
                             }
+                        }
+                        else
+                        {
+                            // A stream that opens after the wait is closed then.
+                            tt.ContinueWith(_t => _t.Result.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
                         }
                     }
                     catch (Exception) { }

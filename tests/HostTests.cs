@@ -91,6 +91,7 @@ namespace caltatra.UwpDevTools.Tests
                 Assert.Equal("SECOND", Receive(client).CmdStr);
             }
             listener.Dispose();
+            Assert.True(TestSetup.WaitFor(() => !System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(_e => _e.Port == settings.LocalPort)));
         }
 
         [Fact]

@@ -157,7 +157,14 @@ namespace caltatra.UwpDevTools.HostControl
 
                 m_Initialized = true;
             }
-            catch { }
+            catch (System.Exception ex)
+            {
+                // Reported, and the pins opened so far released, so the next call can open them again.
+                Tracer.WriteLine("HostGpioController: " + ex.Message);
+                foreach (GpioPin pin in new[] { In1, In2, Out1, Out2, SerialDtr, Power12VPin, DisplayResetPin, DisplayEnablePin, GreenLED, RedLED })
+                    pin?.Dispose();
+                In1 = In2 = Out1 = Out2 = SerialDtr = Power12VPin = DisplayResetPin = DisplayEnablePin = GreenLED = RedLED = null;
+            }
         }
 
         /*

@@ -128,9 +128,11 @@ namespace caltatra.UwpDevTools.HostControl
             {
                 m_Out1_SpinLock.Enter(ref lockTaken);
 
-                Out1.Write(_value);
+                // The pin is read once, as Dispose may clear Out1 meanwhile.
+                GpioPin pin = Out1;
+                pin?.Write(_value);
 
-                returnVal = true;
+                returnVal = pin != null;
             }
             finally
             {
@@ -150,10 +152,11 @@ namespace caltatra.UwpDevTools.HostControl
             {
                 m_Out2_SpinLock.Enter(ref lockTaken);
 
-                Out2.Write(_value);
+                GpioPin pin = Out2;
+                pin?.Write(_value);
 
 
-                returnVal = true;
+                returnVal = pin != null;
             }
             finally
             {
@@ -173,7 +176,7 @@ namespace caltatra.UwpDevTools.HostControl
             {
                 m_Out1_SpinLock.Enter(ref lockTaken);
 
-                returnVal = Out1.Read();
+                returnVal = Out1?.Read() ?? returnVal;
             }
             finally
             {
@@ -201,7 +204,7 @@ namespace caltatra.UwpDevTools.HostControl
             {
                 m_Out2_SpinLock.Enter(ref lockTaken);
 
-                returnVal = Out2.Read();
+                returnVal = Out2?.Read() ?? returnVal;
             }
             finally
             {

@@ -138,11 +138,18 @@ namespace caltatra.UwpDevTools.HostControl
                             }
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        // e.g. the local port is taken: reported, and tried again a second later
+                        Tracer.WriteLine("UDPListener: " + ex.Message);
+                        ThreadFunctions.Sleep(1000);
                     }
                 }
             }
+
+            // The socket is released by the thread that used it, once Dispose has stopped it.
+            m_UdpClient?.Close();
+            m_UdpClient = null;
         }
 
         private void DataReceived(Byte[] _received, IPEndPoint _messageSource)

@@ -45,7 +45,9 @@ namespace caltatra.UwpDevTools.HostControl.Visualization
         /// <summary>
         /// Returns true at once when already initialized, so every public call can run it cheaply.
         /// It returns false if setup throws, for example when the GPIO controller is not available.
+        /// Synchronized, so two first calls at once set up one set of lists and workers.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static bool Initialize()
         {
             if (m_Initialized)
@@ -181,12 +183,13 @@ namespace caltatra.UwpDevTools.HostControl.Visualization
 
         /// <summary>
         /// Direct pin writes, used only by the worker threads. The semaphore serialises access to
-        /// one pin, and any exception is swallowed so the worker keeps running.
+        /// one pin, and any exception is swallowed so the worker keeps running. After Dispose they
+        /// do nothing, so a worker that wakes late does not set the class up again.
         /// </summary>
         private static void Internal_LEDon(LEDs _led)
         {
             if (!m_Initialized)
-                Initialize();
+                return;
 
             try
             {
@@ -216,7 +219,7 @@ namespace caltatra.UwpDevTools.HostControl.Visualization
         private static void Internal_LEDoff(LEDs _led)
         {
             if (!m_Initialized)
-                Initialize();
+                return;
 
             try
             {
@@ -248,7 +251,7 @@ namespace caltatra.UwpDevTools.HostControl.Visualization
         private static void Internal_LEDtoggle(LEDs _led)
         {
             if (!m_Initialized)
-                Initialize();
+                return;
 
             try
             {
@@ -645,8 +648,8 @@ namespace caltatra.UwpDevTools.HostControl.Visualization
                                 if ((opList[i] as LedOp_Blink).TimeOnMs > 0)
                                 {
                                     // This sleep takes the light's cancellation token so Dispose
-                                    // can cut a long blink short. The light is still switched off
-                                    // afterwards.
+                                    // can cut a long blink short; Dispose itself switches the
+                                    // light off.
                                     ThreadFunctions.Sleep((opList[i] as LedOp_Blink).TimeOnMs,
                                         GetCancellationToken(_led));
                                 }
