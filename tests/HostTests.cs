@@ -55,6 +55,8 @@ namespace caltatra.UwpDevTools.Tests
                 Assert.Equal(port, message.ReceiverPort);
                 Assert.Equal("SYS: SW Name", Receive(receiver).CmdStr);
                 Assert.Equal("01100100,1.0", Receive(receiver).UDP_DataStr);
+                // loggers made meanwhile leave this one's locks alone
+                StorageTests.AddWhileOthersAreMade(100000, () => new Logging.UdpLogger(), () => logger.AddMssString("SCAN", "x"));
                 logger.Dispose();
                 var queued = new DateTime(2020, 1, 2, 10, 0, 0);
                 Assert.Equal(queued, MssUdpMessage.FromPacketString(new MssUdpMessage("127.0.0.1", "127.0.0.1", 1, 2, "SCAN", "x", queued).ToPacketString()).Timestamp);

@@ -179,6 +179,16 @@ namespace caltatra.UwpDevTools.Tests
             Assert.StartsWith("File Creation Time UTC;", earlyLines[0]);
             Assert.Equal(new[] { "HEADER", "one", "two" }, earlyLines.Skip(earlyLines.Length - 3));
 
+            // loggers made meanwhile leave this one's locks alone
+            var busy = new Logging.TextFileLogger(TestSetup.Root + "\\busy\\", "unit_{0}", ".txt") { ThreadIdleTime_ms = 50 };
+            bool busyDisposed = false;
+            busy.LoggerDisposedEvent += _ => busyDisposed = true;
+            AddWhileOthersAreMade(100000, () => new Logging.TextFileLogger(), () => busy.AddLine("x"));
+            busy.AddLine("last");
+            busy.Dispose();
+            Assert.True(TestSetup.WaitFor(() => busyDisposed));
+            Assert.EndsWith("x\nlast", File.ReadAllText(Directory.GetFiles(TestSetup.Root + "/busy").Single()).Replace("\r", "").Trim());
+
             // a day-folder file that only the final drain wrote to is kept
             var daily = new Logging.TextFileLogger(TestSetup.Root + "\\daily\\", "unit_{0}", ".txt") { FolderNewEachDay = true };
             bool dailyDisposed = false;
@@ -246,10 +256,31 @@ namespace caltatra.UwpDevTools.Tests
                 Assert.Contains("<HostAddress_HEX>0110010" + i + "</HostAddress_HEX>", all);
             Assert.All(files, f => System.Xml.Linq.XDocument.Load(f));
 
+            // loggers made meanwhile leave this one's locks alone
+            var busy = new Logging.XmlFileLogger(TestSetup.Root + "\\xmlbusy\\", "unit_{0}", ".xml", "Busy") { ThreadIdleTime_ms = 50 };
+            bool busyDisposed = false;
+            busy.LoggerDisposedEvent += _ => busyDisposed = true;
+            busy.AddObject(new PCanSettings());
+            AddWhileOthersAreMade(5000, () => new Logging.XmlFileLogger(), () => { busy.StartElement("E"); busy.CloseElement(); });
+            busy.Dispose();
+            Assert.True(TestSetup.WaitFor(() => busyDisposed));
+            Assert.Equal("Busy", System.Xml.Linq.XDocument.Load(Directory.GetFiles(TestSetup.Root + "/xmlbusy").Single()).Root.Name.LocalName);
+
             // one well-formed file, whether disposed once written or at once; a document closed by
             // EndDocument gets no second closing tag
             Assert.Equal("Scans Session /Session Session /Session /Scans", XmlSessionTags("sessions", false));
             Assert.Equal("Scans Session /Session Session /Session /Scans", XmlSessionTags("ended", true));
+        }
+
+        /// <summary>Calls _add _count times while other loggers are made.</summary>
+        internal static void AddWhileOthersAreMade(int _count, Action _makeOther, Action _add)
+        {
+            bool adding = true;
+            var others = System.Threading.Tasks.Task.Run(() => { while (adding) _makeOther(); });
+            for (int i = 0; i < _count; i++)
+                _add();
+            adding = false;
+            others.Wait();
         }
 
         /// <summary>Two sessions, the document then closed and the logger disposed at once, or left open and disposed once its file is written.</summary>

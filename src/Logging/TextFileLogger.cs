@@ -41,11 +41,10 @@ namespace caltatra.UwpDevTools.Logging
         List<string> m_tempList = new List<string>();
 
         /// <summary>
-        /// These locks are static yet reassigned in every constructor, so all instances share the
-        /// same two SpinLock fields.
+        /// Each instance has its own two locks, for its own two lists.
         /// </summary>
-        static SpinLock m_SpinLock_TempList;
-        static SpinLock m_SpinLock_ResultList;
+        SpinLock m_SpinLock_TempList;
+        SpinLock m_SpinLock_ResultList;
 
         //******************************************************************
         // C'tor

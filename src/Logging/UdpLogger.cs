@@ -125,11 +125,10 @@ namespace caltatra.UwpDevTools.Logging
         private bool m_started = false;
 
         /// <summary>
-        /// Static locks are shared by every instance and are replaced by each new instance's
-        /// constructor, while the lists they guard belong to each instance.
+        /// Each instance has its own two locks, for its own two lists.
         /// </summary>
-        private static SpinLock m_SpinLock_TempList;
-        private static SpinLock m_SpinLock_ResultList;
+        private SpinLock m_SpinLock_TempList;
+        private SpinLock m_SpinLock_ResultList;
 
         /// <summary>
         /// Local port

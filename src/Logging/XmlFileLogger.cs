@@ -128,11 +128,10 @@ namespace caltatra.UwpDevTools.Logging
         private bool m_documentStarted = false;
 
         /// <summary>
-        /// These locks are static, so every logger instance shares them, and each constructor
-        /// replaces them with new instances.
+        /// Each instance has its own two locks, for its own two lists.
         /// </summary>
-        private static System.Threading.SpinLock m_SpinLock_TempList = new SpinLock();
-        private static System.Threading.SpinLock m_SpinLock_ResultList = new SpinLock();
+        private System.Threading.SpinLock m_SpinLock_TempList = new SpinLock();
+        private System.Threading.SpinLock m_SpinLock_ResultList = new SpinLock();
 
         private volatile int m_resultListCount = 0;
         private volatile int m_tempListCount = 0;
