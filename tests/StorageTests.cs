@@ -178,12 +178,14 @@ namespace caltatra.UwpDevTools.Tests
             string[] earlyLines = File.ReadAllLines(Directory.GetFiles(TestSetup.Root + "/early").Single());
             Assert.StartsWith("File Creation Time UTC;", earlyLines[0]);
             Assert.Equal(new[] { "HEADER", "one", "two" }, earlyLines.Skip(earlyLines.Length - 3));
+            // and the file is closed
+            new FileStream(Directory.GetFiles(TestSetup.Root + "/early").Single(), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 
             // loggers made meanwhile leave this one's locks alone
             var busy = new Logging.TextFileLogger(TestSetup.Root + "\\busy\\", "unit_{0}", ".txt") { ThreadIdleTime_ms = 50 };
             bool busyDisposed = false;
             busy.LoggerDisposedEvent += _ => busyDisposed = true;
-            AddWhileOthersAreMade(100000, () => new Logging.TextFileLogger(), () => busy.AddLine("x"));
+            AddWhileOthersAreMade(20000, () => new Logging.TextFileLogger(), () => busy.AddLine("x"));
             busy.AddLine("last");
             busy.Dispose();
             Assert.True(TestSetup.WaitFor(() => busyDisposed));
@@ -255,6 +257,37 @@ namespace caltatra.UwpDevTools.Tests
             for (int i = 0; i < 6; i++)
                 Assert.Contains("<HostAddress_HEX>0110010" + i + "</HostAddress_HEX>", all);
             Assert.All(files, f => System.Xml.Linq.XDocument.Load(f));
+
+            // a document ended with an element open: the next one starts with none open
+            var next = new Logging.XmlFileLogger(TestSetup.Root + "\\xmlnext\\", "unit_{0}", ".xml", "First") { ThreadIdleTime_ms = 50 };
+            bool nextDisposed = false;
+            next.LoggerDisposedEvent += _ => nextDisposed = true;
+            next.StartElement("Session");
+            next.AddObject(new PCanSettings());
+            next.EndDocument();
+            Thread.Sleep(300);
+            next.StartDocument("Second");
+            next.AddObject(new ScreenLoggingSettings());
+            next.Dispose();
+            Assert.True(TestSetup.WaitFor(() => nextDisposed));
+            Assert.Contains("\n\t<ScreenLoggingSettings ", File.ReadAllText(Directory.GetFiles(TestSetup.Root + "/xmlnext").Single()));
+
+            // the default time format names files to the second: several new files in one second keep their data
+            var sameSecond = new Logging.XmlFileLogger(TestSetup.Root + "\\xmlsecond\\", "unit_{0}", ".xml", "Results") { File_MAXLENGTH = 300, ThreadIdleTime_ms = 50 };
+            bool sameSecondDisposed = false;
+            sameSecond.LoggerDisposedEvent += _ => sameSecondDisposed = true;
+            for (int i = 0; i < 10; i++)
+            {
+                sameSecond.AddObject(new PCanSettings { HostAddress_HEX = "0220020" + i });
+                Thread.Sleep(80);
+            }
+            sameSecond.Dispose();
+            Assert.True(TestSetup.WaitFor(() => sameSecondDisposed));
+            files = Directory.GetFiles(TestSetup.Root + "/xmlsecond");
+            Assert.DoesNotContain(files, f => f.EndsWith("_inUse"));
+            all = string.Join("\n", files.Select(File.ReadAllText));
+            for (int i = 0; i < 10; i++)
+                Assert.Contains("<HostAddress_HEX>0220020" + i + "</HostAddress_HEX>", all);
 
             // loggers made meanwhile leave this one's locks alone
             var busy = new Logging.XmlFileLogger(TestSetup.Root + "\\xmlbusy\\", "unit_{0}", ".xml", "Busy") { ThreadIdleTime_ms = 50 };

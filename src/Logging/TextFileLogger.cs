@@ -288,7 +288,7 @@ namespace caltatra.UwpDevTools.Logging
                             // it stops as soon as the size is at or below Folder_MAXSIZE. The
                             // outer check uses ">=" while this loop uses ">", so a folder exactly
                             // at the limit passes without deleting anything. If nothing deletable
-                            // is left, the loop keeps spinning until m_dispose is set.
+                            // is left, the folder counts as full and false is returned.
                             while (FoldersFunctions.GetDirectorySizeSync(m_currentLoggingPath) > Folder_MAXSIZE)
                             {
                                 if (m_dispose) return false;
@@ -332,6 +332,10 @@ namespace caltatra.UwpDevTools.Logging
                                         {
                                             File.Delete(m_currentLoggingPath + filesToCheck[0]);
                                         }
+                                        else
+                                        {
+                                            return false;
+                                        }
                                     }
                                 }
                                 else
@@ -342,6 +346,10 @@ namespace caltatra.UwpDevTools.Logging
                                     if (filesToCheck.Count > 0)
                                     {
                                         File.Delete(m_currentLoggingPath + filesToCheck[0]);
+                                    }
+                                    else
+                                    {
+                                        return false;
                                     }
                                 }
                             }
@@ -379,6 +387,12 @@ namespace caltatra.UwpDevTools.Logging
                     {
                         filePath = m_currentLoggingPath + string.Format(FileNameStrFormat + FileExtension, now.ToString(FileDateTimeStrFormat))  + @"_inUse";
                     }
+
+                    // A name already taken (two new files within one step of the time format) gets
+                    // a number before its extension.
+                    string takenPath = filePath;
+                    for (int n = 1; File.Exists(filePath) || File.Exists(filePath.Substring(0, filePath.LastIndexOf("_inUse"))); n++)
+                        filePath = takenPath.Insert(takenPath.LastIndexOf(FileExtension + "_inUse"), "_" + n);
 
                     // 6. Create File
 
@@ -884,7 +898,9 @@ namespace caltatra.UwpDevTools.Logging
                     }
                 }
 
-                // The last file loses its "_inUse" suffix, or is deleted when it holds nothing.
+                // The last file is closed, then loses its "_inUse" suffix, or is deleted when it
+                // holds nothing.
+                (m_fileWriter as IDisposable)?.Dispose();
                 RenameCurrentFile(writeFlag, m_lastFile_PathAndName);
                 m_lastFile_PathAndName = null;
             }

@@ -282,6 +282,7 @@ namespace caltatra.UwpDevTools.Logging
             }
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private bool StartThreads()
         {
             if (m_dispose)
@@ -290,7 +291,7 @@ namespace caltatra.UwpDevTools.Logging
             }
 
             // Guards against a second start; only the first call creates the two long-running
-            // loops.
+            // loops, as concurrent first calls enter here one after the other.
             if (m_SendingTask != null)
             {
                 return false;
@@ -539,6 +540,10 @@ namespace caltatra.UwpDevTools.Logging
                     //something failed
                 }
             }
+
+            // The socket is released once the loop has ended.
+            m_udpClient?.Close();
+            m_udpClient = null;
 
             // Raised on the sending thread once its loop ends after Dispose, not on the caller's
             // thread.

@@ -107,38 +107,41 @@ namespace caltatra.UwpDevTools.Logging
 
                 try
                 {
-                    if (m_textBox != null)
+                    // The handler writes to the box set now, even when Dispose or SetTextBox
+                    // changes the field before it runs.
+                    TextBox textBox = m_textBox;
+                    if (textBox != null)
                     {
                         // The update runs on the UI thread; the call is not awaited, so AddLine
                         // returns before the line appears and exceptions inside the handler are
                         // not caught here.
-                        m_textBox.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, new DispatchedHandler(() =>
+                        textBox.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, new DispatchedHandler(() =>
                         {
                             #region filecheck
 
                             // When the text exceeds MaxLength the box is cleared and restarted
                             // with the program information, so earlier lines are lost.
-                            if (m_textBox.Text.Length > MaxLength)
+                            if (textBox.Text.Length > MaxLength)
                             {
-                                m_textBox.Text = string.Empty;
+                                textBox.Text = string.Empty;
                                 // AddGeneralInfo queues its lines through the dispatcher, so they
                                 // appear after the current line, not before it.
                                 AddGeneralInfo();
-                                m_textBox.Text += "\r\n";
+                                textBox.Text += "\r\n";
                             }
                             else
                             {
-                                m_textBox.Text += "\r\n";
+                                textBox.Text += "\r\n";
                             }
 
                             #endregion
 
                             if (!LastLineTop)
                             {
-                                m_textBox.Text += _txt;
+                                textBox.Text += _txt;
                                 // Moves the caret to the end so the newest line at the bottom
                                 // stays in view.
-                                m_textBox.SelectionStart = m_textBox.Text.Length;
+                                textBox.SelectionStart = textBox.Text.Length;
                             }
                             else
                             {
@@ -147,7 +150,7 @@ namespace caltatra.UwpDevTools.Logging
                                 // Newest line goes first; together with the line break added
                                 // above, each insertion also leaves a blank line at the end of the
                                 // text.
-                                m_textBox.Text = _txt + "\r\n" + m_textBox.Text;
+                                textBox.Text = _txt + "\r\n" + textBox.Text;
 
                                 #endregion
                             }

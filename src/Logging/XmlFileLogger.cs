@@ -128,6 +128,15 @@ namespace caltatra.UwpDevTools.Logging
         private bool m_documentStarted = false;
 
         /// <summary>
+        /// The open elements and document state as they stand after the data last moved to
+        /// m_resultList; set by the copy thread under both locks, and read by the writer for the
+        /// closing and opening bytes, so these match the data it takes.
+        /// </summary>
+        private List<string> m_resultOpenElements = new List<string>();
+        private List<string> m_resultClosingElements = new List<string>();
+        private bool m_resultDocumentStarted = false;
+
+        /// <summary>
         /// Each instance has its own two locks, for its own two lists.
         /// </summary>
         private System.Threading.SpinLock m_SpinLock_TempList = new SpinLock();
@@ -378,6 +387,8 @@ namespace caltatra.UwpDevTools.Logging
                         m_tempList.Add(item);
                     }
                     m_closingElements.Clear();
+                    m_openElements.Clear();
+                    m_indent = 0;
                     m_tempList.Add(m_documentClose);
                     m_documentStarted = false;
                 }
@@ -466,7 +477,7 @@ namespace caltatra.UwpDevTools.Logging
             string closingResult = string.Empty;
             closingResult += m_documentStart;
             closingResult += "\n";
-            foreach (var item in m_openElements)
+            foreach (var item in m_resultOpenElements)
             {
                 closingResult += item + "\n";
             }
@@ -482,12 +493,12 @@ namespace caltatra.UwpDevTools.Logging
             }
 
             List<string> listToClose = new List<string>();
-            foreach (var item in m_closingElements)
+            foreach (var item in m_resultClosingElements)
             {
                 listToClose.Add(item);
             }
             // A document closed by EndDocument already holds its closing tag.
-            if (m_documentStarted)
+            if (m_resultDocumentStarted)
                 listToClose.Add(m_documentClose);
             string closingResult = string.Empty;
             foreach (var item in listToClose)
@@ -653,6 +664,10 @@ namespace caltatra.UwpDevTools.Logging
                                             {
                                                 File.Delete(m_currentLoggingPath + tempList[0]);
                                             }
+                                            else
+                                            {
+                                                return false;
+                                            }
                                         }
                                     }
                                     else
@@ -666,6 +681,12 @@ namespace caltatra.UwpDevTools.Logging
                                         if (tempList.Count > 0)
                                         {
                                             File.Delete(m_currentLoggingPath + tempList[0]);
+                                        }
+                                        else
+                                        {
+                                            // Nothing of this log's own is left to delete, so the
+                                            // folder counts as full.
+                                            return false;
                                         }
                                     }
                                 }
@@ -699,6 +720,11 @@ namespace caltatra.UwpDevTools.Logging
                     {
                         fileNamePathWithDate = m_currentLoggingPath + string.Format(FileNameStrFormat + FileExtension, DateTime.Now.ToString(FileDateTimeStrFormat)) + "_inUse";
                     }
+                    // A name already taken (two new files within one step of the time format) gets
+                    // a number before its extension.
+                    string takenName = fileNamePathWithDate;
+                    for (int n = 1; File.Exists(fileNamePathWithDate) || File.Exists(fileNamePathWithDate.Substring(0, fileNamePathWithDate.LastIndexOf("_inUse"))); n++)
+                        fileNamePathWithDate = takenName.Insert(takenName.LastIndexOf(FileExtension + "_inUse"), "_" + n);
                     // If the new file cannot be created, any leftover file is removed
                     // and the caller retries later.
                     try
@@ -870,6 +896,9 @@ namespace caltatra.UwpDevTools.Logging
                                     m_SpinLock_ResultList.Enter(ref lockTakenResult);
                                     m_resultList.AddRange(m_tempList);
                                     m_resultListCount = m_resultList.Count;
+                                    m_resultOpenElements = new List<string>(m_openElements);
+                                    m_resultClosingElements = new List<string>(m_closingElements);
+                                    m_resultDocumentStarted = m_documentStarted;
                                 }
                                 finally
                                 {
@@ -1079,7 +1108,6 @@ namespace caltatra.UwpDevTools.Logging
                     {
                         try
                         {
-                            temp_bytesList.AddRange(GetBytes());
                             // These are the tags that would close the document as it stands now.
                             // They are appended only when the file is rolled over or the logger
                             // shuts down, so every finished file is well-formed XML.
@@ -1088,6 +1116,9 @@ namespace caltatra.UwpDevTools.Logging
                             // It is written at the head of the next file, so content that
                             // continues there stays nested under the same parents.
                             fileOpening_bytes = GetStartingBytes();
+                            // The data goes in only once both are built, so a failure leaves it
+                            // for the next pass without taking it twice.
+                            temp_bytesList.AddRange(GetBytes());
                             m_resultList.Clear();
                             temp_bytesList.TrimExcess();
                             m_resultList.TrimExcess();
