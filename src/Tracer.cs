@@ -173,47 +173,39 @@ namespace caltatra.UwpDevTools
         /// </summary>
         public CaltatraTraceListener(string _appName)
         {
-            try
+            string target = SpecialFolders.ApplicationData.Path;
+
+            // Backslashes in the app name become subfolders below Logging, so "a\b" writes
+            // Logging\a\b.log.
+            if (!target.EndsWith("\\")) { target += "\\"; }
+
+            target += "Logging\\";
+
+            string fileName = _appName + ".log";
+
+            int pos = 0;
+            while (pos != -1)
             {
-                string target = SpecialFolders.ApplicationData.Path;
+                pos = fileName.IndexOf("\\");
 
-                // Backslashes in the app name become subfolders below Logging, so "a\b" writes
-                // Logging\a\b.log.
-                if (!target.EndsWith("\\")) { target += "\\"; }
-
-                target += "Logging\\";
-
-                string fileName = _appName + ".log";
-
-                int pos = 0;
-                while (pos != -1)
+                if (pos != -1)
                 {
-                    pos = fileName.IndexOf("\\");
-
-                    if (pos != -1)
-                    {
-                        target = target + fileName.Substring(0, pos) + "\\";
-                        fileName = fileName.Substring(pos + 1);
-                    }
+                    target = target + fileName.Substring(0, pos) + "\\";
+                    fileName = fileName.Substring(pos + 1);
                 }
-
-                if (!FoldersFunctions.Exists(target))
-                {
-                    FoldersFunctions.Create(target);
-                }
-                // FileMode.Create truncates an existing log, which is why previous records are
-                // lost on each start.
-                FileStream fileStream = File.Open(target + fileName, FileMode.Create);
-                m_streamWriter = new StreamWriter(fileStream, Encoding.UTF8);
-                // AutoFlush writes every line straight to disk, so the log survives a crash at the
-                // cost of speed.
-                m_streamWriter.AutoFlush = true;
             }
-            catch
+
+            if (!FoldersFunctions.Exists(target))
             {
-                // Initialize reports the failure.
-                throw;
+                FoldersFunctions.Create(target);
             }
+            // FileMode.Create truncates an existing log, which is why previous records are
+            // lost on each start.
+            FileStream fileStream = File.Open(target + fileName, FileMode.Create);
+            m_streamWriter = new StreamWriter(fileStream, Encoding.UTF8);
+            // AutoFlush writes every line straight to disk, so the log survives a crash at the
+            // cost of speed.
+            m_streamWriter.AutoFlush = true;
         }
 
         #endregion C'Tor

@@ -347,23 +347,8 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
         /// </summary>
         public void Initialize()
         {
-            if (ReaderDetectedList != null)
-            {
-                ReaderDetectedList.Clear();
-            }
-            else
-            {
-                ReaderDetectedList = new List<PCanBusReaderInformationEventArgs>();
-            }
-
-            if (PbcDetectedList != null)
-            {
-                PbcDetectedList.Clear();
-            }
-            else
-            {
-                PbcDetectedList = new List<PCanBusPbcInformationEventArgs>();
-            }
+            ReaderDetectedList.Clear();
+            PbcDetectedList.Clear();
 
             List<Command> commands = new List<Command>();
             commands.Add(new Command(
