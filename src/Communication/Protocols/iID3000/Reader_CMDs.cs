@@ -33,33 +33,3 @@ namespace caltatra.UwpDevTools.Communication.Protocols._3000Commands
         public const byte GetRdIDResponseLength = iID3000.iID3000Values.ANSWER_OK;
     }
 }
-
-namespace caltatra.UwpDevTools.Communication.Protocols.iID2000
-{
-    /// <summary>
-    /// iID2000 reader commands, by the command bytes of iID2000.CMDbytes.
-    /// </summary>
-    public enum Reader_CMDs : byte
-    {
-        SendTest = CMDbytes.Reader_SendTest
-    }
-}
-
-namespace caltatra.UwpDevTools.Communication.Protocols.iIDv4
-{
-    public static class v4Values
-    {
-        /// <summary>
-        /// Byte 1 of a v4 frame (ProtocolCommands.getv4Command writes 02 44).
-        /// </summary>
-        public enum DataElementType : byte
-        {
-            SOD = 0x44
-        }
-
-        public static string getAnswerCodeString(byte _answerCode)
-        {
-            return _answerCode == 0 ? "OK" : string.Format("Error {0:X2}", _answerCode);
-        }
-    }
-}
