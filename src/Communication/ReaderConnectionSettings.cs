@@ -124,9 +124,9 @@ namespace caltatra.UwpDevTools.Communication
             this.ExtendedView = false;
             this.PortPrefix = "COM";
             this.PortNumber = 1;
-            this.PortType = 4;
+            this.PortType = ConnectionSettings.ConnectionTypes.COM;
             this.InterfaceType = 1356;
-            this.ProtocolType = 3;
+            this.ProtocolType = Protocols.ProtocolValues.iID3000;
             this.AntiCollisionEnable = false;
             this.AutoOff = 26;//min
             this.TagSystem = 1; //RF_PROT_AUTO=1

@@ -64,7 +64,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
                                 CompareOK = false;
                             break;
                     }
-                    if (AnswerCode != 97)
+                    if (AnswerCode != Protocols.iID3000.iID3000Values.ANSWER_OK)
                     {
                         CompareOK = false;
                     }
@@ -92,7 +92,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
 
                             break;
                     }
-                    if(AnswerCode != 97)
+                    if(AnswerCode != Protocols.iID3000.iID3000Values.ANSWER_OK)
                     {
                         CompareOK = false;
                     }
@@ -108,7 +108,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
                 case (int)CommandArraySizes.iID2000_NEW_SOD_SOD_EOD:
 
                     AnswerCode = _completeData[4];
-                    AnswerCodeString = string.Format(AnswerCode.ToString("X2"));
+                    AnswerCodeString = AnswerCode.ToString("X2");
 
                     CompareOK = true;
 
@@ -138,7 +138,7 @@ namespace caltatra.UwpDevTools.Communication.InterfaceControl
                 case (int)CommandArraySizes.iID2000_NEW_SOD_SOD_EOD_LRC:
 
                     AnswerCode = _completeData[4];
-                    AnswerCodeString = string.Format(AnswerCode.ToString("X2"));
+                    AnswerCodeString = AnswerCode.ToString("X2");
 
                     CompareOK = true;
 

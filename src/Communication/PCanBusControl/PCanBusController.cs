@@ -272,7 +272,7 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
                             break;
                     }
                 }
-                else if (e.Result == 63)                                                    //The sent command has received no answer.
+                else if (e.Result == InterfaceControl.InterfaceControl.RESULT_NO_ANSWER)    //The sent command has received no answer.
                 {
                     switch (e.OperationName)                                                //React on NO ANSWER RESULTS
                     {
@@ -299,7 +299,7 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
                             break;
                     }
                 }
-                else if (e.Result == 96)                                                    //The sent command has an invalid(!) parity
+                else if (e.Result == InterfaceControl.InterfaceControl.RESULT_INVALID_ANSWER) //The sent command has an invalid(!) parity
                 {
                     switch (e.OperationName)                                                //React on INVALID PARITY RESULTS
                     {
@@ -320,7 +320,7 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
                             break;
                     }
                 }
-                else if (e.Result == 254)                                                   //Unable to send the command on CAN bus
+                else if (e.Result == InterfaceControl.InterfaceControl.RESULT_NOT_SENT)     //Unable to send the command on CAN bus
                 {
                     if (m_IsDetecting)
                     {
@@ -354,7 +354,7 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
             commands.Add(new Command(
                 PCanBusTypicalCommandNames.DETECT_READER, 
                 m_RFIDReader.getv4Command(
-                    16, 
+                    Protocols.iIDv4.CMDGroups.Reader, 
                     Protocols.iIDv4.Reader_CMDs.SpcTrigger, 
                     PcanBusDataTriggerBytes.DETECT), 
                 null, 
@@ -383,7 +383,7 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
                 {
                     foreach (PCanBusReaderInformationEventArgs m in ReaderDetectedList)
                     {
-                        commands.Add(new Command(PCanBusTypicalCommandNames.RESTART_READER, m_RFIDReader.getv4Command(16, Protocols.iIDv4.Reader_CMDs.SpcTrigger, PcanBusDataTriggerBytes.RESTART), null, null, new CommandInfo.Compare(new byte[] { 0x00, 0x01, 0x00 })));
+                        commands.Add(new Command(PCanBusTypicalCommandNames.RESTART_READER, m_RFIDReader.getv4Command(Protocols.iIDv4.CMDGroups.Reader, Protocols.iIDv4.Reader_CMDs.SpcTrigger, PcanBusDataTriggerBytes.RESTART), null, null, new CommandInfo.Compare(new byte[] { 0x00, 0x01, 0x00 })));
                         commands.Add(new Command(PCanBusTypicalCommandNames.NEXT_DEVICE));
                     }
                 }
@@ -397,7 +397,7 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
                 {
                     foreach (PCanBusPbcInformationEventArgs m in PbcDetectedList)
                     {
-                        commands.Add(new Command(PCanBusTypicalCommandNames.RESTART_READER, m_RFIDReader.getv4Command(16, Protocols.iIDv4.Reader_CMDs.SpcTrigger, PcanBusDataTriggerBytes.RESTART), null, null, new CommandInfo.Compare(new byte[] { 0x00, 0x01, 0x00 })));
+                        commands.Add(new Command(PCanBusTypicalCommandNames.RESTART_READER, m_RFIDReader.getv4Command(Protocols.iIDv4.CMDGroups.Reader, Protocols.iIDv4.Reader_CMDs.SpcTrigger, PcanBusDataTriggerBytes.RESTART), null, null, new CommandInfo.Compare(new byte[] { 0x00, 0x01, 0x00 })));
                         commands.Add(new Command(PCanBusTypicalCommandNames.NEXT_DEVICE_PBC));
                     }
                 }
@@ -468,7 +468,7 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
                 commands.Add(new Command(
                     PCanBusTypicalCommandNames.SCAN_SCRIPT, 
                     m_RFIDReader.getv4Command(
-                        16, 
+                        Protocols.iIDv4.CMDGroups.Reader, 
                         Protocols.iIDv4.Reader_CMDs.SpcTrigger, 
                         PcanBusDataTriggerBytes.SCAN), 
                     new CommandInfo.MaxWaitTime(2000), 
@@ -674,7 +674,7 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
                     nameData.AddRange(ASCII.ToByteArray(nameParts[1]));
 
                     uint nameAddr = uint.Parse(nameParts[0], NumberStyles.HexNumber);
-                    Command nameCmd = new Command(_udpCMD, ProtocolCommands.getPCanCommand(nameAddr, m_RFIDReader.ConnectionSettings.LocalPCanAddr, ProtocolCommands.get3000Command(0xE2, nameData.ToArray(), true)));
+                    Command nameCmd = new Command(_udpCMD, ProtocolCommands.getPCanCommand(nameAddr, m_RFIDReader.ConnectionSettings.LocalPCanAddr, ProtocolCommands.get3000Command(Protocols.iID3000Pro.CMDbytes.Reader_WriteEEPROM_Ext, nameData.ToArray(), true)));
 
                     CommandResultEventArgs nameResult = m_RFIDReader.SendAndReceive(nameCmd, nameAddr);
                     if (nameResult.Result == 0)

@@ -230,7 +230,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols
                                         {
                                             recvBufCut.Clear();
                                             recvBufCut.AddRange(chkBuf.GetRange(0, (chkBuf[2] + 5)).ToArray());
-                                            if (CheckCRC(3, recvBufCut.ToArray(), null))
+                                            if (CheckCRC(PROTOCOL_2_2, recvBufCut.ToArray(), null))
                                             {
                                                 return recvBufCut.ToArray();
                                             }
@@ -242,7 +242,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols
                                         {
                                             recvBufCut.Clear();
                                             recvBufCut.AddRange(chkBuf.GetRange(0, (chkBuf[2] + 4)).ToArray());
-                                            if (CheckCRC(2, recvBufCut.GetRange(0, recvBufCut.Count - 1).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 1, 1).ToArray()))
+                                            if (CheckCRC(PROTOCOL_2_1, recvBufCut.GetRange(0, recvBufCut.Count - 1).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 1, 1).ToArray()))
                                             {
                                                 return recvBufCut.ToArray();
                                             }
@@ -282,7 +282,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols
                                             {
                                                 return recvBufCut.ToArray();
                                             }
-                                            if (CheckCRC(4, recvBufCut.ToArray(), null))
+                                            if (CheckCRC(PROTOCOL_3_1, recvBufCut.ToArray(), null))
                                             {
                                                 return recvBufCut.ToArray();
                                             }
@@ -320,7 +320,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols
                                                 // Here the two-byte CRC is compared with the
                                                 // trailing bytes explicitly instead of the
                                                 // zero-remainder form.
-                                                if (CheckCRC(3, recvBufCut.GetRange(0, recvBufCut.Count - 2).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 2, 2).ToArray()))
+                                                if (CheckCRC(PROTOCOL_2_2, recvBufCut.GetRange(0, recvBufCut.Count - 2).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 2, 2).ToArray()))
                                                 {
                                                     return recvBufCut.ToArray();
                                                 }
@@ -330,7 +330,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols
                                             {
                                                 recvBufCut.Clear();
                                                 recvBufCut.AddRange(chkBuf.GetRange(1, chkBuf[3] + 4).ToArray());
-                                                if (CheckCRC(2, recvBufCut.GetRange(0, recvBufCut.Count - 1).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 1, 1).ToArray()))
+                                                if (CheckCRC(PROTOCOL_2_1, recvBufCut.GetRange(0, recvBufCut.Count - 1).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 1, 1).ToArray()))
                                                 {
                                                     return recvBufCut.ToArray();
                                                 }
@@ -361,7 +361,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols
                                     {
                                         recvBufCut.Clear();
                                         recvBufCut.AddRange(chkBuf.GetRange(0, chkBuf[0] + 1).ToArray());
-                                        if (CheckCRC(4098, recvBufCut.GetRange(0, recvBufCut.Count - 2).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 2, 2).ToArray()))
+                                        if (CheckCRC(PROTOCOL_HF_1, recvBufCut.GetRange(0, recvBufCut.Count - 2).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 2, 2).ToArray()))
                                         {
                                             return recvBufCut.ToArray();
                                         }
@@ -384,14 +384,14 @@ namespace caltatra.UwpDevTools.Communication.Protocols
 
         #region Check
         /// <summary>
-        /// _prot picks the check: 2 one-byte sum, 3 and 4 CRC16, 4098 CRC16 with swapped byte
-        /// order; anything else fails.
+        /// _prot picks the check: PROTOCOL_2_1 one-byte sum, PROTOCOL_2_2 and PROTOCOL_3_1 CRC16,
+        /// PROTOCOL_HF_1 CRC16 with swapped byte order; anything else fails.
         /// </summary>
         private static bool CheckCRC(int _prot, byte[] _data, byte[] _crc)
         {
             switch (_prot)
             {
-                case 2: // ProtInternal.ProtocolType.STD
+                case PROTOCOL_2_1: // ProtInternal.ProtocolType.STD
                     {
                         byte[] crc = Checksum.GetMOD256(_data);
                         if (crc[0] != _crc[0])
@@ -400,8 +400,8 @@ namespace caltatra.UwpDevTools.Communication.Protocols
                         }
                         break;
                     }
-                case 3: // ProtInternal.ProtocolType.STD_16B
-                case 4: // ProtInternal.ProtocolType.EXT
+                case PROTOCOL_2_2: // ProtInternal.ProtocolType.STD_16B
+                case PROTOCOL_3_1: // ProtInternal.ProtocolType.EXT
                     {
                         byte[] crc = Checksum.GetCRC16(_data);
                         if (_crc != null)
@@ -424,7 +424,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols
                         }
                         break;
                     }
-                case 4098: //ProtInternal.ProtocolType.STD_16BInv
+                case PROTOCOL_HF_1: //ProtInternal.ProtocolType.STD_16BInv
                     {
                         // _crc is read before the null test below, so a null _crc throws here and
                         // the caller's catch turns it into null.

@@ -28,8 +28,8 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
         }
         /// <summary>
         /// UDP is checked before TCP. If both flags are set, TCP wins because it assigns last, and
-        /// in both network cases the serial settings below are skipped. A PortType of 2 selects
-        /// Bluetooth. A negative PortNumber leaves PortName as the bare prefix, for example prefix
+        /// in both network cases the serial settings below are skipped. A PortType of wPT_BLUETOOTH
+        /// selects Bluetooth. A negative PortNumber leaves PortName as the bare prefix, for example prefix
         /// "COM" with number 3 gives "COM3".
         /// </summary>
         public PortControl(ReaderConnectionSettings _rcSettings, bool _isHostV2 = false)
@@ -46,7 +46,7 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
 
             if(m_serialPort==null)
             {
-                if (_rcSettings.PortType == 2)
+                if (_rcSettings.PortType == USB.Constants.wPT_BLUETOOTH)
                 {
                     m_serialPort = new UwpBluetoothPort();
                     m_serialPort.PortName = _rcSettings.PortPrefix;

@@ -41,7 +41,7 @@ namespace caltatra.UwpDevTools.DataStructures.NFC
                 {
                     #region Check if last TLV was Terminator
                     // Tag value 254 is the Terminator TLV, after which nothing more is read.
-                    if (NfcTlvList[NfcTlvList.Count - 1].T == 254)
+                    if (NfcTlvList[NfcTlvList.Count - 1].T == NFC_TLV.T_TerminatorTLV)
                     {
                         return 0;
                     }
@@ -217,7 +217,7 @@ namespace caltatra.UwpDevTools.DataStructures.NFC
             }
 
             // Add Terminator-TLV if not existent in List
-            if (this.NfcTlvList[NfcTlvList.Count - 1].T != 254)
+            if (this.NfcTlvList[NfcTlvList.Count - 1].T != NFC_TLV.T_TerminatorTLV)
             {
                 // Adding the terminator changes NfcTlvList itself, so repeated calls do not add a
                 // second one. This throws if the list is empty.
@@ -239,7 +239,7 @@ namespace caltatra.UwpDevTools.DataStructures.NFC
                     // image is too large.
                     for (int i = NfcTlvList.Count - 1; i >= 0; i--)
                     {
-                        if (NfcTlvList[i].T != 254)
+                        if (NfcTlvList[i].T != NFC_TLV.T_TerminatorTLV)
                         {
                             break;
                         }

@@ -7,9 +7,9 @@ namespace caltatra.UwpDevTools.Communication.Protocols.iID2000
         /// The parameter count is sent as 0 because there are no parameters.
         /// </summary>
         public static byte[] Reader_ReadReaderID(bool _addBTSeqNum)
-        { return ProtocolCommands.get2000Command(0x99, null, _addBTSeqNum); }
+        { return ProtocolCommands.get2000Command(CMDbytes.Reader_ReadReaderID, null, _addBTSeqNum); }
         public static byte[] Reader_SetAutoOff(byte _value, bool _addBTSeqNum)
-        { return ProtocolCommands.get2000Command(0xA5, new byte[] { _value }, _addBTSeqNum); }
+        { return ProtocolCommands.get2000Command(CMDbytes.Reader_SetAutoOff, new byte[] { _value }, _addBTSeqNum); }
         #endregion
     }
 }

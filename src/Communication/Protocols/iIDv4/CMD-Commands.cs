@@ -11,13 +11,13 @@ namespace caltatra.UwpDevTools.Communication.Protocols.iIDv4
     {
         #region Reader commands
         public static byte[] Reader_ReadReaderID()
-        { return ProtocolCommands.getv4Command(0x10, GetReaderInformation, GET); }
+        { return ProtocolCommands.getv4Command(CMDGroups.Reader, GetReaderInformation, GET); }
         /// <summary>
         /// The address is sent as 3 bytes, high to low, so bits above 23 are dropped; for example
         /// 0x01234567 is sent as 23 45 67.
         /// </summary>
         public static byte[] Reader_ReadEEPROM(byte _controller, int _addr, byte _numToRead)
-        { return ProtocolCommands.getv4Command(0x10, ReadWriteConfigEEPROM, new byte[] { GET_byte, _controller, (byte)((_addr & 0x00ff0000) >> 16), (byte)((_addr & 0x0000ff00) >> 8), (byte)((_addr & 0x000000ff) >> 0), _numToRead }); }
+        { return ProtocolCommands.getv4Command(CMDGroups.Reader, ReadWriteConfigEEPROM, new byte[] { GET_byte, _controller, (byte)((_addr & 0x00ff0000) >> 16), (byte)((_addr & 0x0000ff00) >> 8), (byte)((_addr & 0x000000ff) >> 0), _numToRead }); }
         /// <summary>
         /// The parameters are the SET flag, the controller, a 3-byte address, then the data;
         /// _toWrite must not be null.
@@ -31,7 +31,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols.iIDv4
             param.Add((byte)((_addr & 0x0000ff00) >> 8));
             param.Add((byte)((_addr & 0x000000ff) >> 0));
             param.AddRange(_toWrite);
-            return ProtocolCommands.getv4Command(0x10, ReadWriteConfigEEPROM, param.ToArray());
+            return ProtocolCommands.getv4Command(CMDGroups.Reader, ReadWriteConfigEEPROM, param.ToArray());
         }
         #endregion
     }

@@ -89,7 +89,7 @@ namespace caltatra.UwpDevTools.DataStructures.NFC.TLV_Blocks
             {
                 throw new ArgumentException("Not enough bytes to contain a Lock Control TLV");
             }
-            if (_lockControlTlvBytes[0] != 0x01)
+            if (_lockControlTlvBytes[0] != NFC_TLV.T_LockControlTLV)
             {
                 throw new ArgumentException("Bytes do not represent a Lock Control TLV");
             }
@@ -122,7 +122,7 @@ namespace caltatra.UwpDevTools.DataStructures.NFC.TLV_Blocks
         {
             // The three value bytes are written back exactly as read, so a parsed TLV round-trips
             // unchanged.
-            return new byte[] { 0x01, 0x03, Position, Size, PageControl };
+            return new byte[] { NFC_TLV.T_LockControlTLV, 0x03, Position, Size, PageControl };
         }
     }
 }

@@ -78,7 +78,7 @@ namespace caltatra.UwpDevTools.DataStructures.NFC.TLV_Blocks
             {
                 throw new ArgumentException("Not enough bytes to contain a Memory Control TLV");
             }
-            if (_memControlTlvBytes[0] != 0x02)
+            if (_memControlTlvBytes[0] != NFC_TLV.T_MemoryControlTLV)
             {
                 throw new ArgumentException("Bytes do not represent a Memory Control TLV");
             }
@@ -103,7 +103,7 @@ namespace caltatra.UwpDevTools.DataStructures.NFC.TLV_Blocks
         {
             // The three value bytes are written back exactly as read, so a parsed TLV round-trips
             // unchanged.
-            return new byte[] { 0x02, 0x03, Position, Size, PartialPageControl };
+            return new byte[] { NFC_TLV.T_MemoryControlTLV, 0x03, Position, Size, PartialPageControl };
         }
     }
 }
