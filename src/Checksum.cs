@@ -32,7 +32,7 @@ namespace caltatra.UwpDevTools
             {
                 // The mask keeps the running sum within 0..255, so Convert.ToByte cannot overflow
                 // even though the addition is done in int.
-                mod = System.Convert.ToByte((mod + System.Convert.ToByte(_input[i])) & 0xff);
+                mod = System.Convert.ToByte((mod + _input[i]) & 0xff);
             }
 
             // An empty input yields a single 0x00 byte.

@@ -14,8 +14,6 @@ namespace caltatra.UwpDevTools.Cryptography
             if (_dataToEncrypt.Length % 16 != 0)
                 return null;
 
-            byte[] encrypted = null;
-
             // Create a SymmetricKeyAlgorithmProvider object for AES in ECB mode.
             SymmetricKeyAlgorithmProvider symAlgoProvider = SymmetricKeyAlgorithmProvider.OpenAlgorithm(SymmetricAlgorithmNames.AesEcb);
 
@@ -24,18 +22,13 @@ namespace caltatra.UwpDevTools.Cryptography
             CryptographicKey sKey = symAlgoProvider.CreateSymmetricKey(_key.AsBuffer());
 
             // Encrypt the data and convert it back to a byte array.
-            encrypted = CryptographicEngine.Encrypt(sKey, _dataToEncrypt.AsBuffer(), _iv.AsBuffer()).ToArray();
-
-
-            return encrypted;
+            return CryptographicEngine.Encrypt(sKey, _dataToEncrypt.AsBuffer(), _iv.AsBuffer()).ToArray();
         }
 
         public static byte[] Decr128ECB(byte[] _dataToDecrypy, byte[] _key, byte[] _iv)
         {
             if (_dataToDecrypy.Length % 16 != 0)
                 return null;
-
-            byte[] decrypted = null;
 
             // Create a SymmetricKeyAlgorithmProvider object for AES in ECB mode.
             SymmetricKeyAlgorithmProvider symAlgoProvider = SymmetricKeyAlgorithmProvider.OpenAlgorithm(SymmetricAlgorithmNames.AesEcb);
@@ -45,9 +38,7 @@ namespace caltatra.UwpDevTools.Cryptography
             CryptographicKey sKey = symAlgoProvider.CreateSymmetricKey(_key.AsBuffer());
 
             // Decrypt the data and convert it back to a byte array.
-            decrypted = CryptographicEngine.Decrypt(sKey, _dataToDecrypy.AsBuffer(), _iv.AsBuffer()).ToArray();
-
-            return decrypted;
+            return CryptographicEngine.Decrypt(sKey, _dataToDecrypy.AsBuffer(), _iv.AsBuffer()).ToArray();
         }
 
     }

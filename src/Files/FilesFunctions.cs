@@ -31,10 +31,7 @@ namespace caltatra.UwpDevTools.Files
         {
             // Unlike the sync version, errors such as a missing file or a denied access are not
             // caught and reach the caller through the task.
-            StorageFile file = null;
-            file = await StorageFile.GetFileFromPathAsync(_filePath);
-
-            return file;
+            return await StorageFile.GetFileFromPathAsync(_filePath);
         }
         /// <summary>
         /// Gets a file synchronously.
@@ -71,11 +68,7 @@ namespace caltatra.UwpDevTools.Files
         /// <returns>The StorageFile</returns>
         public static async Task<StorageFile> CreateFileAsync(StorageFolder _folder, string _fileName, CreationCollisionOption _creationCollisionOption)
         {
-            StorageFile file = null;
-
-            file = await _folder.CreateFileAsync(_fileName, _creationCollisionOption);
-
-            return file;
+            return await _folder.CreateFileAsync(_fileName, _creationCollisionOption);
         }
         /// <summary>
         /// Creates a file synchronously.
@@ -170,15 +163,11 @@ namespace caltatra.UwpDevTools.Files
         /// <returns>The number of files</returns>
         public static async Task<int> CountFilesAsync(StorageFolder _folder)
         {
-            int files_number = 0;
-
             // The sync overload returns -1 here instead of throwing.
             if (_folder == null)
                 throw new ArgumentNullException();
 
-            files_number = (await GetFilesAsync(_folder)).Count;
-
-            return files_number;
+            return (await GetFilesAsync(_folder)).Count;
         }
         /// <summary>
         /// Gets the number of files in a given folder, asynchronously.
@@ -187,13 +176,9 @@ namespace caltatra.UwpDevTools.Files
         /// <returns>The number of files</returns>
         public static async Task<int> CountFilesAsync(string _path)
         {
-            int files_number = 0;
-
             // The folder lookup is awaited through .Result, so this call blocks until the folder
             // is found before counting starts.
-            files_number = await CountFilesAsync(FoldersFunctions.GetFolderAsync(_path).Result);
-
-            return files_number;
+            return await CountFilesAsync(FoldersFunctions.GetFolderAsync(_path).Result);
         }
         /// <summary>
         /// Gets the number of files in a given folder, synchronously.

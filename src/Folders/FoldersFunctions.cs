@@ -232,7 +232,7 @@ namespace caltatra.UwpDevTools.Folders
             }
             // The recursion makes one timed call per folder. A file or subfolder list that fails or
             // times out is null here and counts as empty.
-            var folders = (List<StorageFolder>)GetFoldersSync(_folder);
+            var folders = GetFoldersSync(_folder);
             foreach (StorageFolder folder in folders ?? new List<StorageFolder>())
             {
                 size += GetDirectorySizeSync(folder);

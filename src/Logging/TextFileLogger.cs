@@ -207,10 +207,7 @@ namespace caltatra.UwpDevTools.Logging
 
                     try 
                     {
-                        if (!(m_fileWriter is null)) 
-                        {
-                            (m_fileWriter as IDisposable)?.Dispose();
-                        }
+                        m_fileWriter?.Dispose();
                     }
                     catch { }
                     
@@ -900,7 +897,7 @@ namespace caltatra.UwpDevTools.Logging
 
                 // The last file is closed, then loses its "_inUse" suffix, or is deleted when it
                 // holds nothing.
-                (m_fileWriter as IDisposable)?.Dispose();
+                m_fileWriter?.Dispose();
                 RenameCurrentFile(writeFlag, m_lastFile_PathAndName);
                 m_lastFile_PathAndName = null;
             }

@@ -32,7 +32,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols
                 List<byte> cmd = new List<byte>();
                 // The first eight bytes are the two PCan addresses; the rest is the command in
                 // ASCII form, decoded, renumbered and encoded back.
-                cmd.AddRange((Converter.ASCII_Bytes.ToByteArray(_PCanCmdBytes.GetRange(8, _PCanCmdBytes.Count - 8).ToArray())));
+                cmd.AddRange(Converter.ASCII_Bytes.ToByteArray(_PCanCmdBytes.GetRange(8, _PCanCmdBytes.Count - 8).ToArray()));
                 _PCanCmdBytes.RemoveRange(8, _PCanCmdBytes.Count - 8);
                 ProtocolCheck.IncrementSeqNum(cmd);
                 _PCanCmdBytes.AddRange(ASCII_Bytes.FromByteArray(cmd.ToArray()));
@@ -249,7 +249,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols
             if (_data.Length<8) throw new Exception("Not enough data in response!!");
             // Bytes 0..3 are read big-endian; for 0x01,0x10,0xFF,0x00 this gives 0x0110FF00, the
             // default remote address.
-            return Convert.ToUInt32((_data[0] * 0x01000000U) + (_data[1] * 0x00010000U) + (_data[2] * 0x00000100U) + (_data[3] * 0x00000001U));
+            return (_data[0] * 0x01000000U) + (_data[1] * 0x00010000U) + (_data[2] * 0x00000100U) + (_data[3] * 0x00000001U);
         }
 
         /// <summary>
@@ -262,7 +262,7 @@ namespace caltatra.UwpDevTools.Communication.Protocols
             if (_data.Length < 8) throw new Exception("Not enough data in response!!");
             // Bytes 4..7 are read the same way, in unsigned arithmetic so a first byte of 0x80 or more
             // does not overflow.
-            return Convert.ToUInt32((_data[4] * 0x01000000U) + (_data[5] * 0x00010000U) + (_data[6] * 0x00000100U) + (_data[7] * 0x00000001U));
+            return (_data[4] * 0x01000000U) + (_data[5] * 0x00010000U) + (_data[6] * 0x00000100U) + (_data[7] * 0x00000001U);
         }
 
         /// <summary>

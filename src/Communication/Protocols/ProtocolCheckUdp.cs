@@ -194,7 +194,6 @@ namespace caltatra.UwpDevTools.Communication.Protocols
             {
                 if (!ReceivedEOF(_data))
                     return null;
-                string bytesToString = ASCII.FromByteArray(_data);
                 if (GetDestinationAddr(_data).ToString().CompareTo(_localIpAddr) != 0)
                     return null;
                 if (GetSourceAddr(_data).ToString().CompareTo(_remoteIpAddr) != 0)

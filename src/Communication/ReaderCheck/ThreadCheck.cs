@@ -564,7 +564,7 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck
                 }
                 if (_isUdp)
                 {
-                    return Protocols.ProtocolCheckUdp.GetAnswer(_data, true, false, m_reqInfo.LocalIP, Convert.ToInt32(m_reqInfo.LocalPort), m_reqInfo.RemoteIP, Convert.ToInt32(m_reqInfo.RemotePort), m_reqInfo.PCanRemote & 0xFFFF00FF, m_reqInfo.PCanRemote);
+                    return Protocols.ProtocolCheckUdp.GetAnswer(_data, true, false, m_reqInfo.LocalIP, m_reqInfo.LocalPort, m_reqInfo.RemoteIP, m_reqInfo.RemotePort, m_reqInfo.PCanRemote & 0xFFFF00FF, m_reqInfo.PCanRemote);
                 }
                 List<byte> tmpFrame = new List<byte>();
                 while (data.Count > 0)

@@ -252,38 +252,31 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
 
         public override async Task OpenAsync()
         {
+            m_RfcommDeviceService = await GetRfcommDeviceServiceFromNameAsync(PortName);
+
+            // As in Open, a missing service ends the call without an exception.
+            if (m_RfcommDeviceService == null) return;
+
+            m_BtDevice = m_RfcommDeviceService.Device;
+
+            this.m_Socket = new StreamSocket();
+
             try
             {
-                m_RfcommDeviceService = await GetRfcommDeviceServiceFromNameAsync(PortName);
-
-                // As in Open, a missing service ends the call without an exception.
-                if (m_RfcommDeviceService == null) return;
-
-                m_BtDevice = m_RfcommDeviceService.Device;
-
-                this.m_Socket = new StreamSocket();
-
-                try
-                {
-                    await m_Socket.ConnectAsync(m_RfcommDeviceService.ConnectionHostName, m_RfcommDeviceService.ConnectionServiceName, SocketProtectionLevel.BluetoothEncryptionAllowNullAuthentication);
-                }
-                catch (Exception e)
-                {
-                    Close();
-                    throw e;
-                }
-
-                if (this.m_Socket == null)
-                {
-                    throw new Exception("Bluetooth Communication Port cannot be opened");
-                }
-
-                InitializeBluetoothPort();
+                await m_Socket.ConnectAsync(m_RfcommDeviceService.ConnectionHostName, m_RfcommDeviceService.ConnectionServiceName, SocketProtectionLevel.BluetoothEncryptionAllowNullAuthentication);
             }
             catch (Exception e)
             {
+                Close();
                 throw e;
             }
+
+            if (this.m_Socket == null)
+            {
+                throw new Exception("Bluetooth Communication Port cannot be opened");
+            }
+
+            InitializeBluetoothPort();
         }
 
 
@@ -323,52 +316,45 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
             m_Dispose = false;
 
             // Start the background reading task
-            try
+            // The loop runs until Close sets m_Dispose or a reopen replaces its reader;
+            // LoadAsync(1) with Partial options completes as soon as at least one byte arrives,
+            // so m_AvailableToRead tracks what the reader has buffered without consuming it.
+            DataReader loopReader = m_DataReader;
+            Task task = Task.Factory.StartNew(async () =>
             {
-                // The loop runs until Close sets m_Dispose or a reopen replaces its reader;
-                // LoadAsync(1) with Partial options completes as soon as at least one byte arrives,
-                // so m_AvailableToRead tracks what the reader has buffered without consuming it.
-                DataReader loopReader = m_DataReader;
-                Task task = Task.Factory.StartNew(async () =>
+                while (m_Dispose == false && m_DataReader == loopReader)
                 {
-                    while (m_Dispose == false && m_DataReader == loopReader)
+                    try
                     {
-                        try
+                        if (this.m_DataReader != null)
+                        {
+                            await m_DataReader.LoadAsync(1);
+                        }
+                    }
+                    catch
+                    {
+                        ;
+                    }
+
+                    try
+                    {
+                        lock (m_ReadLock)
                         {
                             if (this.m_DataReader != null)
                             {
-                                await m_DataReader.LoadAsync(1);
+                                this.m_AvailableToRead = m_DataReader.UnconsumedBufferLength;
                             }
-                        }
-                        catch
-                        {
-                            ;
-                        }
-
-                        try
-                        {
-                            lock (m_ReadLock)
+                            else
                             {
-                                if (this.m_DataReader != null)
-                                {
-                                    this.m_AvailableToRead = m_DataReader.UnconsumedBufferLength;
-                                }
-                                else
-                                {
-                                    this.m_AvailableToRead = 0;
-                                }
+                                this.m_AvailableToRead = 0;
                             }
                         }
-                        catch
-                        {;}
                     }
-                },
-                    TaskCreationOptions.LongRunning);
-            }
-            catch (Exception e)
-            {
-                throw e;
-            }
+                    catch
+                    {;}
+                }
+            },
+                TaskCreationOptions.LongRunning);
 
         }
 
@@ -466,34 +452,27 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
                 
                 this.m_DataWriter.WriteBytes(tempBuffer);
 
+                // StoreAsync flushes the buffered bytes; the wait is capped at 1 second, and
+                // any failure or timeout becomes a generic "Error writing data." exception.
+                Task<UInt32> sendTask = Task.Run(async () => { return await this.m_DataWriter.StoreAsync(); });
+
                 try
                 {
-                    // StoreAsync flushes the buffered bytes; the wait is capped at 1 second, and
-                    // any failure or timeout becomes a generic "Error writing data." exception.
-                    Task<UInt32> sendTask = Task.Run(async () => { return await this.m_DataWriter.StoreAsync(); });
-
-                    try
+                    if (sendTask.Wait(TimeSpan.FromSeconds(1)) == false)
                     {
-                        if (sendTask.Wait(TimeSpan.FromSeconds(1)) == false)
-                        {
-                            throw new TimeoutException("Data could not be written in 1 second!");
-                        }
-                    }
-                    catch (Exception e)
-                    {
-                        throw new Exception("Error writing data.");
-                    }
-
-                    // A short store is reported as a timeout; for example, storing 6 of 8 bytes
-                    // throws even though 6 were sent.
-                    if(sendTask.Result != count)
-                    {
-                        throw new TimeoutException("Not all bytes could be written.");
+                        throw new TimeoutException("Data could not be written in 1 second!");
                     }
                 }
                 catch (Exception e)
                 {
-                    throw e;
+                    throw new Exception("Error writing data.");
+                }
+
+                // A short store is reported as a timeout; for example, storing 6 of 8 bytes
+                // throws even though 6 were sent.
+                if(sendTask.Result != count)
+                {
+                    throw new TimeoutException("Not all bytes could be written.");
                 }
             }
         }

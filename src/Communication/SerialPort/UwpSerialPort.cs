@@ -330,18 +330,11 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
 
         public override void Open() 
         {
-            try
-            {
-                // Blocks without a time limit until the device lookup finishes. Task.Wait wraps
-                // failures in an AggregateException, which is rethrown as is.
-                var task = Task.Run(async () => await SerialDevice.FromIdAsync(PortName));
-                task.Wait();
-                m_SerialPort = task.Result;
-            }
-            catch (Exception ex)
-            {
-                throw ex;
-            }
+            // Blocks without a time limit until the device lookup finishes. Task.Wait wraps
+            // failures in an AggregateException, which reaches the caller as is.
+            var task = Task.Run(async () => await SerialDevice.FromIdAsync(PortName));
+            task.Wait();
+            m_SerialPort = task.Result;
 
             // FromIdAsync returns null rather than throwing when the id is unknown or access is
             // refused, so null is turned into an exception here.
@@ -417,56 +410,49 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
             m_Dispose = false;
 
             //start a receiver thread to buffer incomming data
-            try
+            // Background receive loop: each pass waits for at least one more byte (Partial
+            // stream options let LoadAsync return early) and then publishes the total
+            // unconsumed count, which is what BytesToRead and Read rely on. It runs until
+            // Close sets m_Dispose or a reopen replaces its reader; exceptions from a disposed
+            // reader are swallowed so the loop can exit on its next check.
+            DataReader loopReader = m_DataReader;
+            _ = Task.Factory.StartNew(async () =>
             {
-                // Background receive loop: each pass waits for at least one more byte (Partial
-                // stream options let LoadAsync return early) and then publishes the total
-                // unconsumed count, which is what BytesToRead and Read rely on. It runs until
-                // Close sets m_Dispose or a reopen replaces its reader; exceptions from a disposed
-                // reader are swallowed so the loop can exit on its next check.
-                DataReader loopReader = m_DataReader;
-                _ = Task.Factory.StartNew(async () =>
+                while (m_Dispose == false && m_DataReader == loopReader)
                 {
-                    while (m_Dispose == false && m_DataReader == loopReader)
+                    try
                     {
-                        try
+                        if (m_DataReader != null)
+                        {
+                            await m_DataReader.LoadAsync(1);
+                        }
+
+                    }
+                    catch (Exception ){}
+
+
+                    try
+                    {
+                        lock (m_ReadLock)
                         {
                             if (m_DataReader != null)
                             {
-                                await m_DataReader.LoadAsync(1);
+                                // UnconsumedBufferLength counts bytes loaded but not yet read, so
+                                // it can only drop when Read consumes them, which is why Read also
+                                // refreshes it after reading.
+                                m_AvailableToRead = m_DataReader.UnconsumedBufferLength;
                             }
-
-                        }
-                        catch (Exception ){}
-
-
-                        try
-                        {
-                            lock (m_ReadLock)
+                            else
                             {
-                                if (m_DataReader != null)
-                                {
-                                    // UnconsumedBufferLength counts bytes loaded but not yet read, so
-                                    // it can only drop when Read consumes them, which is why Read also
-                                    // refreshes it after reading.
-                                    m_AvailableToRead = m_DataReader.UnconsumedBufferLength;
-                                }
-                                else
-                                {
-                                    m_AvailableToRead = 0;
-                                }
+                                m_AvailableToRead = 0;
                             }
                         }
-                        catch (Exception ){}
-
                     }
+                    catch (Exception ){}
 
-                }, TaskCreationOptions.LongRunning); //LongRunning to advice not to use a thread from threadpool !
-            }
-            catch (Exception ex)
-            {
-                throw ex;
-            }
+                }
+
+            }, TaskCreationOptions.LongRunning); //LongRunning to advice not to use a thread from threadpool !
         }
 
         public override void Close() 
@@ -561,34 +547,27 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
                 // inserts the data into the buffer
                 m_DataWriter.WriteBytes(dataArray);
 
+                // transport the buffer out the serial line
+                var task = Task.Run(async () => await m_DataWriter.StoreAsync());
                 try
                 {
-                    // transport the buffer out the serial line
-                    var task = Task.Run(async () => await m_DataWriter.StoreAsync());
-                    try
+                    // StoreAsync sends the buffered bytes and gets 1 second. A timeout or a
+                    // failed store is reported as the same generic "Error writing data."
+                    // exception.
+                    if (task.Wait(TimeSpan.FromSeconds(1)) == false)
                     {
-                        // StoreAsync sends the buffered bytes and gets 1 second. A timeout or a
-                        // failed store is reported as the same generic "Error writing data."
-                        // exception.
-                        if (task.Wait(TimeSpan.FromSeconds(1)) == false)
-                        {
-                            throw new TimeoutException("Data could not be written in 1 second!");
-                        }
-                    }
-                    catch (Exception )
-                    {
-                        throw new Exception("Error writing data.");
-                    }
-
-                    // check: number of written bytes = count request - normally the timeout would throw an exception before the check!
-                    if (task.Result != count)
-                    {
-                        throw new TimeoutException("Not all bytes could be written.");
+                        throw new TimeoutException("Data could not be written in 1 second!");
                     }
                 }
-                catch (Exception ex)
+                catch (Exception )
                 {
-                    throw ex;
+                    throw new Exception("Error writing data.");
+                }
+
+                // check: number of written bytes = count request - normally the timeout would throw an exception before the check!
+                if (task.Result != count)
+                {
+                    throw new TimeoutException("Not all bytes could be written.");
                 }
             }
         }

@@ -69,7 +69,7 @@ namespace caltatra.UwpDevTools.DataStructures.NFC
                 // length.
                 if(_tlvBytes[1] < 0xFF)
                 {
-                    L = (int)_tlvBytes[1];
+                    L = _tlvBytes[1];
                 }
                 else
                 {
@@ -213,7 +213,7 @@ namespace caltatra.UwpDevTools.DataStructures.NFC
                     }
                     else
                     {
-                        _byteStream.Add((byte)0xFF);
+                        _byteStream.Add(0xFF);
                         _byteStream.Add((byte)((L & 0xFF00) >> 8));
                         _byteStream.Add((byte)(L & 0xFF));
                     }
@@ -304,7 +304,7 @@ namespace caltatra.UwpDevTools.DataStructures.NFC
                     }
 
                     // Removes the whole TLV, header included, to move to the next one.
-                    _totalDataToProcess.RemoveRange(0, (int)_retVal[_retVal.Count - 1].TotalByteLength);
+                    _totalDataToProcess.RemoveRange(0, _retVal[_retVal.Count - 1].TotalByteLength);
                 }
                 catch(ArgumentException)
                 {

@@ -712,8 +712,8 @@ namespace caltatra.UwpDevTools.HostControl.Visualization
             {
                 List<LedOperationBase> opListRemove = new List<LedOperationBase>();
 
-                opListRemove.AddRange(_opList.GetRange(0, _opList.Count - ( 4 )));
-                _opList.RemoveRange(0, _opList.Count - ( 4 ));
+                opListRemove.AddRange(_opList.GetRange(0, _opList.Count - 4));
+                _opList.RemoveRange(0, _opList.Count - 4);
 
                 bool response = _opList[_opList.Count - 1] is LedOp_Toggle;
 

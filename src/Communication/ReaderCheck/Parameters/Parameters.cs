@@ -163,7 +163,7 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck.Parameters
 					answer.RemoveRange(0, 10);
 					// The ID is built from two ASCII digit bytes; '1' and '2' give (50-48) +
 					// (49-48)*256 = 258.
-					result.ReaderID = (((answer[32] - 48) + (((answer[31] - 48) * 256)))) & 0xffff;
+					result.ReaderID = ((answer[32] - 48) + (answer[31] - 48) * 256) & 0xffff;
 					result.Protocol = Constants.PROT_CAEN;
 					result.Baudrate = 115200;
 					Tracer.WriteLine("CAEN Reader detected");
@@ -177,13 +177,13 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck.Parameters
 							// When the top two bits of byte 7 are 10, the ID uses three
 							// little-endian bytes; otherwise it uses two. Bytes 02 01 05 give
 							// 0x050102 or 0x0102.
-							if ((answer[7] & 0xC0) == (byte)0x80)
+							if ((answer[7] & 0xC0) == 0x80)
 							{
-								result.ReaderID = result.ReaderID = answer[2] * 65536 + answer[1] * 256 + answer[0];
+								result.ReaderID = answer[2] * 65536 + answer[1] * 256 + answer[0];
 							}
 							else
 							{
-								result.ReaderID = result.ReaderID = answer[1] * 256 + answer[0];
+								result.ReaderID = answer[1] * 256 + answer[0];
 							}
 							result.Protocol = Constants.PROT_2000;
 							// A frequency of 255 is replaced by wFREQU_1356.
@@ -196,13 +196,13 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck.Parameters
 							break;
 						case Constants.PROT_3000:
 						default:
-							if ((answer[7] & 0xC0) == (byte)0x80)
+							if ((answer[7] & 0xC0) == 0x80)
 							{
-								result.ReaderID = result.ReaderID = answer[2] * 65536 + answer[1] * 256 + answer[0];
+								result.ReaderID = answer[2] * 65536 + answer[1] * 256 + answer[0];
 							}
 							else
 							{
-								result.ReaderID = result.ReaderID = answer[1] * 256 + answer[0];
+								result.ReaderID = answer[1] * 256 + answer[0];
 							}
 							result.Protocol = Constants.PROT_3000;
 							if (_freq == 255)
@@ -217,13 +217,13 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck.Parameters
 				case 2://V4 Protocol Starts with 0xFF
 					answer.RemoveRange(0, 5);
 					answer.RemoveRange(answer.Count - 2, 2);
-					if ((answer[7] & 0xC0) == (byte)0x80)
+					if ((answer[7] & 0xC0) == 0x80)
 					{
-						result.ReaderID = result.ReaderID = answer[2] * 65536 + answer[1] * 256 + answer[0];
+						result.ReaderID = answer[2] * 65536 + answer[1] * 256 + answer[0];
 					}
 					else
 					{
-						result.ReaderID = result.ReaderID = answer[1] * 256 + answer[0];
+						result.ReaderID = answer[1] * 256 + answer[0];
 					}
 					result.Protocol = Constants.PROT_V4;
 					result.Baudrate = 57600;
@@ -233,13 +233,13 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck.Parameters
 				default://LEGIC Protocol Starts with STD_ACK
 					answer.RemoveRange(0, 5);
 					answer.RemoveRange(answer.Count - 2, 2);
-					if ((answer[7] & 0xC0) == (byte)0x80)
+					if ((answer[7] & 0xC0) == 0x80)
 					{
-						result.ReaderID = result.ReaderID = answer[2] * 65536 + answer[1] * 256 + answer[0];
+						result.ReaderID = answer[2] * 65536 + answer[1] * 256 + answer[0];
 					}
 					else
 					{
-						result.ReaderID = result.ReaderID = answer[1] * 256 + answer[0];
+						result.ReaderID = answer[1] * 256 + answer[0];
 					}
 					result.Protocol = Constants.PROT_LEGIC;
 					if (_freq == 255)
