@@ -178,27 +178,25 @@ namespace caltatra.UwpDevTools.DataStructures
                     return null;
                 }
 
+                _retMsg.m_ReicevedString = _source;
+                _retMsg.ReceiverAddress = _strSplitted[0];
+                _retMsg.SenderAddress = _strSplitted[1];
+                _retMsg.SenderPortStr = _strSplitted[2];
+                _retMsg.ReceiverPortStr = _strSplitted[3];
+                _retMsg.CmdStr = _strSplitted[4];
+                _retMsg.PacketLengthStr = _strSplitted[5];
+                _retMsg.UDP_DataStr = _strSplitted[6];
+                _retMsg.TimestampStr = _strSplitted[7];
+
+                // Fields after the eighth are kept unparsed in AdditionalsStr; with exactly
+                // eight fields it stays null.
+                if (_strSplitted.Length > 8)
                 {
-                    _retMsg.m_ReicevedString = _source;
-                    _retMsg.ReceiverAddress = _strSplitted[0];
-                    _retMsg.SenderAddress = _strSplitted[1];
-                    _retMsg.SenderPortStr = _strSplitted[2];
-                    _retMsg.ReceiverPortStr = _strSplitted[3];
-                    _retMsg.CmdStr = _strSplitted[4];
-                    _retMsg.PacketLengthStr = _strSplitted[5];
-                    _retMsg.UDP_DataStr = _strSplitted[6];
-                    _retMsg.TimestampStr = _strSplitted[7];
+                    _retMsg.AdditionalsStr = new string[_strSplitted.Length - 8];
 
-                    // Fields after the eighth are kept unparsed in AdditionalsStr; with exactly
-                    // eight fields it stays null.
-                    if (_strSplitted.Length > 8)
+                    for (int i = 0; i < _retMsg.AdditionalsStr.Length; i++)
                     {
-                        _retMsg.AdditionalsStr = new string[_strSplitted.Length - 8];
-
-                        for (int i = 0; i < _retMsg.AdditionalsStr.Length; i++)
-                        {
-                            _retMsg.AdditionalsStr[i] = _strSplitted[8 + i];
-                        }
+                        _retMsg.AdditionalsStr[i] = _strSplitted[8 + i];
                     }
                 }
 

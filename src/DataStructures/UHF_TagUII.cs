@@ -80,15 +80,13 @@ namespace caltatra.UwpDevTools.DataStructures
                 }
             }
 
-            {
-                List<byte> _dataList = new List<byte>();
-                _dataList.AddRange(_data);
-                // Everything after PC and XPC words is the UII; exactly 2 bytes gives an empty
-                // UII.
-                _dataList.RemoveRange(0, _idx);
+            List<byte> _dataList = new List<byte>();
+            _dataList.AddRange(_data);
+            // Everything after PC and XPC words is the UII; exactly 2 bytes gives an empty
+            // UII.
+            _dataList.RemoveRange(0, _idx);
 
-                UII = _dataList.ToArray();
-            }
+            UII = _dataList.ToArray();
         }
 
         public bool IsUID

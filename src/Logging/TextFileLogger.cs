@@ -200,144 +200,128 @@ namespace caltatra.UwpDevTools.Logging
         /// </summary>
         bool SetNewWriter(bool _previousFileWritten) 
         {
+            try
             {
-                try
+                // 1. Dispose old writer
+
+                try 
                 {
-                    // 1. Dispose old writer
-
-                    try 
-                    {
-                        m_fileWriter?.Dispose();
-                    }
-                    catch { }
+                    m_fileWriter?.Dispose();
+                }
+                catch { }
                     
-                    // 2. Rename old file, if written -> remove ending _inUse
+                // 2. Rename old file, if written -> remove ending _inUse
 
-                    if (RenameCurrentFile(_previousFileWritten, m_lastFile_PathAndName))
+                if (RenameCurrentFile(_previousFileWritten, m_lastFile_PathAndName))
+                {
+                    m_lastFile_PathAndName = null;
+                }
+
+                // 3. Set Log Path
+
+                if (this.LogToExternalDrive)
+                {
+                    StorageFolder removableStorage = caltatra.UwpDevTools.Folders.SpecialFolders.RemovableRoot;
+                    if (removableStorage is null)
                     {
-                        m_lastFile_PathAndName = null;
+                        return false;
                     }
 
-                    // 3. Set Log Path
-
-                    if (this.LogToExternalDrive)
+                    if (!(FoldersFunctions.Exists(SelectedPath, removableStorage)))
                     {
-                        StorageFolder removableStorage = caltatra.UwpDevTools.Folders.SpecialFolders.RemovableRoot;
-                        if (removableStorage is null)
+                        if (!FoldersFunctions.Create(SelectedPath, removableStorage))
                         {
                             return false;
                         }
-
-                        if (!(FoldersFunctions.Exists(SelectedPath, removableStorage)))
-                        {
-                            if (!FoldersFunctions.Create(SelectedPath, removableStorage))
-                            {
-                                return false;
-                            }
-                        }
-
-                        m_currentLoggingPath = removableStorage.Path;
-
-                        if (!m_currentLoggingPath.EndsWith(@"\")) m_currentLoggingPath += @"\";
-                        m_currentLoggingPath += SelectedPath;
                     }
-                    else if (!IsLocalRelativePath)                        
-                    {
-                        if (!(FoldersFunctions.Exists(SelectedPath)))
-                        {
-                            if (!FoldersFunctions.Create(SelectedPath))
-                            {
-                                return false;
-                            }
-                        }
 
-                        m_currentLoggingPath = SelectedPath;
-                    }
-                    else
+                    m_currentLoggingPath = removableStorage.Path;
+
+                    if (!m_currentLoggingPath.EndsWith(@"\")) m_currentLoggingPath += @"\";
+                    m_currentLoggingPath += SelectedPath;
+                }
+                else if (!IsLocalRelativePath)                        
+                {
+                    if (!(FoldersFunctions.Exists(SelectedPath)))
                     {
-                        StorageFolder appFolder = caltatra.UwpDevTools.Folders.SpecialFolders.ApplicationData;
-                        if (appFolder is null)
+                        if (!FoldersFunctions.Create(SelectedPath))
                         {
                             return false;
                         }
-
-                        if (!(FoldersFunctions.Exists(SelectedPath, appFolder)))
-                        {
-                            if (!FoldersFunctions.Create(SelectedPath, appFolder))
-                            {
-                                return false;
-                            }
-                        }
-
-                        m_currentLoggingPath = appFolder.Path;
-
-                        if (!m_currentLoggingPath.EndsWith(@"\")) m_currentLoggingPath += @"\";
-                        m_currentLoggingPath += SelectedPath;
                     }
 
-                    // 4. Check for Max Size of Folder -> Delete the oldest file
-
-                    if (Folder_MAXSIZE > 0 && FoldersFunctions.GetDirectorySizeSync(m_currentLoggingPath) >= Folder_MAXSIZE)
+                    m_currentLoggingPath = SelectedPath;
+                }
+                else
+                {
+                    StorageFolder appFolder = caltatra.UwpDevTools.Folders.SpecialFolders.ApplicationData;
+                    if (appFolder is null)
                     {
-                        if (Folder_OverwriteWhenFull)
+                        return false;
+                    }
+
+                    if (!(FoldersFunctions.Exists(SelectedPath, appFolder)))
+                    {
+                        if (!FoldersFunctions.Create(SelectedPath, appFolder))
                         {
-                            // Deletes one oldest item per pass and measures the folder again, so
-                            // it stops as soon as the size is at or below Folder_MAXSIZE. The
-                            // outer check uses ">=" while this loop uses ">", so a folder exactly
-                            // at the limit passes without deleting anything. If nothing deletable
-                            // is left, the folder counts as full and false is returned.
-                            while (FoldersFunctions.GetDirectorySizeSync(m_currentLoggingPath) > Folder_MAXSIZE)
+                            return false;
+                        }
+                    }
+
+                    m_currentLoggingPath = appFolder.Path;
+
+                    if (!m_currentLoggingPath.EndsWith(@"\")) m_currentLoggingPath += @"\";
+                    m_currentLoggingPath += SelectedPath;
+                }
+
+                // 4. Check for Max Size of Folder -> Delete the oldest file
+
+                if (Folder_MAXSIZE > 0 && FoldersFunctions.GetDirectorySizeSync(m_currentLoggingPath) >= Folder_MAXSIZE)
+                {
+                    if (Folder_OverwriteWhenFull)
+                    {
+                        // Deletes one oldest item per pass and measures the folder again, so
+                        // it stops as soon as the size is at or below Folder_MAXSIZE. The
+                        // outer check uses ">=" while this loop uses ">", so a folder exactly
+                        // at the limit passes without deleting anything. If nothing deletable
+                        // is left, the folder counts as full and false is returned.
+                        while (FoldersFunctions.GetDirectorySizeSync(m_currentLoggingPath) > Folder_MAXSIZE)
+                        {
+                            if (m_dispose) return false;
+
+                            List<string> filesToCheck = new List<string>();
+
+                            if (FolderNewEachDay)
                             {
-                                if (m_dispose) return false;
+                                List<string> folders = FoldersFunctions.GetDirectoryNamesSync(m_currentLoggingPath);
+                                // Day folders are named "yyyy_MM_dd" and file names start with
+                                // a sortable timestamp, so an ordinal sort puts the oldest
+                                // first and index 0 is the one to delete.
+                                folders.Sort();
 
-                                List<string> filesToCheck = new List<string>();
-
-                                if (FolderNewEachDay)
+                                if (folders.Count > 0)
                                 {
-                                    List<string> folders = FoldersFunctions.GetDirectoryNamesSync(m_currentLoggingPath);
-                                    // Day folders are named "yyyy_MM_dd" and file names start with
-                                    // a sortable timestamp, so an ordinal sort puts the oldest
-                                    // first and index 0 is the one to delete.
-                                    folders.Sort();
+                                    string folderStr = folders[0];
+                                    filesToCheck.AddRange(FilesFunctions.GetFileNames(m_currentLoggingPath + folderStr, @"*" + FileExtension, false));
+                                    filesToCheck.Sort();
 
-                                    if (folders.Count > 0)
+                                    if (filesToCheck.Count > 0)
                                     {
-                                        string folderStr = folders[0];
-                                        filesToCheck.AddRange(FilesFunctions.GetFileNames(m_currentLoggingPath + folderStr, @"*" + FileExtension, false));
-                                        filesToCheck.Sort();
-
-                                        if (filesToCheck.Count > 0)
-                                        {
-                                            File.Delete(m_currentLoggingPath + folderStr + @"\" + filesToCheck[0]);
-                                        }
-                                        else
-                                        {
-                                            // An empty oldest day folder is removed whole so the
-                                            // next pass moves on to the following day.
-                                            Directory.Delete(m_currentLoggingPath + folderStr, true);
-                                        }
+                                        File.Delete(m_currentLoggingPath + folderStr + @"\" + filesToCheck[0]);
                                     }
                                     else
                                     {
-                                        // With day folders enabled but none present, any file in
-                                        // the root is a candidate, not only those with
-                                        // FileExtension.
-                                        filesToCheck.AddRange(FilesFunctions.GetFileNames(m_currentLoggingPath, @"*.*", false));
-                                        filesToCheck.Sort();
-
-                                        if (filesToCheck.Count > 0)
-                                        {
-                                            File.Delete(m_currentLoggingPath + filesToCheck[0]);
-                                        }
-                                        else
-                                        {
-                                            return false;
-                                        }
+                                        // An empty oldest day folder is removed whole so the
+                                        // next pass moves on to the following day.
+                                        Directory.Delete(m_currentLoggingPath + folderStr, true);
                                     }
                                 }
                                 else
                                 {
-                                    filesToCheck.AddRange(FilesFunctions.GetFileNames(m_currentLoggingPath, @"*" + FileExtension, false));
+                                    // With day folders enabled but none present, any file in
+                                    // the root is a candidate, not only those with
+                                    // FileExtension.
+                                    filesToCheck.AddRange(FilesFunctions.GetFileNames(m_currentLoggingPath, @"*.*", false));
                                     filesToCheck.Sort();
 
                                     if (filesToCheck.Count > 0)
@@ -350,99 +334,113 @@ namespace caltatra.UwpDevTools.Logging
                                     }
                                 }
                             }
+                            else
+                            {
+                                filesToCheck.AddRange(FilesFunctions.GetFileNames(m_currentLoggingPath, @"*" + FileExtension, false));
+                                filesToCheck.Sort();
 
-                        }
-                        else
-                        {
-                            return false;
-                        }
-                    }
-
-                    // Local time sets both the day used for the daily rollover check and the
-                    // timestamp in the file name, whereas m_fileStartTime_UTC is kept in UTC for
-                    // the duration limit.
-                    DateTime now = DateTime.Now;
-                    m_currentDay = now.Day;
-
-                    // 5. Create Sub-Folder (Each new day)
-
-                    string filePath;
-
-                    if (FolderNewEachDay)
-                    {                     
-                        string subFolder = m_currentLoggingPath + string.Format(@"{0}\", now.ToString("yyyy_MM_dd"));
-                        if (!FoldersFunctions.Exists(subFolder))
-                        {
-                            FoldersFunctions.Create(subFolder);
+                                if (filesToCheck.Count > 0)
+                                {
+                                    File.Delete(m_currentLoggingPath + filesToCheck[0]);
+                                }
+                                else
+                                {
+                                    return false;
+                                }
+                            }
                         }
 
-                        // FileNameStrFormat takes the timestamp as {0}; the "_inUse" suffix marks
-                        // the file as still open until RenameCurrentFile strips it.
-                        filePath = subFolder + string.Format(FileNameStrFormat + FileExtension, now.ToString(FileDateTimeStrFormat)) + @"_inUse";
                     }
                     else
                     {
-                        filePath = m_currentLoggingPath + string.Format(FileNameStrFormat + FileExtension, now.ToString(FileDateTimeStrFormat))  + @"_inUse";
-                    }
-
-                    // A name already taken (two new files within one step of the time format) gets
-                    // a number before its extension.
-                    string takenPath = filePath;
-                    for (int n = 1; File.Exists(filePath) || File.Exists(filePath.Substring(0, filePath.LastIndexOf("_inUse"))); n++)
-                        filePath = takenPath.Insert(takenPath.LastIndexOf(FileExtension + "_inUse"), "_" + n);
-
-                    // 6. Create File
-
-                    try
-                    {
-                        m_fileStream = new FileStream(filePath, FileMode.Create);
-                    }
-                    catch (Exception)
-                    {
-                        // A half-created file is removed so a failed open leaves no stray "_inUse"
-                        // file behind.
-                        if (FilesFunctions.Exists(filePath))
-                        {
-                            File.Delete(filePath);
-                        }
-
                         return false;
                     }
+                }
 
-                    m_lastFile_PathAndName = filePath;
+                // Local time sets both the day used for the daily rollover check and the
+                // timestamp in the file name, whereas m_fileStartTime_UTC is kept in UTC for
+                // the duration limit.
+                DateTime now = DateTime.Now;
+                m_currentDay = now.Day;
 
-                    // 7. Create Writer
+                // 5. Create Sub-Folder (Each new day)
 
-                    m_fileWriter = new StreamWriter(m_fileStream, Encoding.UTF8) 
+                string filePath;
+
+                if (FolderNewEachDay)
+                {                     
+                    string subFolder = m_currentLoggingPath + string.Format(@"{0}\", now.ToString("yyyy_MM_dd"));
+                    if (!FoldersFunctions.Exists(subFolder))
                     {
-                        AutoFlush = true
-                    };
-
-                    // The info block is emitted only when GeneralInfo is set, followed by one
-                    // blank line that separates it from the header and the log lines.
-                    if (GeneralInfo != null)
-                    {
-                        foreach (string generalInfoLine in GeneralInfoLines)
-                        {
-                            m_fileWriter.WriteLine(generalInfoLine);
-                        }
-
-                        m_fileWriter.WriteLine(string.Empty);
+                        FoldersFunctions.Create(subFolder);
                     }
 
-                    if (HeaderOfEachFile.Length > 0)
-                    {
-                        m_fileWriter.WriteLine(HeaderOfEachFile);
-                    }
+                    // FileNameStrFormat takes the timestamp as {0}; the "_inUse" suffix marks
+                    // the file as still open until RenameCurrentFile strips it.
+                    filePath = subFolder + string.Format(FileNameStrFormat + FileExtension, now.ToString(FileDateTimeStrFormat)) + @"_inUse";
+                }
+                else
+                {
+                    filePath = m_currentLoggingPath + string.Format(FileNameStrFormat + FileExtension, now.ToString(FileDateTimeStrFormat))  + @"_inUse";
+                }
 
-                    m_fileWriter.Flush();
+                // A name already taken (two new files within one step of the time format) gets
+                // a number before its extension.
+                string takenPath = filePath;
+                for (int n = 1; File.Exists(filePath) || File.Exists(filePath.Substring(0, filePath.LastIndexOf("_inUse"))); n++)
+                    filePath = takenPath.Insert(takenPath.LastIndexOf(FileExtension + "_inUse"), "_" + n);
 
-                    return true;
+                // 6. Create File
+
+                try
+                {
+                    m_fileStream = new FileStream(filePath, FileMode.Create);
                 }
                 catch (Exception)
                 {
+                    // A half-created file is removed so a failed open leaves no stray "_inUse"
+                    // file behind.
+                    if (FilesFunctions.Exists(filePath))
+                    {
+                        File.Delete(filePath);
+                    }
+
                     return false;
                 }
+
+                m_lastFile_PathAndName = filePath;
+
+                // 7. Create Writer
+
+                m_fileWriter = new StreamWriter(m_fileStream, Encoding.UTF8) 
+                {
+                    AutoFlush = true
+                };
+
+                // The info block is emitted only when GeneralInfo is set, followed by one
+                // blank line that separates it from the header and the log lines.
+                if (GeneralInfo != null)
+                {
+                    foreach (string generalInfoLine in GeneralInfoLines)
+                    {
+                        m_fileWriter.WriteLine(generalInfoLine);
+                    }
+
+                    m_fileWriter.WriteLine(string.Empty);
+                }
+
+                if (HeaderOfEachFile.Length > 0)
+                {
+                    m_fileWriter.WriteLine(HeaderOfEachFile);
+                }
+
+                m_fileWriter.Flush();
+
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 
@@ -561,64 +559,62 @@ namespace caltatra.UwpDevTools.Logging
                 {
                     dispose = true;
                 }
+                copied = false;
+
+                bool lockTkr = false;
+
+                try 
                 {
-                    copied = false;
+                    m_SpinLock_TempList.TryEnter(ref lockTkr);
 
-                    bool lockTkr = false;
-
-                    try 
+                    if (lockTkr) 
                     {
-                        m_SpinLock_TempList.TryEnter(ref lockTkr);
-
-                        if (lockTkr) 
+                        if (m_tempList.Count > 0) 
                         {
-                            if (m_tempList.Count > 0) 
+                            bool _lockTkr = false;
+
+                            try 
                             {
-                                bool _lockTkr = false;
+                                m_SpinLock_ResultList.Enter(ref _lockTkr);
 
-                                try 
+                                m_resultList.AddRange(m_tempList.ToArray());
+                                m_tempList.Clear();
+                                m_tempList.TrimExcess();
+
+                                copied = true;
+                            }
+                            finally 
+                            {
+                                if (_lockTkr) 
                                 {
-                                    m_SpinLock_ResultList.Enter(ref _lockTkr);
-
-                                    m_resultList.AddRange(m_tempList.ToArray());
-                                    m_tempList.Clear();
-                                    m_tempList.TrimExcess();
-
-                                    copied = true;
-                                }
-                                finally 
-                                {
-                                    if (_lockTkr) 
-                                    {
-                                        m_SpinLock_ResultList.Exit();
-                                    }
+                                    m_SpinLock_ResultList.Exit();
                                 }
                             }
                         }
                     }
-                    finally 
+                }
+                finally 
+                {
+                    if (lockTkr) 
                     {
-                        if (lockTkr) 
-                        {
-                            m_SpinLock_TempList.Exit();
-                        }
+                        m_SpinLock_TempList.Exit();
                     }
+                }
 
-                    if (dispose) 
-                    {
-                        break;
-                    }
+                if (dispose) 
+                {
+                    break;
+                }
 
-                    if (copied)
-                    {
-                        // After a copy the pause is longer, letting more lines collect into the
-                        // next batch.
-                        ThreadFunctions.Sleep(50);
-                    }
-                    else 
-                    {
-                        ThreadFunctions.Sleep(10);
-                    }
+                if (copied)
+                {
+                    // After a copy the pause is longer, letting more lines collect into the
+                    // next batch.
+                    ThreadFunctions.Sleep(50);
+                }
+                else 
+                {
+                    ThreadFunctions.Sleep(10);
                 }
             }
         }

@@ -547,136 +547,117 @@ namespace caltatra.UwpDevTools.Logging
         /// <returns></returns>
         private bool SetNewWriter(bool _previousFileWritten)
         {            
+            try
             {
                 try
                 {
-                    try
-                    {
-                        m_fileWriter?.Dispose();
-                    }
-                    catch
-                    { }
-                    // The file that was open before is finalized first: it is renamed to its final
-                    // name if something was written, otherwise deleted.
-                    if (RenameCurrentFile(_previousFileWritten, m_lastFile_PathAndName))
-                    {
-                        m_lastFile_PathAndName = null;
-                    }
+                    m_fileWriter?.Dispose();
+                }
+                catch
+                { }
+                // The file that was open before is finalized first: it is renamed to its final
+                // name if something was written, otherwise deleted.
+                if (RenameCurrentFile(_previousFileWritten, m_lastFile_PathAndName))
+                {
+                    m_lastFile_PathAndName = null;
+                }
 
-                    // The folder base is chosen here: the removable drive, an absolute
-                    // SelectedPath, or app data with SelectedPath appended. A missing base folder
-                    // that cannot be created means no file this pass.
-                    if (LogToExternalDrive)
+                // The folder base is chosen here: the removable drive, an absolute
+                // SelectedPath, or app data with SelectedPath appended. A missing base folder
+                // that cannot be created means no file this pass.
+                if (LogToExternalDrive)
+                {
+                    StorageFolder ExternalDrive = SpecialFolders.RemovableRoot;
+                    if (ExternalDrive == null)
+                        return false;
+                    if (!FoldersFunctions.Exists(SelectedPath, ExternalDrive))
                     {
-                        StorageFolder ExternalDrive = SpecialFolders.RemovableRoot;
-                        if (ExternalDrive == null)
-                            return false;
-                        if (!FoldersFunctions.Exists(SelectedPath, ExternalDrive))
+                        // External folder doesn't exist, and can't be created
+                        if (!FoldersFunctions.Create(SelectedPath, ExternalDrive))
                         {
-                            // External folder doesn't exist, and can't be created
-                            if (!FoldersFunctions.Create(SelectedPath, ExternalDrive))
+                            return false;
+                        }
+                    }
+                    m_currentLoggingPath = ExternalDrive.Path;
+                    if (!m_currentLoggingPath.EndsWith("\\"))
+                    {
+                        m_currentLoggingPath += "\\";
+                    }
+                    m_currentLoggingPath += SelectedPath;
+                }
+                else
+                {
+                    if (!IsLocalRelativePath)
+                    {
+                        if (!FoldersFunctions.Exists(SelectedPath))
+                        {
+                            if (!FoldersFunctions.Create(SelectedPath))
                             {
                                 return false;
                             }
                         }
-                        m_currentLoggingPath = ExternalDrive.Path;
+                        m_currentLoggingPath = SelectedPath;
+                    }
+                    else
+                    {
+                        StorageFolder appData = SpecialFolders.ApplicationData;
+                        if (appData == null)
+                            return false;
+                        if (!FoldersFunctions.Exists(SelectedPath, appData))
+                        {
+                            if (!FoldersFunctions.Create(SelectedPath, appData))
+                            {
+                                return false;
+                            }
+                        }
+                        m_currentLoggingPath = appData.Path;
                         if (!m_currentLoggingPath.EndsWith("\\"))
                         {
                             m_currentLoggingPath += "\\";
                         }
                         m_currentLoggingPath += SelectedPath;
                     }
-                    else
+                }
+
+
+                // Check if necessary to clean oldest logs
+                if (Folder_MAXSIZE > 0)
+                {
+                    if (FoldersFunctions.GetDirectorySizeSync(m_currentLoggingPath) >= Folder_MAXSIZE)
                     {
-                        if (!IsLocalRelativePath)
+                        if (Folder_OverwriteWhenFull)
                         {
-                            if (!FoldersFunctions.Exists(SelectedPath))
+                            while (FoldersFunctions.GetDirectorySizeSync(m_currentLoggingPath) > Folder_MAXSIZE)
                             {
-                                if (!FoldersFunctions.Create(SelectedPath))
+                                if (m_dispose)
                                 {
                                     return false;
                                 }
-                            }
-                            m_currentLoggingPath = SelectedPath;
-                        }
-                        else
-                        {
-                            StorageFolder appData = SpecialFolders.ApplicationData;
-                            if (appData == null)
-                                return false;
-                            if (!FoldersFunctions.Exists(SelectedPath, appData))
-                            {
-                                if (!FoldersFunctions.Create(SelectedPath, appData))
+                                List<string> tempList = new List<string>();
+                                if (FolderNewEachDay)
                                 {
-                                    return false;
-                                }
-                            }
-                            m_currentLoggingPath = appData.Path;
-                            if (!m_currentLoggingPath.EndsWith("\\"))
-                            {
-                                m_currentLoggingPath += "\\";
-                            }
-                            m_currentLoggingPath += SelectedPath;
-                        }
-                    }
-
-
-                    // Check if necessary to clean oldest logs
-                    if (Folder_MAXSIZE > 0)
-                    {
-                        if (FoldersFunctions.GetDirectorySizeSync(m_currentLoggingPath) >= Folder_MAXSIZE)
-                        {
-                            if (Folder_OverwriteWhenFull)
-                            {
-                                while (FoldersFunctions.GetDirectorySizeSync(m_currentLoggingPath) > Folder_MAXSIZE)
-                                {
-                                    if (m_dispose)
+                                    List<string> dateDirectories = FoldersFunctions.GetDirectoryNamesSync(m_currentLoggingPath);
+                                    // Daily folders are named yyyy_MM_dd, so an ordinal sort
+                                    // puts the oldest day first. An empty day folder is
+                                    // deleted as a whole.
+                                    dateDirectories.Sort();
+                                    if (dateDirectories.Count > 0)
                                     {
-                                        return false;
-                                    }
-                                    List<string> tempList = new List<string>();
-                                    if (FolderNewEachDay)
-                                    {
-                                        List<string> dateDirectories = FoldersFunctions.GetDirectoryNamesSync(m_currentLoggingPath);
-                                        // Daily folders are named yyyy_MM_dd, so an ordinal sort
-                                        // puts the oldest day first. An empty day folder is
-                                        // deleted as a whole.
-                                        dateDirectories.Sort();
-                                        if (dateDirectories.Count > 0)
+                                        string oldestDir = dateDirectories[0];
+                                        tempList.AddRange(caltatra.UwpDevTools.Files.FilesFunctions.GetFileNames(m_currentLoggingPath + oldestDir, "*" + FileExtension, false));
+                                        tempList.Sort();
+                                        if (tempList.Count > 0)
                                         {
-                                            string oldestDir = dateDirectories[0];
-                                            tempList.AddRange(caltatra.UwpDevTools.Files.FilesFunctions.GetFileNames(m_currentLoggingPath + oldestDir, "*" + FileExtension, false));
-                                            tempList.Sort();
-                                            if (tempList.Count > 0)
-                                            {
-                                                File.Delete(m_currentLoggingPath + oldestDir + "\\" + tempList[0]);
-                                            }
-                                            else
-                                            {
-                                                Directory.Delete(m_currentLoggingPath + oldestDir, true);
-                                            }
+                                            File.Delete(m_currentLoggingPath + oldestDir + "\\" + tempList[0]);
                                         }
                                         else
                                         {
-                                            tempList.AddRange(caltatra.UwpDevTools.Files.FilesFunctions.GetFileNames(m_currentLoggingPath, "*.*", false));
-                                            tempList.Sort();
-                                            if (tempList.Count > 0)
-                                            {
-                                                File.Delete(m_currentLoggingPath + tempList[0]);
-                                            }
-                                            else
-                                            {
-                                                return false;
-                                            }
+                                            Directory.Delete(m_currentLoggingPath + oldestDir, true);
                                         }
                                     }
                                     else
                                     {
-                                        tempList.AddRange(caltatra.UwpDevTools.Files.FilesFunctions.GetFileNames(m_currentLoggingPath, "*" + FileExtension, false));
-                                        // File names begin with the timestamp from
-                                        // FileDateTimeStrFormat, so sorting by name picks the
-                                        // oldest file only when the format sorts chronologically,
-                                        // as the default does.
+                                        tempList.AddRange(caltatra.UwpDevTools.Files.FilesFunctions.GetFileNames(m_currentLoggingPath, "*.*", false));
                                         tempList.Sort();
                                         if (tempList.Count > 0)
                                         {
@@ -684,69 +665,86 @@ namespace caltatra.UwpDevTools.Logging
                                         }
                                         else
                                         {
-                                            // Nothing of this log's own is left to delete, so the
-                                            // folder counts as full.
                                             return false;
                                         }
                                     }
                                 }
-                            }
-                            else
-                            {
-                                return false;
+                                else
+                                {
+                                    tempList.AddRange(caltatra.UwpDevTools.Files.FilesFunctions.GetFileNames(m_currentLoggingPath, "*" + FileExtension, false));
+                                    // File names begin with the timestamp from
+                                    // FileDateTimeStrFormat, so sorting by name picks the
+                                    // oldest file only when the format sorts chronologically,
+                                    // as the default does.
+                                    tempList.Sort();
+                                    if (tempList.Count > 0)
+                                    {
+                                        File.Delete(m_currentLoggingPath + tempList[0]);
+                                    }
+                                    else
+                                    {
+                                        // Nothing of this log's own is left to delete, so the
+                                        // folder counts as full.
+                                        return false;
+                                    }
+                                }
                             }
                         }
+                        else
+                        {
+                            return false;
+                        }
                     }
+                }
 
-                    // Create new logging file
-                    DateTime now = DateTime.Now;
-                    // The current day is recorded so that the worker can roll over when the date
-                    // changes while FolderNewEachDay is set.
-                    m_currentDay = now.Day;
-                    string fileNamePathWithDate;
-                    if (FolderNewEachDay)
+                // Create new logging file
+                DateTime now = DateTime.Now;
+                // The current day is recorded so that the worker can roll over when the date
+                // changes while FolderNewEachDay is set.
+                m_currentDay = now.Day;
+                string fileNamePathWithDate;
+                if (FolderNewEachDay)
+                {
+                    string foldernameWithDate = m_currentLoggingPath + $"{now.ToString("yyyy_MM_dd")}\\";
+                    if (!FoldersFunctions.Exists(foldernameWithDate))
                     {
-                        string foldernameWithDate = m_currentLoggingPath + $"{now.ToString("yyyy_MM_dd")}\\";
-                        if (!FoldersFunctions.Exists(foldernameWithDate))
-                        {
-                            FoldersFunctions.Create(foldernameWithDate);
-                        }
-                        // The "_inUse" suffix marks the file that is being written. On
-                        // finalization it is stripped to give, for example,
-                        // "log_2021_12_04__10_02_12.xml".
-                        fileNamePathWithDate = foldernameWithDate + string.Format(FileNameStrFormat + FileExtension, now.ToString(FileDateTimeStrFormat)) + "_inUse";
+                        FoldersFunctions.Create(foldernameWithDate);
                     }
-                    else
-                    {
-                        fileNamePathWithDate = m_currentLoggingPath + string.Format(FileNameStrFormat + FileExtension, DateTime.Now.ToString(FileDateTimeStrFormat)) + "_inUse";
-                    }
-                    // A name already taken (two new files within one step of the time format) gets
-                    // a number before its extension.
-                    string takenName = fileNamePathWithDate;
-                    for (int n = 1; File.Exists(fileNamePathWithDate) || File.Exists(fileNamePathWithDate.Substring(0, fileNamePathWithDate.LastIndexOf("_inUse"))); n++)
-                        fileNamePathWithDate = takenName.Insert(takenName.LastIndexOf(FileExtension + "_inUse"), "_" + n);
-                    // If the new file cannot be created, any leftover file is removed
-                    // and the caller retries later.
-                    try
-                    {
-                        m_fileStream = new FileStream(fileNamePathWithDate, FileMode.Create);
-                    }
-                    catch (Exception)
-                    {
-                        if (FilesFunctions.Exists(fileNamePathWithDate))
-                        {
-                            File.Delete(fileNamePathWithDate);
-                        }
-                        return false;
-                    }
-                    m_lastFile_PathAndName = fileNamePathWithDate;
-                    m_fileWriter = new BinaryWriter(m_fileStream);
-                    return true;
+                    // The "_inUse" suffix marks the file that is being written. On
+                    // finalization it is stripped to give, for example,
+                    // "log_2021_12_04__10_02_12.xml".
+                    fileNamePathWithDate = foldernameWithDate + string.Format(FileNameStrFormat + FileExtension, now.ToString(FileDateTimeStrFormat)) + "_inUse";
+                }
+                else
+                {
+                    fileNamePathWithDate = m_currentLoggingPath + string.Format(FileNameStrFormat + FileExtension, DateTime.Now.ToString(FileDateTimeStrFormat)) + "_inUse";
+                }
+                // A name already taken (two new files within one step of the time format) gets
+                // a number before its extension.
+                string takenName = fileNamePathWithDate;
+                for (int n = 1; File.Exists(fileNamePathWithDate) || File.Exists(fileNamePathWithDate.Substring(0, fileNamePathWithDate.LastIndexOf("_inUse"))); n++)
+                    fileNamePathWithDate = takenName.Insert(takenName.LastIndexOf(FileExtension + "_inUse"), "_" + n);
+                // If the new file cannot be created, any leftover file is removed
+                // and the caller retries later.
+                try
+                {
+                    m_fileStream = new FileStream(fileNamePathWithDate, FileMode.Create);
                 }
                 catch (Exception)
                 {
+                    if (FilesFunctions.Exists(fileNamePathWithDate))
+                    {
+                        File.Delete(fileNamePathWithDate);
+                    }
                     return false;
                 }
+                m_lastFile_PathAndName = fileNamePathWithDate;
+                m_fileWriter = new BinaryWriter(m_fileStream);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 
@@ -876,65 +874,63 @@ namespace caltatra.UwpDevTools.Logging
                 {
                     exitThread = true;
                 }
+                newData = false;
+                bool lockTakenTemp = false;
+                try
                 {
-                    newData = false;
-                    bool lockTakenTemp = false;
-                    try
+                    // TryEnter does not block. If a producer holds the lock, this pass is
+                    // skipped and retried after 10 ms.
+                    m_SpinLock_TempList.TryEnter(ref lockTakenTemp);
+                    if (lockTakenTemp)
                     {
-                        // TryEnter does not block. If a producer holds the lock, this pass is
-                        // skipped and retried after 10 ms.
-                        m_SpinLock_TempList.TryEnter(ref lockTakenTemp);
-                        if (lockTakenTemp)
+                        if (m_tempList.Count > 0)
                         {
-                            if (m_tempList.Count > 0)
+                            bool lockTakenResult = false;
+                            try
                             {
-                                bool lockTakenResult = false;
-                                try
-                                {
-                                    // The two locks are always taken in the order temp then
-                                    // result, so the threads cannot deadlock each other.
-                                    m_SpinLock_ResultList.Enter(ref lockTakenResult);
-                                    m_resultList.AddRange(m_tempList);
-                                    m_resultListCount = m_resultList.Count;
-                                    m_resultOpenElements = new List<string>(m_openElements);
-                                    m_resultClosingElements = new List<string>(m_closingElements);
-                                    m_resultDocumentStarted = m_documentStarted;
-                                }
-                                finally
-                                {
-                                    if (lockTakenResult)
-                                    {
-                                        m_SpinLock_ResultList.Exit();
-                                    }
-                                }
-                                m_tempList.Clear();
-                                m_tempList.TrimExcess();
-
-                                newData = true;
+                                // The two locks are always taken in the order temp then
+                                // result, so the threads cannot deadlock each other.
+                                m_SpinLock_ResultList.Enter(ref lockTakenResult);
+                                m_resultList.AddRange(m_tempList);
+                                m_resultListCount = m_resultList.Count;
+                                m_resultOpenElements = new List<string>(m_openElements);
+                                m_resultClosingElements = new List<string>(m_closingElements);
+                                m_resultDocumentStarted = m_documentStarted;
                             }
+                            finally
+                            {
+                                if (lockTakenResult)
+                                {
+                                    m_SpinLock_ResultList.Exit();
+                                }
+                            }
+                            m_tempList.Clear();
+                            m_tempList.TrimExcess();
+
+                            newData = true;
                         }
                     }
-                    finally
+                }
+                finally
+                {
+                    if (lockTakenTemp)
                     {
-                        if (lockTakenTemp)
-                        {
-                            m_SpinLock_TempList.Exit();
-                        }
+                        m_SpinLock_TempList.Exit();
                     }
+                }
 
-                    if (exitThread)
-                    {
-                        break;
-                    }
+                if (exitThread)
+                {
+                    break;
+                }
 
-                    if (newData)
-                    {
-                        ThreadFunctions.Sleep(50);
-                    }
-                    else
-                    {
-                        ThreadFunctions.Sleep(10);
-                    }
+                if (newData)
+                {
+                    ThreadFunctions.Sleep(50);
+                }
+                else
+                {
+                    ThreadFunctions.Sleep(10);
                 }
             }
         }
@@ -1012,59 +1008,57 @@ namespace caltatra.UwpDevTools.Logging
                         }
                     }
 
+                    // previousFileWritten decides whether the old file is renamed to its final
+                    // name or deleted. It is reset here so that a new file is only kept once
+                    // something has been written to it.
+                    m_writeActive = SetNewWriter(previousFileWritten);
+                    previousFileWritten = false;
+                    if (!m_writeActive)
                     {
-                        // previousFileWritten decides whether the old file is renamed to its final
-                        // name or deleted. It is reset here so that a new file is only kept once
-                        // something has been written to it.
-                        m_writeActive = SetNewWriter(previousFileWritten);
-                        previousFileWritten = false;
-                        if (!m_writeActive)
+                        // If no file can be opened, for example because storage is missing or
+                        // the folder is full without overwrite, the loop retries every second
+                        // and keeps the data in temp_bytesList; once disposed it ends.
+                        exitThread = m_dispose;
+                        ThreadFunctions.Sleep(1000);
+                        continue;
+                    }
+                    m_fileStartTime_UTC = DateTime.UtcNow;
+                    ThreadFunctions.Sleep(100);
+                    if (fileOpening_bytes != null)
+                    {
+                        currentRetryWriteAgainAttempt = 0;
+                        bool previousFileWrite_Finished = false;
+                        while (!previousFileWrite_Finished)
                         {
-                            // If no file can be opened, for example because storage is missing or
-                            // the folder is full without overwrite, the loop retries every second
-                            // and keeps the data in temp_bytesList; once disposed it ends.
-                            exitThread = m_dispose;
-                            ThreadFunctions.Sleep(1000);
-                            continue;
-                        }
-                        m_fileStartTime_UTC = DateTime.UtcNow;
-                        ThreadFunctions.Sleep(100);
-                        if (fileOpening_bytes != null)
-                        {
-                            currentRetryWriteAgainAttempt = 0;
-                            bool previousFileWrite_Finished = false;
-                            while (!previousFileWrite_Finished)
+                            if (m_fileWriter == null)
                             {
-                                if (m_fileWriter == null)
+                                break;
+                            }
+                            try
+                            {
+                                // The first file's batch holds the start tags itself, so it
+                                // opens with the document start only.
+                                m_fileWriter.Write(firstFileSet ? Encoding.Unicode.GetBytes(m_documentStart + "\n") : fileOpening_bytes);
+                                m_fileWriter.Flush();
+                                previousFileWrite_Finished = true;
+                                previousFileWritten = true;
+                            }
+                            catch (Exception)
+                            {
+                                currentRetryWriteAgainAttempt++;
+                                ThreadFunctions.Sleep(500);
+                                if (currentRetryWriteAgainAttempt > maximumRetryWriteAgainAttempt)
                                 {
                                     break;
                                 }
-                                try
-                                {
-                                    // The first file's batch holds the start tags itself, so it
-                                    // opens with the document start only.
-                                    m_fileWriter.Write(firstFileSet ? Encoding.Unicode.GetBytes(m_documentStart + "\n") : fileOpening_bytes);
-                                    m_fileWriter.Flush();
-                                    previousFileWrite_Finished = true;
-                                    previousFileWritten = true;
-                                }
-                                catch (Exception)
-                                {
-                                    currentRetryWriteAgainAttempt++;
-                                    ThreadFunctions.Sleep(500);
-                                    if (currentRetryWriteAgainAttempt > maximumRetryWriteAgainAttempt)
-                                    {
-                                        break;
-                                    }
-                                }
                             }
                         }
-                        if (firstFileSet)
-                        {
-                            firstFileSet = false;
-                        }
-                        recreateFileWriter = false;
                     }
+                    if (firstFileSet)
+                    {
+                        firstFileSet = false;
+                    }
+                    recreateFileWriter = false;
                     continue;
                 }
 

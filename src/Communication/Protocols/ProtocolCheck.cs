@@ -203,45 +203,132 @@ namespace caltatra.UwpDevTools.Communication.Protocols
 
             try
             {
+                List<byte> chkBuf = new List<byte>();
+                chkBuf.AddRange(_data);
+                List<byte> recvBufCut = new List<byte>();
+                // Each pass either returns or clears chkBuf, so the loop runs at most once; it
+                // never moves on to a later frame in the buffer.
+                while (chkBuf.Count > 0)
                 {
-                    List<byte> chkBuf = new List<byte>();
-                    chkBuf.AddRange(_data);
-                    List<byte> recvBufCut = new List<byte>();
-                    // Each pass either returns or clears chkBuf, so the loop runs at most once; it
-                    // never moves on to a later frame in the buffer.
-                    while (chkBuf.Count > 0)
+                    recvBufCut.Clear();
+                    switch (chkBuf[0]) //protocol
                     {
-                        recvBufCut.Clear();
-                        switch (chkBuf[0]) //protocol
-                        {
-                            case 1: // standard protocol
+                        case 1: // standard protocol
+                            {
+                                if (chkBuf.Count < 3)
                                 {
-                                    if (chkBuf.Count < 3)
+                                    chkBuf.Clear();
+                                    break;
+                                }
+                                if (!_crcNotPresent)
+                                {
+                                    // A two-byte CRC frame is tried first; for length byte 4
+                                    // it takes 9 bytes, and passing null means the CRC of the
+                                    // whole frame, CRC included, must be zero.
+                                    if (chkBuf[2] + 5 <= chkBuf.Count)
                                     {
-                                        chkBuf.Clear();
-                                        break;
+                                        recvBufCut.Clear();
+                                        recvBufCut.AddRange(chkBuf.GetRange(0, (chkBuf[2] + 5)).ToArray());
+                                        if (CheckCRC(PROTOCOL_2_2, recvBufCut.ToArray(), null))
+                                        {
+                                            return recvBufCut.ToArray();
+                                        }
                                     }
+                                    // If the CRC16 form fails, the same data is tried as a
+                                    // frame one byte shorter with a one-byte sum as its last
+                                    // byte.
+                                    if (chkBuf[2] + 4 <= chkBuf.Count)
+                                    {
+                                        recvBufCut.Clear();
+                                        recvBufCut.AddRange(chkBuf.GetRange(0, (chkBuf[2] + 4)).ToArray());
+                                        if (CheckCRC(PROTOCOL_2_1, recvBufCut.GetRange(0, recvBufCut.Count - 1).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 1, 1).ToArray()))
+                                        {
+                                            return recvBufCut.ToArray();
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    if (chkBuf[2] + 3 <= chkBuf.Count)
+                                    {
+                                        recvBufCut.Clear();
+                                        recvBufCut.AddRange(chkBuf.GetRange(0, (chkBuf[2] + 3)).ToArray());
+                                        return recvBufCut.ToArray();
+                                    }
+                                }
+                                chkBuf.Clear();                                    
+                                break;
+                            }
+                        case 2: // extended protocol
+                            {
+                                if (chkBuf.Count < 5)
+                                {
+                                    chkBuf.Clear();
+                                    break;
+                                }
+                                // The answer must carry the number last sent unless the check
+                                // is skipped.
+                                if ((chkBuf[1] == m_lastSeqNum) || (_skipSeqCheck == true))
+                                {
+                                    // Length is big-endian in bytes 2 and 3; for 0x00,0x0A the
+                                    // frame is 14 bytes, taken from the start.
+                                    int length = (chkBuf[2] * 256) + chkBuf[3];
+                                    if (length + 4 <= chkBuf.Count)
+                                    {
+                                        recvBufCut.Clear();
+                                        recvBufCut.AddRange(chkBuf.GetRange(0, length + 4).ToArray());
+                                        if (_crcNotPresent)
+                                        {
+                                            return recvBufCut.ToArray();
+                                        }
+                                        if (CheckCRC(PROTOCOL_3_1, recvBufCut.ToArray(), null))
+                                        {
+                                            return recvBufCut.ToArray();
+                                        }
+                                    }
+                                }
+                                chkBuf.Clear();  
+                                break;
+                            }
+                        default:
+                            {
+                                // Fewer than four bytes cannot hold this frame; without a CRC
+                                // they are returned as they are.
+                                if (chkBuf.Count < 4)
+                                {
+                                    // crc is not present
+                                    if (_crcNotPresent)
+                                    {
+                                        return chkBuf.ToArray();
+                                    }
+                                    chkBuf.Clear();
+                                    break;
+                                }
+
+                                // In this format byte 0 is the sequence number and byte 1 must
+                                // be 1, the standard protocol marker; the frame returned
+                                // starts at byte 1, dropping the sequence byte.
+                                if (((chkBuf[0] == m_lastSeqNum) || (_skipSeqCheck == true)) && (chkBuf[1] == 0x01))
+                                {                                        
                                     if (!_crcNotPresent)
                                     {
-                                        // A two-byte CRC frame is tried first; for length byte 4
-                                        // it takes 9 bytes, and passing null means the CRC of the
-                                        // whole frame, CRC included, must be zero.
-                                        if (chkBuf[2] + 5 <= chkBuf.Count)
+                                        if (chkBuf[3] + 5 + 1 <= chkBuf.Count)
                                         {
                                             recvBufCut.Clear();
-                                            recvBufCut.AddRange(chkBuf.GetRange(0, (chkBuf[2] + 5)).ToArray());
-                                            if (CheckCRC(PROTOCOL_2_2, recvBufCut.ToArray(), null))
+                                            recvBufCut.AddRange(chkBuf.GetRange(1, (chkBuf[3] + 5)).ToArray());
+                                            // Here the two-byte CRC is compared with the
+                                            // trailing bytes explicitly instead of the
+                                            // zero-remainder form.
+                                            if (CheckCRC(PROTOCOL_2_2, recvBufCut.GetRange(0, recvBufCut.Count - 2).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 2, 2).ToArray()))
                                             {
                                                 return recvBufCut.ToArray();
                                             }
                                         }
-                                        // If the CRC16 form fails, the same data is tried as a
-                                        // frame one byte shorter with a one-byte sum as its last
-                                        // byte.
-                                        if (chkBuf[2] + 4 <= chkBuf.Count)
+
+                                        if (chkBuf[3] + 4 + 1 <= chkBuf.Count)
                                         {
                                             recvBufCut.Clear();
-                                            recvBufCut.AddRange(chkBuf.GetRange(0, (chkBuf[2] + 4)).ToArray());
+                                            recvBufCut.AddRange(chkBuf.GetRange(1, chkBuf[3] + 4).ToArray());
                                             if (CheckCRC(PROTOCOL_2_1, recvBufCut.GetRange(0, recvBufCut.Count - 1).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 1, 1).ToArray()))
                                             {
                                                 return recvBufCut.ToArray();
@@ -250,128 +337,39 @@ namespace caltatra.UwpDevTools.Communication.Protocols
                                     }
                                     else
                                     {
-                                        if (chkBuf[2] + 3 <= chkBuf.Count)
+                                        if (chkBuf[3] + 3 + 1 <= chkBuf.Count)
                                         {
                                             recvBufCut.Clear();
-                                            recvBufCut.AddRange(chkBuf.GetRange(0, (chkBuf[2] + 3)).ToArray());
+                                            recvBufCut.AddRange(chkBuf.GetRange(1, chkBuf[3] + 3).ToArray());
                                             return recvBufCut.ToArray();
                                         }
                                     }
-                                    chkBuf.Clear();                                    
-                                    break;
                                 }
-                            case 2: // extended protocol
-                                {
-                                    if (chkBuf.Count < 5)
-                                    {
-                                        chkBuf.Clear();
-                                        break;
-                                    }
-                                    // The answer must carry the number last sent unless the check
-                                    // is skipped.
-                                    if ((chkBuf[1] == m_lastSeqNum) || (_skipSeqCheck == true))
-                                    {
-                                        // Length is big-endian in bytes 2 and 3; for 0x00,0x0A the
-                                        // frame is 14 bytes, taken from the start.
-                                        int length = (chkBuf[2] * 256) + chkBuf[3];
-                                        if (length + 4 <= chkBuf.Count)
-                                        {
-                                            recvBufCut.Clear();
-                                            recvBufCut.AddRange(chkBuf.GetRange(0, length + 4).ToArray());
-                                            if (_crcNotPresent)
-                                            {
-                                                return recvBufCut.ToArray();
-                                            }
-                                            if (CheckCRC(PROTOCOL_3_1, recvBufCut.ToArray(), null))
-                                            {
-                                                return recvBufCut.ToArray();
-                                            }
-                                        }
-                                    }
-                                    chkBuf.Clear();  
-                                    break;
-                                }
-                            default:
-                                {
-                                    // Fewer than four bytes cannot hold this frame; without a CRC
-                                    // they are returned as they are.
-                                    if (chkBuf.Count < 4)
-                                    {
-                                        // crc is not present
-                                        if (_crcNotPresent)
-                                        {
-                                            return chkBuf.ToArray();
-                                        }
-                                        chkBuf.Clear();
-                                        break;
-                                    }
-
-                                    // In this format byte 0 is the sequence number and byte 1 must
-                                    // be 1, the standard protocol marker; the frame returned
-                                    // starts at byte 1, dropping the sequence byte.
-                                    if (((chkBuf[0] == m_lastSeqNum) || (_skipSeqCheck == true)) && (chkBuf[1] == 0x01))
-                                    {                                        
-                                        if (!_crcNotPresent)
-                                        {
-                                            if (chkBuf[3] + 5 + 1 <= chkBuf.Count)
-                                            {
-                                                recvBufCut.Clear();
-                                                recvBufCut.AddRange(chkBuf.GetRange(1, (chkBuf[3] + 5)).ToArray());
-                                                // Here the two-byte CRC is compared with the
-                                                // trailing bytes explicitly instead of the
-                                                // zero-remainder form.
-                                                if (CheckCRC(PROTOCOL_2_2, recvBufCut.GetRange(0, recvBufCut.Count - 2).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 2, 2).ToArray()))
-                                                {
-                                                    return recvBufCut.ToArray();
-                                                }
-                                            }
-
-                                            if (chkBuf[3] + 4 + 1 <= chkBuf.Count)
-                                            {
-                                                recvBufCut.Clear();
-                                                recvBufCut.AddRange(chkBuf.GetRange(1, chkBuf[3] + 4).ToArray());
-                                                if (CheckCRC(PROTOCOL_2_1, recvBufCut.GetRange(0, recvBufCut.Count - 1).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 1, 1).ToArray()))
-                                                {
-                                                    return recvBufCut.ToArray();
-                                                }
-                                            }
-                                        }
-                                        else
-                                        {
-                                            if (chkBuf[3] + 3 + 1 <= chkBuf.Count)
-                                            {
-                                                recvBufCut.Clear();
-                                                recvBufCut.AddRange(chkBuf.GetRange(1, chkBuf[3] + 3).ToArray());
-                                                return recvBufCut.ToArray();
-                                            }
-                                        }
-                                    }
                                     
-                                    // crc is not present
-                                    if (_crcNotPresent)
-                                    {
-                                        return chkBuf.ToArray();
-                                    }
-
-
-                                    // Last fallback: byte 0 is a count of following bytes, so a
-                                    // frame of byte 0 plus one bytes is taken, with its CRC16
-                                    // stored low byte first.
-                                    if ((chkBuf[0] >= 4) && (chkBuf[0] <= chkBuf.Count))
-                                    {
-                                        recvBufCut.Clear();
-                                        recvBufCut.AddRange(chkBuf.GetRange(0, chkBuf[0] + 1).ToArray());
-                                        if (CheckCRC(PROTOCOL_HF_1, recvBufCut.GetRange(0, recvBufCut.Count - 2).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 2, 2).ToArray()))
-                                        {
-                                            return recvBufCut.ToArray();
-                                        }
-                                    }
-                                    chkBuf.Clear();                                   
-                                    break;
-
+                                // crc is not present
+                                if (_crcNotPresent)
+                                {
+                                    return chkBuf.ToArray();
                                 }
 
-                        }
+
+                                // Last fallback: byte 0 is a count of following bytes, so a
+                                // frame of byte 0 plus one bytes is taken, with its CRC16
+                                // stored low byte first.
+                                if ((chkBuf[0] >= 4) && (chkBuf[0] <= chkBuf.Count))
+                                {
+                                    recvBufCut.Clear();
+                                    recvBufCut.AddRange(chkBuf.GetRange(0, chkBuf[0] + 1).ToArray());
+                                    if (CheckCRC(PROTOCOL_HF_1, recvBufCut.GetRange(0, recvBufCut.Count - 2).ToArray(), recvBufCut.GetRange(recvBufCut.Count - 2, 2).ToArray()))
+                                    {
+                                        return recvBufCut.ToArray();
+                                    }
+                                }
+                                chkBuf.Clear();                                   
+                                break;
+
+                            }
+
                     }
                 }
             }
