@@ -318,9 +318,9 @@ namespace caltatra.UwpDevTools.DataStructures
                     CRC = _RS232Part.GetRange(_RS232Part.Count - 2, 2).ToArray();
                     // The CRC is run over the whole frame including its own CRC bytes; a valid
                     // frame gives zero.
-                    byte[] _osisCRC = Checksum.GetCRC16(_RS232Part.ToArray());
+                    byte[] _crcRemainder = Checksum.GetCRC16(_RS232Part.ToArray());
 
-                    if (_osisCRC[0] != 0 || _osisCRC[1] != 0)
+                    if (_crcRemainder[0] != 0 || _crcRemainder[1] != 0)
                     {
                         throw new ArgumentException("CRC error");
                     }

@@ -25,10 +25,10 @@ namespace caltatra.UwpDevTools.Folders
             {
                 try
                 {
-                    var removableDevices = KnownFolders.DocumentsLibrary;
+                    var documentsLibrary = KnownFolders.DocumentsLibrary;
                     var t = Task.Run(async () =>
                     {
-                        var r = await removableDevices.GetFoldersAsync();
+                        var r = await documentsLibrary.GetFoldersAsync();
                         return r;
                     });
                     // Waits at most 500 ms on a pool thread; if the wait times out, the throw is
@@ -38,7 +38,7 @@ namespace caltatra.UwpDevTools.Folders
                         throw new TimeoutException("Removable folder cannot be retreived");
                     }
                     // The library itself, once its folder query has answered.
-                    return removableDevices;
+                    return documentsLibrary;
 
                 }
                 catch (Exception)

@@ -631,8 +631,8 @@ namespace caltatra.UwpDevTools.Logging
             List<string> localList = new List<string>();
 
             int counter = 0;
-            int maxBlockOfHunderts = 1000;
-            int maxBlockOfHunderts2 = 8000;
+            int maxBlockLines = 1000;
+            int maxBlockLinesLimit = 8000;
 
             bool updateFile = false;
             bool writeFlag = false;
@@ -744,9 +744,9 @@ namespace caltatra.UwpDevTools.Logging
                             // is capped back down to 2048.
                             if (localList.Count > 4096)
                             {
-                                if (maxBlockOfHunderts < maxBlockOfHunderts2)
+                                if (maxBlockLines < maxBlockLinesLimit)
                                 {
-                                    maxBlockOfHunderts += 2048;
+                                    maxBlockLines += 2048;
                                 }
                             }
 
@@ -774,7 +774,7 @@ namespace caltatra.UwpDevTools.Logging
                                         break;
                                     }
 
-                                    if (counter > maxBlockOfHunderts)
+                                    if (counter > maxBlockLines)
                                     {
                                         break;
                                     }
@@ -834,9 +834,9 @@ namespace caltatra.UwpDevTools.Logging
                                 }
                             }
 
-                            if (maxBlockOfHunderts > 2048)
+                            if (maxBlockLines > 2048)
                             {
-                                maxBlockOfHunderts = 2048;
+                                maxBlockLines = 2048;
                             }
                         }
                     }

@@ -474,14 +474,14 @@ namespace caltatra.UwpDevTools.Logging
 
         private byte[] GetStartingBytes()
         {
-            string closingResult = string.Empty;
-            closingResult += m_documentStart;
-            closingResult += "\n";
+            string openingResult = string.Empty;
+            openingResult += m_documentStart;
+            openingResult += "\n";
             foreach (var item in m_resultOpenElements)
             {
-                closingResult += item + "\n";
+                openingResult += item + "\n";
             }
-            return Encoding.Unicode.GetBytes(closingResult);
+            return Encoding.Unicode.GetBytes(openingResult);
         }
         private byte[] GetEndingBytes()
         {
@@ -944,7 +944,7 @@ namespace caltatra.UwpDevTools.Logging
             List<byte> temp_bytesList = new List<byte>();
             // Writes go out in chunks of at most 4096 bytes, so a large backlog is spread over
             // several loop passes and the state checks above run between chunks.
-            int currentWritingIndex = 4096;
+            int writeChunkSize = 4096;
             byte[] closingTag_bytes = null;
             byte[] fileOpening_bytes = null;
             bool recreateFileWriter = false;
@@ -1147,11 +1147,11 @@ namespace caltatra.UwpDevTools.Logging
                 {
                     try
                     {
-                        if (temp_bytesList.Count > currentWritingIndex)
+                        if (temp_bytesList.Count > writeChunkSize)
                         {
-                            m_fileWriter.Write(temp_bytesList.GetRange(0, currentWritingIndex).ToArray());
+                            m_fileWriter.Write(temp_bytesList.GetRange(0, writeChunkSize).ToArray());
                             m_fileWriter.Flush();
-                            temp_bytesList.RemoveRange(0, currentWritingIndex);
+                            temp_bytesList.RemoveRange(0, writeChunkSize);
                         }
                         else
                         {
@@ -1229,9 +1229,9 @@ namespace caltatra.UwpDevTools.Logging
                             break;
                         }
                     }
-                    if (currentWritingIndex > 4096)
+                    if (writeChunkSize > 4096)
                     {
-                        currentWritingIndex = 4096;
+                        writeChunkSize = 4096;
                     }
                     continue;
                 }
@@ -1258,11 +1258,11 @@ namespace caltatra.UwpDevTools.Logging
                     {
                         try
                         {
-                            if (temp_bytesList.Count > currentWritingIndex)
+                            if (temp_bytesList.Count > writeChunkSize)
                             {
-                                m_fileWriter.Write(temp_bytesList.GetRange(0, currentWritingIndex).ToArray());
+                                m_fileWriter.Write(temp_bytesList.GetRange(0, writeChunkSize).ToArray());
                                 m_fileWriter.Flush();
-                                temp_bytesList.RemoveRange(0, currentWritingIndex);
+                                temp_bytesList.RemoveRange(0, writeChunkSize);
                             }
                             else
                             {

@@ -715,22 +715,22 @@ namespace caltatra.UwpDevTools.HostControl.Visualization
                 opListRemove.AddRange(_opList.GetRange(0, _opList.Count - 4));
                 _opList.RemoveRange(0, _opList.Count - 4);
 
-                bool response = _opList[_opList.Count - 1] is LedOp_Toggle;
+                bool onlyToggles = _opList[_opList.Count - 1] is LedOp_Toggle;
 
-                if (response)
+                if (onlyToggles)
                 {
                     // Walks back from the second-to-last operation. It stays true only if every
                     // kept operation is a toggle.
                     for (int i = _opList.Count - 2; i >= 0; i--)
                     {
-                        response = response && _opList[i] is LedOp_Toggle;
+                        onlyToggles = onlyToggles && _opList[i] is LedOp_Toggle;
 
-                        if (!response)
+                        if (!onlyToggles)
                             break;
                     }
                 }
 
-                if (response)
+                if (onlyToggles)
                 {
                     //Check for last blink operation
 
