@@ -174,8 +174,7 @@ namespace caltatra.UwpDevTools.Communication
             }
             else
             {
-                sett = new ReaderConnectionSettings();
-                return sett;
+                return new ReaderConnectionSettings();
             }
         }
 
@@ -206,12 +205,11 @@ namespace caltatra.UwpDevTools.Communication
                 Folders.FoldersFunctions.Create(Folders.SpecialFolders.ApplicationData.Path + "CALTATRA");
             }
 
-            bool res = false;
             string xmlPath = Folders.SpecialFolders.ApplicationData.Path + "CALTATRA\\ReaderConnection.xml";
             // The profile copy is written only after the main file succeeds, and _errorMessage is
             // then overwritten by the profile save, so a returned message always belongs to the
             // last step that ran.
-            res = Serializer.XML.SaveToXML<ReaderConnectionSettings>(xmlPath, this, ref _errorMessage);
+            bool res = Serializer.XML.SaveToXML<ReaderConnectionSettings>(xmlPath, this, ref _errorMessage);
             // An empty ProfileName means no profile copy is kept; null is not empty here, so a
             // null name would reach SaveAsProfile.
             if (res && this.ProfileName != "")
@@ -291,8 +289,7 @@ namespace caltatra.UwpDevTools.Communication
             }
             else
             {
-                sett = new ReaderConnectionSettings();
-                return sett;
+                return new ReaderConnectionSettings();
             }
         }
 

@@ -152,7 +152,7 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck
         /// Serial and Bluetooth search. IsBT makes SendRequest append a trailing marker byte for
         /// protocol 2.1 and 2.2 requests.
         /// </summary>
-        public bool StartCheckingSER(int _protocol, short _frequency, string? _portName, bool _isBT)
+        public bool StartCheckingSER(int _protocol, short _frequency, string _portName, bool _isBT)
         {
             m_reqInfo = new RequestInfo();
             m_reqInfo.Protocol = _protocol;
@@ -168,7 +168,7 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck
         /// A null port name keeps whatever port object already exists, so a CAN search can run over
         /// the port chosen before.
         /// </summary>
-        public bool StartCheckingPCan(int _protocol, short _frequency, string? _portName, uint _remotePCan)
+        public bool StartCheckingPCan(int _protocol, short _frequency, string _portName, uint _remotePCan)
         {
             m_reqInfo = new RequestInfo();
             m_reqInfo.Protocol = _protocol;
@@ -247,7 +247,7 @@ namespace caltatra.UwpDevTools.Communication.ReaderCheck
         /// Runs on the open worker's thread. The opened port is passed on through the request info,
         /// which is what the check loop reads.
         /// </summary>
-        private void m_openThread_OpenPortCompleted(bool _result, BaseSerialPort? _serPort)
+        private void m_openThread_OpenPortCompleted(bool _result, BaseSerialPort _serPort)
         {
             if (_result)
             {

@@ -61,7 +61,7 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
                     return btDevicesNames.Result;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
@@ -417,7 +417,7 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
                         this.m_AvailableToRead = m_DataReader.UnconsumedBufferLength;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     ;
                 }
@@ -463,7 +463,7 @@ namespace caltatra.UwpDevTools.Communication.SerialPort
                         throw new TimeoutException("Data could not be written in 1 second!");
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     throw new Exception("Error writing data.");
                 }

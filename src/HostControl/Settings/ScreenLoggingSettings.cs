@@ -40,7 +40,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
                 }
                 else
                 {
-                    return settings = new ScreenLoggingSettings();
+                    return new ScreenLoggingSettings();
                 }
             
         }

@@ -148,7 +148,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
             }
             else
             {
-                return settings = new TextFileLoggingSettings();
+                return new TextFileLoggingSettings();
             }
         }
 

@@ -143,7 +143,7 @@ namespace caltatra.UwpDevTools.HostControl.Settings
             }
             else
             {
-                return settings = new XmlLoggingSettings();
+                return new XmlLoggingSettings();
             }
         }
 
