@@ -109,7 +109,7 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
 
 		public string GetUdpString()
 		{
-			return $"{string.Format("{0:X8}", PCanAddress)}" + "," + HEXString.FromByteArray(m_DetectBytes);
+			return string.Format("{0:X8}", PCanAddress) + "," + HEXString.FromByteArray(m_DetectBytes);
         }
 
         public string GetScreenString()
@@ -256,7 +256,7 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
 
 		public string GetUdpString()
 		{
-			return $"{string.Format("{0:X8}", PCanAddress)}" + "," + HEXString.FromByteArray(m_DetectBytes);
+			return string.Format("{0:X8}", PCanAddress) + "," + HEXString.FromByteArray(m_DetectBytes);
         }
 
         public string GetScreenString()
@@ -346,13 +346,13 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
             // address,antenna/type~id~sensor|..., with trailing separators trimmed.
             if (ScanInfos.Length != 0)
             {
-                ret += $"{string.Format("{0:X8}", PCanAddress)}";
+                ret += string.Format("{0:X8}", PCanAddress);
                 ret += ",";
-                ret += $"{string.Format("{0}", AntNumber)}";
+                ret += string.Format("{0}", AntNumber);
                 ret += "/";
                 foreach (var t in ScanInfos)
                 {
-					ret += $"{t.ScanType.ToString()}" + "~" + $"{t.Id}";
+					ret += $"{t.ScanType}~{t.Id}";
 					if (t.SensorInfo != null)
 					{
 						foreach (var s in t.SensorInfo)
@@ -416,7 +416,7 @@ namespace caltatra.UwpDevTools.Communication.PCanBusControl
                 case 'M':// '77':
                     return "UHF";
                 default:
-                    return $"<{_scanType.ToString()}>";
+                    return $"<{_scanType}>";
             }
         }
     }
